@@ -146,9 +146,8 @@ public class Plugin : BaseUnityPlugin
                 foreach (string key in new[] { "nc_lair", "nc_lair_desc", "nc_bag", "nc_lair_chest" })
                     t[key] = Loc.Raw(key, pl);
                 string l = lang;
-                // AddTranslation takes the language by ref, so a local copy is passed instead of
-                // the loop variable.
-                loc.AddTranslation(ref l, t);
+                // AddTranslation takes the language as an in parameter; a local copy is passed.
+                loc.AddTranslation(in l, t);
             }
         }
         catch (Exception e) { Log.LogWarning("Companion translations: " + e.Message); }

@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Example
+{
+    /// <summary>
+    /// The game and its loader, as far as the mod needs them: starts the stand-in world, loads the
+    /// plug-ins of Companions.dll like BepInEx does, fires the game's start events, then runs
+    /// frames and one player action at a time. Everything shown to the player is printed.
+    /// </summary>
+    public class Host
+    {
+        public readonly List<string> Output = new List<string>();
+        public bool Echo = true;
+        public Player Player { get; private set; }
+        public List<BaseUnityPlugin> Plugins { get; } = new List<BaseUnityPlugin>();
+
+        public void Print(string line)
+        {
+            Output.Add(line);
+            if (Echo) System.Console.WriteLine(line);
+        }
+
+        public void Start()
+        {
+            Debug.Sink = Print;
+            BepInEx.Logging.ManualLogSource.Sink = Print;
+            GameOutput.Sink = Print;
+            Player = StandInWorld.Build();
+            foreach (Type t in LoadOrder(typeof(Companions.Plugin).Assembly))
+            {
+                GameObject go = new GameObject(t.Name);
+                UnityEngine.Object.DontDestroyOnLoad(go);
+                Plugins.Add((BaseUnityPlugin)go.AddComponent(t));
+            }
+            StandInWorld.StartGame();
+            Jotunn.Managers.PrefabManager.FireVanillaPrefabsAvailable();
+            Frames.Tick();
+        }
+
+        /// <summary>The plug-in classes, each after the plug-ins it depends on.</summary>
+        private static IEnumerable<Type> LoadOrder(Assembly asm)
+        {
+            List<Type> left = asm.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null).ToList();
+            HashSet<string> loaded = new HashSet<string>();
+            while (left.Count > 0)
+            {
+                Type next = left.FirstOrDefault(t => t.GetCustomAttributes<BepInDependency>()
+                    .All(d => loaded.Contains(d.DependencyGUID) || !left.Any(o => o.GetCustomAttribute<BepInPlugin>().GUID == d.DependencyGUID))) ?? left[0];
+                left.Remove(next);
+                loaded.Add(next.GetCustomAttribute<BepInPlugin>().GUID);
+                yield return next;
+            }
+        }
+
+        public void Stop() => StandInWorld.Shutdown();
+
+        /// <summary>Runs one action line; false on quit.</summary>
+        public bool Do(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return true;
+            int sp = line.IndexOf(' ');
+            string verb = sp < 0 ? line : line.Substring(0, sp);
+            string rest = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+            string[] a = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            switch (verb)
+            {
+                case "quit": return false;
+                case "wait": Frames.Run(F(a[0])); break;
+                case "console": global::Console.instance.TryRunCommand(rest); Frames.Tick(); break;
+                case "key": Key(rest); break;
+                case "screen": foreach (string t in UiProbe.VisibleTexts()) Print("[Screen] " + t); break;
+                case "click": if (!UiProbe.Click(rest)) Print("[Host] no button: " + rest); Frames.Tick(); break;
+                case "type": if (!UiProbe.Type(rest)) Print("[Host] no field to type in"); Frames.Tick(); break;
+                case "give": Print(Player.GetInventory().AddItem(a[0], a.Length > 1 ? int.Parse(a[1]) : 1, 1, 0, 0L, "") != null ? "[Host] got " + rest : "[Host] cannot give " + rest); break;
+                case "spawn": Spawn(a); break;
+                case "goto": Player.transform.position = new Vector3(F(a[0]), Player.transform.position.y, F(a[1])); Frames.Tick(); break;
+                case "look": Look(F(a[0]), F(a[1])); break;
+                case "use": Use(a.Length > 0 && a[0] == "alt"); break;
+                default: Print("[Host] unknown action: " + verb); break;
+            }
+            return true;
+        }
+
+        private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        /// <summary>Presses the keys ("LeftControl+U") for one frame, then lets them go.</summary>
+        private void Key(string keys)
+        {
+            KeyCode[] codes = keys.Split('+').Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k.Trim(), true)).ToArray();
+            foreach (KeyCode k in codes) Input.Press(k);
+            Frames.Tick();
+            foreach (KeyCode k in codes) Input.Release(k);
+            Frames.Tick();
+        }
+
+        private void Spawn(string[] a)
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab(a[0]);
+            if (prefab == null) { Print("[Host] no prefab " + a[0]); return; }
+            Vector3 at = a.Length > 2 ? new Vector3(F(a[1]), 0f, F(a[2])) : Player.transform.position + Player.transform.forward * 2f;
+            UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity);
+            Frames.Tick();
+        }
+
+        /// <summary>Looks at the nearest object with something to hover over within two metres of the point.</summary>
+        private void Look(float x, float z)
+        {
+            Vector3 at = new Vector3(x, 0f, z);
+            Player.transform.rotation = Quaternion.LookRotation(new Vector3(x, 0f, z) - Player.transform.position);
+            Component best = UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
+                .Where(c => (c is Hoverable || c is Interactable) && c.gameObject != Player.gameObject)
+                .Where(c => Utils.DistanceXZ(c.transform.position, at) < 2f)
+                .OrderBy(c => Utils.DistanceXZ(c.transform.position, at)).FirstOrDefault();
+            Player.m_hovering = best != null ? best.gameObject : null;
+            Hoverable h = best != null ? best.GetComponents<MonoBehaviour>().OfType<Hoverable>().FirstOrDefault() : null;
+            Print("[Host] looking at " + (h != null ? Localization.instance.Localize(h.GetHoverText()).Replace("\n", " | ") : best != null ? best.name : "nothing"));
+            Frames.Tick();
+        }
+
+        private void Use(bool alt)
+        {
+            GameObject go = Player.GetHoverObject();
+            Interactable i = go != null ? go.GetComponents<MonoBehaviour>().OfType<Interactable>().FirstOrDefault() : null;
+            if (i == null) Print("[Host] nothing to use");
+            else i.Interact(Player, false, alt);
+            Frames.Tick();
+        }
+    }
+}

@@ -1,0 +1,50 @@
+// Stand-in for the game's own classes (global namespace, as the mod names them): plain objects
+// with the members the mod calls. Behaviour lives in the files beside this one.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public interface Hoverable { string GetHoverText(); string GetHoverName(); }
+public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); bool UseItem(Humanoid user, ItemDrop.ItemData item); }
+public interface IDestructible { void Damage(HitData hit); }
+
+public class Door : MonoBehaviour { }
+public class Bed : MonoBehaviour { }
+public class Chair : MonoBehaviour { }
+public class Ladder : MonoBehaviour { }
+public class CookingStation : MonoBehaviour { }
+public class Fermenter : MonoBehaviour { }
+public class Fireplace : MonoBehaviour { }
+public class Beehive : MonoBehaviour { }
+public class Smelter : MonoBehaviour { }
+public class TombStone : MonoBehaviour { }
+public class Fish : MonoBehaviour { }
+public class FishingFloat : MonoBehaviour { }
+public class Floating : MonoBehaviour { }
+public class AutoJumpLedge : MonoBehaviour { }
+public class Trader : MonoBehaviour { }
+public class Ragdoll : MonoBehaviour { }
+public class ZSyncTransform : MonoBehaviour { }
+public class PlayerController : MonoBehaviour { }
+public class CharacterDrop : MonoBehaviour { }
+public class Procreation : MonoBehaviour { }
+public class Growup : MonoBehaviour { }
+public class Sadle : MonoBehaviour { }
+public class Plant : MonoBehaviour { }
+public class Teleport : MonoBehaviour { }
+public class TeleportWorld : MonoBehaviour { }
+public class Projectile : MonoBehaviour { }
+public class Aoe : MonoBehaviour { }
+public class VisEquipment : MonoBehaviour { }
+public class FootStep : MonoBehaviour { }
+public class CharacterAnimEvent : MonoBehaviour { }
+public class LevelEffects : MonoBehaviour { }
+public class ItemStand : MonoBehaviour { }
+public class Ship : MonoBehaviour { }
+public class Vagon : MonoBehaviour { }
+public class Smoke : MonoBehaviour { }
+public class Incinerator : MonoBehaviour { }
+public class SpawnArea : MonoBehaviour { }
+public class CreatureSpawner : MonoBehaviour { }
+public class DungeonGenerator : MonoBehaviour { }
+public class Location : MonoBehaviour { }

@@ -1,0 +1,116 @@
+// Stand-in for UnityEngine.AI's navigation mesh: building collects the colliders as sources and finishes at once,
+// a path is the straight line between its ends on the flat ground.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class AsyncOperation : YieldInstruction
+    {
+        public bool isDone { get; internal set; } = true;
+        public float progress => isDone ? 1f : 0f;
+        public bool allowSceneActivation = true;
+    }
+}
+
+namespace UnityEngine.AI
+{
+    public enum NavMeshCollectGeometry { RenderMeshes, PhysicsColliders }
+    public enum NavMeshBuildSourceShape { Mesh, Terrain, Box, Sphere, Capsule, ModifierBox }
+    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+
+    public struct NavMeshBuildSettings
+    {
+        public int agentTypeID;
+        public float agentRadius, agentHeight, agentSlope, agentClimb;
+    }
+
+    public struct NavMeshBuildSource
+    {
+        public NavMeshBuildSourceShape shape;
+        public Vector3 size;
+        public Component component;
+        public Object sourceObject;
+        public int area;
+    }
+
+    public struct NavMeshBuildMarkup
+    {
+        public bool overrideArea, ignoreFromBuild;
+        public int area;
+        public Transform root;
+    }
+
+    public sealed class NavMeshData : Object
+    {
+        public Vector3 position;
+        public Quaternion rotation = Quaternion.identity;
+        public Bounds sourceBounds { get; internal set; }
+        internal int m_sourceCount;
+    }
+
+    public static class NavMeshBuilder
+    {
+        /// <summary>The enabled, non-trigger colliders on the mask's layers whose bounds meet the box, markups applied.</summary>
+        public static void CollectSources(Bounds includedWorldBounds, int includedLayerMask, NavMeshCollectGeometry geometry, int defaultArea,
+            List<NavMeshBuildMarkup> markups, List<NavMeshBuildSource> results)
+        {
+            results.Clear();
+            foreach (Collider c in Physics.OverlapBox(includedWorldBounds.center, includedWorldBounds.extents, Quaternion.identity, includedLayerMask, QueryTriggerInteraction.Ignore))
+            {
+                NavMeshBuildSource s = new NavMeshBuildSource
+                {
+                    shape = c is TerrainCollider ? NavMeshBuildSourceShape.Terrain : c is SphereCollider ? NavMeshBuildSourceShape.Sphere
+                        : c is CapsuleCollider ? NavMeshBuildSourceShape.Capsule : c is MeshCollider ? NavMeshBuildSourceShape.Mesh : NavMeshBuildSourceShape.Box,
+                    size = c.bounds.size, component = c, sourceObject = c, area = defaultArea
+                };
+                NavMeshBuildMarkup m = markups?.LastOrDefault(x => x.root != null && c.transform.IsChildOf(x.root)) ?? default;
+                if (m.ignoreFromBuild) continue;
+                if (m.overrideArea) s.area = m.area;
+                results.Add(s);
+            }
+        }
+
+        public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds)
+        {
+            data.sourceBounds = localBounds;
+            data.m_sourceCount = sources.Count;
+            return new AsyncOperation();
+        }
+    }
+
+    public struct NavMeshHit
+    {
+        public Vector3 position;
+        public bool hit;
+        public float distance;
+    }
+
+    public sealed class NavMeshPath
+    {
+        public Vector3[] corners { get; internal set; } = new Vector3[0];
+        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
+        public void ClearCorners() { corners = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
+    }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+
+        /// <summary>The point on the ground below or above the given one, if that is within maxDistance.</summary>
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            Vector3 p = new Vector3(sourcePosition.x, Physics.GroundHeight, sourcePosition.z);
+            float d = Mathf.Abs(sourcePosition.y - p.y);
+            hit = new NavMeshHit { position = p, hit = d <= maxDistance, distance = d };
+            return hit.hit;
+        }
+
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            path.corners = new[] { sourcePosition, targetPosition };
+            path.status = NavMeshPathStatus.PathComplete;
+            return true;
+        }
+    }
+}
