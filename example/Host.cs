@@ -83,7 +83,8 @@ namespace Example
                 case "spawn": Spawn(a); break;
                 case "goto": Player.transform.position = new Vector3(F(a[0]), Player.transform.position.y, F(a[1])); Frames.Tick(); break;
                 case "look": Look(F(a[0]), F(a[1])); break;
-                case "use": Use(a.Length > 0 && a[0] == "alt"); break;
+                case "use": Use(rest); break;
+                case "build": Print(Player.PlacePiece(a[0], new Vector3(F(a[1]), 0f, F(a[2]))) ? "[Host] built " + a[0] : "[Host] cannot build " + a[0]); Frames.Tick(); break;
                 default: Print("[Host] unknown action: " + verb); break;
             }
             return true;
@@ -125,12 +126,16 @@ namespace Example
             Frames.Tick();
         }
 
-        private void Use(bool alt)
+        /// <summary>Uses what the player looks at ("use", "use alt"), or uses an item of the inventory on it ("use Raspberry").</summary>
+        private void Use(string what)
         {
             GameObject go = Player.GetHoverObject();
             Interactable i = go != null ? go.GetComponents<MonoBehaviour>().OfType<Interactable>().FirstOrDefault() : null;
+            ItemDrop.ItemData item = Player.GetInventory().GetItem(what, -1, true);
             if (i == null) Print("[Host] nothing to use");
-            else i.Interact(Player, false, alt);
+            else if (what.Length == 0 || what == "alt") i.Interact(Player, false, what == "alt");
+            else if (item == null) Print("[Host] no " + what + " in the inventory");
+            else if (!i.UseItem(Player, item)) Player.Message(MessageHud.MessageType.Center, "$msg_cantuseon");
             Frames.Tick();
         }
     }

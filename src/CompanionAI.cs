@@ -5,19 +5,23 @@ namespace Companions
 {
     /// <summary>
     /// The AI of the creature companions (it replaces the MonsterAI of the animal they are cloned
-    /// from). It moves the companion by its mode: Follow stays with the owner, Stay holds the stay
-    /// point, Work forages (boar) or chops and breaks rock (troll) around the owner. Skills that
-    /// Manager asks for, such as the boar's dig, run here.
+    /// from). It fights enemies that come near, and otherwise moves the companion by its mode:
+    /// Follow stays with the owner, Stay holds the stay point, Work forages (boar) or chops and
+    /// breaks rock (troll) around the owner. Skills that Manager asks for, such as the boar's dig,
+    /// run here.
     /// </summary>
-    internal partial class CompanionAI : MonsterAI
+    public partial class CompanionAI : MonsterAI
     {
         private const float DigSeconds = 3f;
         private const float WorkScan = 2f;
+        private const float FightRange = 12f;
+        private const float AttackInterval = 1.5f;
 
         private Companion _companion;
         private float _digUntil;
         private float _nextScan;
         private Component _work;
+        private float _nextAttack;
 
         /// <summary>True while a skill (a dig) is running; Manager waits for a free AI.</summary>
         public bool Busy => _digUntil > 0f;
@@ -52,6 +56,7 @@ namespace Companions
                 return;
             }
 
+            if (Fight(dt)) return;
             Player owner = _companion.OwnerPlayer;
             switch (_companion.Mode)
             {
@@ -66,6 +71,22 @@ namespace Companions
                     else StopMoving();
                     break;
             }
+        }
+
+        /// <summary>Goes for the nearest enemy in range and strikes it; false when there is none.</summary>
+        private bool Fight(float dt)
+        {
+            m_targetCreature = FindClosestEnemy(m_character, transform.position, FightRange);
+            if (m_targetCreature == null) return false;
+            if (!MoveTo(dt, m_targetCreature.transform.position, 2f, true) || Time.time < _nextAttack) return true;
+            _nextAttack = Time.time + AttackInterval;
+            HitData hit = new HitData();
+            hit.m_damage.m_slash = _companion.Def.Damage;
+            hit.m_point = m_targetCreature.GetCenterPoint();
+            hit.m_dir = (m_targetCreature.transform.position - transform.position).normalized;
+            hit.SetAttacker(m_character);
+            m_targetCreature.Damage(hit);
+            return true;
         }
 
         /// <summary>Walks to the nearest work around the owner and does it; false when there is none.</summary>

@@ -8,7 +8,7 @@ namespace Companions
     // is the depth used to decide whether a companion would have to swim.
     public static class RENVOLOR_Water
     {
-        private static Floating.WaterVolume s_wv;
+        private static WaterVolume s_wv;
         private static int s_mask = -1;
 
         private static int Mask()

@@ -133,7 +133,16 @@ namespace Companions
     {
         Follow,
         Stay,
-        Work
+        Work,
+        // The action modes of a companion of the other version (CompanionSetup.ActionModeHash),
+        // where 0 is no job.
+        None = 0,
+        Talk = 10,
+        Turret,
+        Home,
+        Guard,
+        Patrol,
+        Tend = 16
     }
 
     internal enum Role

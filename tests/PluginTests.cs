@@ -1,15 +1,204 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace Companions.Tests
 {
+    /// <summary>The jobs of the Plugin class (animal companions, Lair, pet command, window).</summary>
     public class PluginTests
     {
+        private static Companion Pet => Manager.Pet;
+
         [Fact]
-        public void StartsAndAnswersThePetCommand()
+        public void StartsWithPrefabsPieceConfigAndCommand()
         {
             using TestWorld w = new TestWorld();
-            Assert.Contains("Companions of Valteren 0.1.0 loaded (5 species", w.All);
+            Assert.Contains("Companions of Valteren 0.1.0 loaded (5 species, 60 talents)", w.All);
+            foreach (string p in new[] { "NC_wolf", "NC_boar", "NC_raven", "NC_troll", "NC_lox" })
+                Assert.NotNull(ZNetScene.instance.GetPrefab(p).GetComponent<Companion>());
+            Assert.NotNull(ZNetScene.instance.GetPrefab("NC_raven").GetComponent<RavenBird>());
+            Piece lair = ZNetScene.instance.GetPrefab("NC_Lair").GetComponent<Piece>();
+            Assert.Equal("Wood:10,DeerHide:4,Resin:4", string.Join(",", lair.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount)));
+            Assert.Equal("Companion Lair", Localization.instance.Localize("$nc_lair"));
+            Assert.Contains("CatchUpDistance = 40", File.ReadAllText(Plugin.Instance.Config.ConfigFilePath));
             Assert.Contains("[Console] No companion. Ctrl+U to choose one.", w.Do("console pet info"));
+        }
+
+        [Fact]
+        public void PetCommandAnswersEverySubcommand()
+        {
+            using TestWorld w = new TestWorld();
+            Assert.Contains("Species: wolf, boar, raven, troll, lox", w.Do("console pet adopt dragon"));
+            Assert.Contains("Active companion: boar", w.Do("console pet adopt boar", "wait 1"));
+            Assert.Contains("reached level 2", w.Do("console pet xp 100"));
+            w.Do("console pet level 40", "console pet bond 90", "console pet ritual");
+            Assert.Contains("Boar (boar) level 30, xp 0/", w.Do("console pet info"));
+            Assert.Contains("bond 90, rituals 3", w.Do("console pet info"));
+            Assert.Contains("level 1,", w.Do("console pet level 0", "console pet info"));
+            Assert.Contains("Companion lines reloaded (51 sections)", w.Do("console pet lines"));
+            Pet.transform.position = new Vector3(80f, 0f, 0f);
+            w.Do("console pet call");
+            Assert.True(Vector3.Distance(Pet.transform.position, w.Player.transform.position) < 10f);
+            w.Do("console pet window");
+            Assert.True(CompanionUI.IsOpen);
+            Assert.Contains("Companions: window | info", w.Do("key Escape", "console pet dance"));
+            Assert.Contains("All companions of this character removed.", w.Do("console pet reset"));
+            Assert.Contains("No companion", w.Do("console pet info"));
+        }
+
+        [Fact]
+        public void FirstAdoptionThenOrdersFollowStayWork()
+        {
+            using TestWorld w = new TestWorld("key LeftControl+U", "click Choose", "key Escape", "wait 1");
+            Assert.Equal("wolf", Pet.SpeciesId);
+            Assert.Contains("Wolf: Stay", w.Do("key U"));
+            w.Do("goto 20 0", "wait 4");
+            Assert.True(Vector3.Distance(Pet.transform.position, w.Player.transform.position) > 15f);
+            Assert.Contains("Wolf: Follow", w.Do("key U"));
+            w.Do("wait 6");
+            Assert.True(Vector3.Distance(Pet.transform.position, w.Player.transform.position) < 6f);
+
+            Plugin.SwapCooldownMinutes.Value = 0f;
+            w.Do("console pet adopt boar", "wait 1");
+            Assert.Contains("Boar: Work", w.Do("key U", "key U"));
+            w.Do("spawn Pickable_Mushroom 22 3", "wait 8");
+            Assert.Empty(Object.FindObjectsByType<Pickable>(FindObjectsSortMode.None));
+        }
+
+        [Fact]
+        public void RavenFetchesTheItemLookedAt()
+        {
+            using TestWorld w = new TestWorld("console pet adopt raven", "wait 1", "spawn Flint 5 0", "look 5 0");
+            Assert.Contains("I'll bring it to you.", w.Do("key U"));
+            Assert.Contains("Raven brought you 1× Flint", w.Do("wait 8"));
+            Assert.Equal(1, w.Player.GetInventory().CountItems("$item_flint"));
+            Assert.Contains("Too far for the raven", w.Do("spawn Flint 40 0", "look 40 0", "key U"));
+        }
+
+        [Fact]
+        public void WindowButtonsDoWhatTheySay()
+        {
+            using TestWorld w = new TestWorld("console pet adopt boar", "wait 1", "key LeftControl+U", "click COMPANION");
+            Assert.Contains("Name saved.", w.Do("type Snout", "click Rename", "screen"));
+            Assert.Equal("Snout", Pet.PetName);
+            Assert.Contains("You have none of its favorite food.", w.Do("click Feed favorite food", "screen"));
+            w.Do("click Stay");
+            Assert.Equal(Mode.Stay, Pet.Mode);
+            w.Do("click TALENTS", "click Learn / raise talent");
+            Assert.Contains("Free talent points: 0", w.Do("click COMPANION", "screen"));
+            Assert.Contains("Saddlebags", w.Do("click Open saddlebags"));
+            Assert.False(CompanionUI.IsOpen);
+            w.Do("key Escape", "key LeftControl+U", "click HERD");
+            Assert.Contains("rituals, swapping and reviving need a Lair", w.Do("click Adopt", "screen"));
+            w.Do("key Escape");
+            Assert.False(CompanionUI.IsOpen);
+        }
+
+        [Fact]
+        public void CompanionAnswersPettingBagAndFood()
+        {
+            using TestWorld w = new TestWorld("console pet adopt boar", "wait 6");
+            Vector3 at = Pet.transform.position;
+            w.Do($"look {at.x} {at.z}");
+            Assert.Contains("That feels nice.", w.Do("use"));
+            Assert.Contains("[Window] Saddlebags", w.Do("use alt"));
+            w.Do("key Escape", "give Raspberry 2", "give Stone 1");
+            Assert.Contains("I don't eat that.", w.Do("wait 2", "use Stone"));
+            Assert.Contains("My favourite!", w.Do("wait 2", "use Raspberry"));
+            Assert.Equal(1, w.Player.GetInventory().CountItems("$item_raspberry"));
+            Assert.Contains("I'm full", w.Do("wait 2", "use Raspberry"));
+        }
+
+        [Fact]
+        public void LairBuildsOpensAndHoldsTheChest()
+        {
+            using TestWorld w = new TestWorld("build NC_Lair 3 3");
+            Assert.Contains("Missing requirements", w.All);
+            w.Do("give Wood 10", "give DeerHide 4", "give Resin 4", "build NC_Lair 3 3", "look 3 3");
+            Assert.Contains("At the Lair", w.Do("use", "screen"));
+            Assert.Contains("[Window] Lair chest", w.Do("key Escape", "use alt"));
+        }
+
+        [Fact]
+        public void RitualNeedsTheOfferingAtALair()
+        {
+            using TestWorld w = new TestWorld("console pet adopt wolf", "wait 1", "console pet level 9",
+                "give Wood 10", "give DeerHide 4", "give Resin 4", "build NC_Lair 1 1", "key LeftControl+U", "click COMPANION");
+            Assert.Contains("Missing: ", w.Do("click Growth ritual", "screen"));
+            w.Do("give HardAntler 1", "give CookedDeerMeat 5", "click Growth ritual");
+            Assert.Contains("rituals 1", w.Do("key Escape", "console pet info"));
+            Assert.Equal(0, w.Player.GetInventory().CountItems("$item_hardantler"));
+        }
+
+        [Fact]
+        public void KnockoutInsteadOfDeathThenReviveAtTheLair()
+        {
+            using TestWorld w = new TestWorld("console pet adopt wolf", "wait 1",
+                "give Wood 10", "give DeerHide 4", "give Resin 4", "build NC_Lair 1 1");
+            Pet.GetComponent<Character>().SetHealth(0f);
+            w.Do("wait 1");
+            Assert.Contains("Wolf is knocked out", w.All);
+            Assert.Null(Pet);
+            Assert.Contains("still knocked out", w.Do("key U"));
+            w.Do("give DeerMeat 1", "key LeftControl+U", "click COMPANION");
+            Assert.Contains("gets back on its feet", w.Do("click Revive", "screen"));
+            w.Do("key Escape", "wait 2");
+            Assert.NotNull(Pet);
+        }
+
+        [Fact]
+        public void CompanionsNeitherHurtNorAreHurtByFriends()
+        {
+            using TestWorld w = new TestWorld("console pet adopt wolf", "wait 1");
+            Character wolf = Pet.GetComponent<Character>();
+            float hp = wolf.GetHealth();
+            HitData hit = new HitData();
+            hit.m_damage.m_slash = 50f;
+            hit.SetAttacker(w.Player);
+            wolf.Damage(hit);
+            Assert.Equal(hp, wolf.GetHealth());
+            Assert.False(BaseAI.IsEnemy(wolf, w.Player));
+
+            w.Do("spawn Greyling 4 0", "wait 6");
+            Assert.DoesNotContain(Object.FindObjectsByType<Character>(FindObjectsSortMode.None), c => c.name.StartsWith("Greyling"));
+            Assert.Contains("xp", w.Do("console pet info"));
+            Assert.NotEqual(0, Manager.Active.Kills);
+        }
+
+        [Fact]
+        public void HoverLevelLockPortalAndMenuRules()
+        {
+            using TestWorld w = new TestWorld("console pet adopt boar", "wait 1");
+            Character boar = Pet.GetComponent<Character>();
+            Assert.Equal("Boar", boar.GetHoverName());
+            Assert.Contains("Boar", boar.GetHoverText());
+            boar.SetLevel(3);
+            Assert.Equal(1, boar.GetLevel());
+            Assert.True(w.Player.IsTeleportable());
+            Pet.Bag.GetInventory().AddItem("Iron", 1, 1, 0, 0L, "");
+            ObjectDB.instance.GetItemPrefab("Iron").GetComponent<ItemDrop>().m_itemData.m_shared.m_teleportable = false;
+            Pet.Bag.GetInventory().GetAllItems()[0].m_shared.m_teleportable = false;
+            Assert.False(w.Player.IsTeleportable());
+            Assert.Contains("can't pass through a portal", w.All);
+            w.Do("key LeftControl+U", "key Escape");
+            Assert.False(global::Menu.IsVisible());
+        }
+
+        [Fact]
+        public void SpeaksInEnglishOrPolishAndBoarDigs()
+        {
+            using TestWorld w = new TestWorld("console pet adopt boar", "wait 1");
+            Assert.Contains("Right behind you.", w.Do("key U", "wait 2", "key U", "wait 2", "key U"));
+            Plugin.Language.Value = CompanionLanguage.Polish;
+            Assert.Contains("Poczekam tutaj.", w.Do("wait 2", "key U"));
+            Plugin.Language.Value = CompanionLanguage.English;
+
+            PetData d = Manager.Active;
+            d.Talents["b_dig"] = 1;
+            Manager.PushToZdo(Pet, d);
+            d.NextDig = 1;
+            Assert.Contains("Boar dug up: ", w.Do("wait 8"));
         }
     }
 }

@@ -503,6 +503,21 @@ public class Player : Humanoid
         return true;
     }
 
+    /// <summary>Builds a piece of the hammer's table at a point, paying its resources.</summary>
+    public bool PlacePiece(string name, Vector3 point)
+    {
+        GameObject prefab = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Find(p => p != null && p.name == name);
+        Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
+        if (piece == null) return false;
+        foreach (Piece.Requirement r in piece.m_resources)
+            if (m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
+        foreach (Piece.Requirement r in piece.m_resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+        GameObject go = Instantiate(prefab, point, Quaternion.identity);
+        go.GetComponent<Piece>().SetCreator(GetPlayerID());
+        piece.m_placeEffect.Create(point, Quaternion.identity);
+        return true;
+    }
+
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (m_teleporting) return false;

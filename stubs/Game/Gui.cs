@@ -28,6 +28,13 @@ public class Localization
         _words["msg_noroom"] = "Your inventory is full";
         _words["msg_added"] = "Added";
         _words["msg_youdied"] = "You died";
+        _words["msg_missingrequirement"] = "Missing requirements";
+        _words["msg_cantuseon"] = "That can't be used here";
+        _words["msg_cantopen"] = "You can't open this";
+        _words["msg_inuse"] = "In use";
+        _words["piece_container_open"] = "Open";
+        _words["piece_container_empty"] = "Empty";
+        _words["inventory_pickup"] = "Pick up";
     }
 
     public string GetSelectedLanguage() => _language;
@@ -108,7 +115,7 @@ public class Chat : Terminal
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
     {
         Character c = talker != null ? talker.GetComponent<Character>() : null;
-        GameOutput.Show("Say", (c != null ? c.GetHoverName() : topic) + ": " + text);
+        GameOutput.Show("Say", (c != null ? c.GetHoverName() : talker != null ? Utils.GetPrefabName(talker) : topic) + ": " + text);
     }
 }
 
@@ -142,7 +149,10 @@ public class Menu : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance != null && instance._visible;
-    private void Update() { if (Input.GetKeyDown(KeyCode.Escape)) _visible = !_visible; }
+    private void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Escape) && InventoryGui.ClosedFrame != Time.frameCount && !InventoryGui.IsVisible()) _visible = !_visible;
+    }
 }
 
 public class Hud : MonoBehaviour

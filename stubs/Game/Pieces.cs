@@ -351,6 +351,13 @@ public class InventoryGui : MonoBehaviour
 
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance != null && instance._visible;
+    /// <summary>The frame on which the window last closed (Escape closes it before the menu would open).</summary>
+    public static int ClosedFrame = -1;
+
+    private void Update()
+    {
+        if (_visible && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab))) { Hide(); ClosedFrame = Time.frameCount; }
+    }
 
     public void Show(Container container, int activeGroup = 1)
     {

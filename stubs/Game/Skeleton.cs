@@ -9,7 +9,7 @@ public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt
 public interface IDestructible { void Damage(HitData hit); }
 
 public class Door : MonoBehaviour { }
-public class Bed : MonoBehaviour { }
+public partial class Bed : MonoBehaviour { }
 public class Chair : MonoBehaviour { }
 public class Ladder : MonoBehaviour { }
 public class CookingStation : MonoBehaviour { }
@@ -20,8 +20,8 @@ public class Smelter : MonoBehaviour { }
 public class TombStone : MonoBehaviour { }
 public class Fish : MonoBehaviour { }
 public class FishingFloat : MonoBehaviour { }
-public class Floating : MonoBehaviour { }
-public class AutoJumpLedge : MonoBehaviour { }
+public partial class Floating : MonoBehaviour { }
+public partial class AutoJumpLedge : MonoBehaviour { }
 public class Trader : MonoBehaviour { }
 public class Ragdoll : MonoBehaviour { }
 public class ZSyncTransform : MonoBehaviour { }

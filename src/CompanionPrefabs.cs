@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Companions
+{
+    public static class CompanionPrefabs
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Companions
+{
+    public partial class CompanionSetup : MonoBehaviour
+    {
+    }
+}

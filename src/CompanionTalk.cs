@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Companions
+{
+    public class CompanionTalk : MonoBehaviour
+    {
+    }
+}
