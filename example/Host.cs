@@ -78,6 +78,7 @@ namespace Example
                 case "key": Key(rest); break;
                 case "screen": foreach (string t in UiProbe.VisibleTexts()) Print("[Screen] " + t); break;
                 case "click": if (!UiProbe.Click(rest)) Print("[Host] no button: " + rest); Frames.Tick(); break;
+                case "field": UnityEngine.Object.FindObjectsByType<InputField>(FindObjectsSortMode.None)[int.Parse(a[0]) - 1].ActivateInputField(); break;
                 case "type": if (!UiProbe.Type(rest)) Print("[Host] no field to type in"); Frames.Tick(); break;
                 case "give": Print(Player.GetInventory().AddItem(a[0], a.Length > 1 ? int.Parse(a[1]) : 1, 1, 0, 0L, "") != null ? "[Host] got " + rest : "[Host] cannot give " + rest); break;
                 case "spawn": Spawn(a); break;

@@ -79,14 +79,18 @@ namespace Companions.Tests
         [Fact]
         public void WindowButtonsDoWhatTheySay()
         {
-            using TestWorld w = new TestWorld("console pet adopt boar", "wait 1", "key LeftControl+U", "click COMPANION");
-            Assert.Contains("Name saved.", w.Do("type Snout", "click Rename", "screen"));
+            using TestWorld w = new TestWorld("console pet adopt boar", "console pet level 12", "wait 1", "key LeftControl+U", "click COMPANION");
+            Assert.Contains("Name saved.", w.Do("field 1", "type Snout", "click Rename", "screen"));
             Assert.Equal("Snout", Pet.PetName);
             Assert.Contains("You have none of its favorite food.", w.Do("click Feed favorite food", "screen"));
             w.Do("click Stay");
             Assert.Equal(Mode.Stay, Pet.Mode);
-            w.Do("click TALENTS", "click Learn / raise talent");
-            Assert.Contains("Free talent points: 0", w.Do("click COMPANION", "screen"));
+            w.Do("click TALENTS", "click Snuffling  0/5");
+            Assert.Contains("Talent raised.", w.Do("click Learn / raise talent", "screen"));
+            Assert.Equal(1, Manager.Active.Rank("b_forage"));
+            Assert.Contains("Missing: 100× Coins", w.Do("click Reset talents (100× Coins)", "screen"));
+            Assert.Contains("Talents reset", w.Do("give Coins 100", "click Reset talents (100× Coins)", "screen"));
+            Assert.Contains("Free talent points: 11", w.Do("click COMPANION", "screen"));
             Assert.Contains("Saddlebags", w.Do("click Open saddlebags"));
             Assert.False(CompanionUI.IsOpen);
             w.Do("key Escape", "key LeftControl+U", "click HERD");
@@ -199,6 +203,48 @@ namespace Companions.Tests
             Manager.PushToZdo(Pet, d);
             d.NextDig = 1;
             Assert.Contains("Boar dug up: ", w.Do("wait 8"));
+        }
+        private static void Learn(string talent)
+        {
+            Manager.Active.Talents[talent] = 1;
+            Manager.PushToZdo(Pet, Manager.Active);
+        }
+
+        [Fact]
+        public void RavenPostReachesTheLairMailboxAndAPlayer()
+        {
+            using TestWorld w = new TestWorld("console pet adopt raven", "wait 1",
+                "give Wood 10", "give DeerHide 4", "give Resin 4", "build NC_Lair 2 2", "key LeftControl+U", "click COMPANION");
+            Assert.Contains("pouch is empty", w.Do("click Send the pouch to the Lair mailbox", "screen"));
+            Pet.Bag.GetInventory().AddItem("Amber", 3, 1, 0, 0L, "");
+            w.Do("click Send the pouch to the Lair mailbox");
+            Assert.Contains("delivered your parcel to the Lair mailbox", w.Do("key Escape", "wait 45"));
+            w.Do("key LeftControl+U", "click COMPANION");
+            Assert.Contains("Collected 1 stacks.", w.Do("click Collect the mailbox (1 stacks)", "screen"));
+            Assert.Equal(3, w.Player.GetInventory().CountItems("$item_amber"));
+
+            Pet.Bag.GetInventory().AddItem("Ruby", 2, 1, 0, 0L, "");
+            Assert.Contains("no button: Send to player", w.Do("click Send to player"));
+            Learn("r_messenger");
+            w.Do("wait 1", "field 2", "type Player", "click Send to player", "key Escape");
+            Assert.Contains("A raven lands next to you with a parcel from Player!", w.Do("wait 45"));
+            Assert.Equal(2, w.Player.GetInventory().CountItems("$item_ruby"));
+        }
+
+        [Fact]
+        public void LoxUnloadsAndHerdSwapsAtTheLair()
+        {
+            using TestWorld w = new TestWorld();
+            Plugin.SwapCooldownMinutes.Value = 0f;
+            w.Do("console pet adopt lox", "wait 1", "give Wood 10", "give DeerHide 4", "give Resin 4", "build NC_Lair 2 2");
+            Pet.Bag.GetInventory().AddItem("Stone", 20, 1, 0, 0L, "");
+            w.Do("key LeftControl+U", "click COMPANION");
+            Assert.Contains("Saddlebags unloaded.", w.Do("click Unload the lox's saddlebags", "screen"));
+            Assert.Equal(20, Lair.Nearest(w.Player.transform.position, 6f).Chest.GetInventory().CountItems("$item_stone"));
+
+            w.Do("key Escape", "console pet adopt wolf", "console pet adopt lox", "key LeftControl+U", "click HERD");
+            Assert.Contains("Wolf is now your companion.", w.Do("click Make active", "screen"));
+            Assert.Equal("wolf", Manager.Roster.Active);
         }
     }
 }

@@ -14,6 +14,8 @@ namespace Companions.Tests
 
         public TestWorld(params string[] actions)
         {
+            // Each test starts with the default settings.
+            if (System.IO.Directory.Exists(BepInEx.Paths.ConfigPath)) System.IO.Directory.Delete(BepInEx.Paths.ConfigPath, true);
             Host.Start();
             Do(actions);
         }
