@@ -77,7 +77,7 @@ namespace Example
                 case "console": global::Console.instance.TryRunCommand(rest); Frames.Tick(); break;
                 case "key": Key(rest); break;
                 case "screen": foreach (string t in UiProbe.VisibleTexts()) Print("[Screen] " + t); break;
-                case "click": if (!UiProbe.Click(rest)) Print("[Host] no button: " + rest); Frames.Tick(); break;
+                case "click": Click(rest); break;
                 case "field": UnityEngine.Object.FindObjectsByType<InputField>(FindObjectsSortMode.None)[int.Parse(a[0]) - 1].ActivateInputField(); break;
                 case "type": if (!UiProbe.Type(rest)) Print("[Host] no field to type in"); Frames.Tick(); break;
                 case "give": Print(Player.GetInventory().AddItem(a[0], a.Length > 1 ? int.Parse(a[1]) : 1, 1, 0, 0L, "") != null ? "[Host] got " + rest : "[Host] cannot give " + rest); break;
@@ -86,6 +86,12 @@ namespace Example
                 case "look": Look(F(a[0]), F(a[1])); break;
                 case "use": Use(rest); break;
                 case "build": Print(Player.PlacePiece(a[0], new Vector3(F(a[1]), 0f, F(a[2]))) ? "[Host] built " + a[0] : "[Host] cannot build " + a[0]); Frames.Tick(); break;
+                case "craft": Print(Player.Craft(a[0]) ? "[Host] crafted " + a[0] : "[Host] cannot craft " + a[0]); Frames.Tick(); break;
+                case "equip": case "unequip": Equip(a[0], verb == "equip"); break;
+                case "map": foreach (Minimap.PinData p in Minimap.instance.m_pins) Print("[Map] " + p.m_name + " at " + p.m_pos.ToString("F0")); break;
+                case "config": EditConfig(rest); break;
+                case "hurt": HitData hit = new HitData(); hit.m_damage.m_damage = F(a[0]); Player.Damage(hit); Frames.Tick(); break;
+                case "teleport": Player.TeleportTo(new Vector3(F(a[0]), a.Length > 2 ? F(a[2]) : 0f, F(a[1])), Player.transform.rotation, true); Frames.Run(1f); break;
                 default: Print("[Host] unknown action: " + verb); break;
             }
             return true;
@@ -128,6 +134,46 @@ namespace Example
         }
 
         /// <summary>Uses what the player looks at ("use", "use alt"), or uses an item of the inventory on it ("use Raspberry").</summary>
+        /// <summary>Clicks a button by its label, holding a key if one comes first ("LeftShift+Wood x5").</summary>
+        private void Click(string label)
+        {
+            int plus = label.IndexOf('+');
+            KeyCode held = plus > 0 && Enum.TryParse(label.Substring(0, plus), true, out KeyCode k) ? k : KeyCode.None;
+            if (held != KeyCode.None) { Input.Press(held); label = label.Substring(plus + 1); }
+            if (!UiProbe.Click(label)) Print("[Host] no button: " + label);
+            Input.Release(held);
+            Frames.Tick();
+        }
+
+        private void Equip(string name, bool on)
+        {
+            ItemDrop.ItemData item = Player.GetInventory().GetItem(name, -1, true);
+            if (item == null) Print("[Host] no " + name + " in the inventory");
+            else if (on) Player.EquipItem(item);
+            else Player.UnequipItem(item);
+            Frames.Tick();
+        }
+
+        /// <summary>Edits a setting in the config files as a player would in a text editor: "[Section] Key = value" (the section may be left out).</summary>
+        private void EditConfig(string edit)
+        {
+            string section = edit.StartsWith("[") ? edit.Substring(0, edit.IndexOf(']') + 1) : null;
+            string key = edit.Substring(section?.Length ?? 0, edit.IndexOf('=') - (section?.Length ?? 0)).Trim();
+            foreach (string file in System.IO.Directory.GetFiles(Paths.ConfigPath, "*.cfg"))
+            {
+                string[] lines = System.IO.File.ReadAllLines(file);
+                string at = null;
+                int i = Array.FindIndex(lines, l => (at = l.StartsWith("[") ? l.Trim() : at) != null && (section == null || at == section) && l.StartsWith(key + " ="));
+                if (i < 0) continue;
+                lines[i] = key + " = " + edit.Substring(edit.IndexOf('=') + 1).Trim();
+                System.IO.File.WriteAllLines(file, lines);
+                System.Threading.Thread.Sleep(300);
+                Frames.Run(1f);
+                return;
+            }
+            Print("[Host] no setting " + edit);
+        }
+
         private void Use(string what)
         {
             GameObject go = Player.GetHoverObject();

@@ -42,6 +42,7 @@ namespace Companions
 
         private void Update()
         {
+            if (RENVOLOR_Update()) return;
             if (m_character == null || m_character.IsDead()) return;
             if (_companion == null) _companion = GetComponent<Companion>();
             if (_companion == null) return;

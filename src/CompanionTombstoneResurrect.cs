@@ -528,7 +528,7 @@ namespace Companions
             if (!leftItems || tombZdo.GetInt(CompanionSetup.RENVOLOR_TombItemsHash, -1) == 0)
                 RENVOLOR_RemoveGravePinNear(tombZdo.GetPosition());
             // === END RENVOLOR-CompanionRespawn ===
-            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, $"{name} has been resurrected!", 0, null, false, true);
+            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, $"{name} has been resurrected!", 0, null, false);
             CompanionsPlugin.Log.LogInfo($"[Resurrect] \"{name}\" resurrected at {spawnPos:F1}");
 
             // === BEGIN RENVOLOR-CompanionRespawn === mark consumed and clean up tombstone on next ownership

@@ -404,7 +404,7 @@ internal static class CompanionsTracker
 		Quaternion rotation = character.GetRotation();
 		bool flag = Character.InInterior(position);
 		long owner = character.GetOwner();
-		CompanionRequester requester = new CompanionRequester(owner, playerId, platform, character.GetString(ZDOVars.s_playerName, string.Empty), position, rotation.eulerAngles.y, invite: true);
+		CompanionRequester requester = new CompanionRequester(owner, playerId, platform, character.GetString(ZDOVars.s_playerName, string.Empty), position, rotation.eulerAngles.y, hasPosition: true);
 		int num = 0;
 		for (int i = 0; i < companions.Count; i++)
 		{
@@ -765,21 +765,21 @@ internal sealed class CompanionDefinition
 
 	internal float MaxCarryWeight;
 
-	internal CompanionDefinition(string id, string companionPrefab, string invokerPrefab, string birthEffectPrefab, string invokerNameToken, string invokerDescriptionToken, string companionNameToken, int defaultContainerWidth, int defaultContainerHeight, string craftingStation, int craftingStationLevel, params (string, int)[] recipe)
+	internal CompanionDefinition(string id, string label, string labelInvoked, string fxName, string invokerName, string invokerDesc, string petName, int invokerMaxQuality, int invokerMaxVariant, string craftingStation, int amount, params (string, int)[] resources)
 	{
 		Id = id;
-		CompanionPrefab = companionPrefab;
-		InvokerPrefab = invokerPrefab;
-		BirthEffectPrefab = birthEffectPrefab;
-		InvokerNameToken = invokerNameToken;
-		InvokerDescriptionToken = invokerDescriptionToken;
-		CompanionNameToken = companionNameToken;
-		DefaultContainerWidth = defaultContainerWidth;
-		DefaultContainerHeight = defaultContainerHeight;
-		ContainerWidth = defaultContainerWidth;
-		ContainerHeight = defaultContainerHeight;
+		CompanionPrefab = label;
+		InvokerPrefab = labelInvoked;
+		BirthEffectPrefab = fxName;
+		InvokerNameToken = invokerName;
+		InvokerDescriptionToken = invokerDesc;
+		CompanionNameToken = petName;
+		DefaultContainerWidth = invokerMaxQuality;
+		DefaultContainerHeight = invokerMaxVariant;
+		ContainerWidth = invokerMaxQuality;
+		ContainerHeight = invokerMaxVariant;
 		CraftingStation = craftingStation;
-		CraftingStationLevel = craftingStationLevel;
-		Recipe = recipe;
+		CraftingStationLevel = amount;
+		Recipe = resources;
 	}
 }

@@ -100,7 +100,7 @@ internal static class CompanionsCatchUp
 
         // Claiming runs before the dead or teleporting check, so it keeps going while the player
         // is teleporting or dead.
-        CompanionsState.CollectLoaded(player, loaded: Loaded);
+        CompanionsState.CollectLoaded(player, null, Loaded);
         if (now >= _nextClaim)
         {
             _nextClaim = now + ClaimInterval;
@@ -160,7 +160,7 @@ internal static class CompanionsCatchUp
             // taken counts only followers teleported in this check, so each one gets its own
             // offset.
             Vector3 arrival = CompanionsFlight.GetArrivalPosition(player, CompanionsLifecycle.GetTeleportOffset(taken++));
-            CompanionsNetwork.MoveLocal(view, arrival, flatRotation, CompanionMove.Follow, player.GetPlayerName(), silent: true);
+            CompanionsNetwork.MoveLocal(view, arrival, flatRotation, CompanionMove.Follow, player.GetPlayerName(), control: true);
             CompanionDefinition? definition = CompanionsRegistry.ForCompanion(zdo);
             if (definition != null) CompanionsAssets.SpawnBirthEffect(arrival, definition);
         }

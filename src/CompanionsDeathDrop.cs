@@ -187,7 +187,7 @@ internal static class CompanionsDeathDrop
     {
         if (ZNetScene.instance == null) return null;
         // Without the crate asset there is no prefab and no drop happens.
-        GameObject prefab = CompanionsAssets.HasCargoCrate ? ZNetScene.instance.GetPrefab("PELLAVAN_CargoCrate") : null;
+        GameObject prefab = CompanionsAssets.HasCargoCrate ? ZNetScene.instance.GetPrefab(CompanionsAssets.CargoCratePrefab) : null;
         return prefab;
     }
 

@@ -16,6 +16,7 @@ namespace Companions;
 public class CompanionsPlugin : BaseUnityPlugin
 {
     internal static readonly Harmony H = new("caldebex.Companions");
+    internal static readonly BepInEx.Logging.ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource(PluginName);
     public const string PluginId = "caldebex.Companions";
     public const string PluginName = "Companions";
     public const string PluginVersion = "1.2.1";
@@ -90,6 +91,7 @@ public class CompanionsPlugin : BaseUnityPlugin
             // every entry with it.
             SetupServerSync();
             BindConfiguration();
+            ModConfig.Bind(Config);
             CompanionsAssets.Register();
             CompanionsAudio.Initialize(CompanionsAssets.Bundle);
             H.PatchAll();

@@ -415,7 +415,7 @@ namespace Companions
         /// mean the same as there. getItem may return null for an empty slot, and isValid must
         /// accept a null item.
         /// </summary>
-        internal static bool AddSlot(string name, System.Func<Player, ItemDrop.ItemData?> getItem, System.Func<ItemDrop.ItemData?, bool> isValid, int index)
+        internal static bool AddSlot(string name, System.Func<Player, ItemDrop.ItemData?> getItem, System.Func<ItemDrop.ItemData?, bool> isValid, int index = -1)
         {
             return AzuExtendedPlayerInventory.API.AddSlot(name, getItem, isValid, index);
         }

@@ -71,7 +71,7 @@ internal static class CompanionsTeleport
         Quaternion destinationRotation = Flatten(rotation);
         string playerName = player.GetPlayerName();
 
-        CompanionsState.CollectLoaded(player, loaded: Loaded);
+        CompanionsState.CollectLoaded(player, null, Loaded);
         int taken = 0;
         for (int i = 0; i < Loaded.Count; i++)
         {
@@ -102,10 +102,10 @@ internal static class CompanionsTeleport
                     // Placed at the player's current spot and not added to Moved, so Arrive leaves
                     // them waiting there.
                     if (mode == CompanionTeleportMode.WaitAtEntrance)
-                        CompanionsNetwork.MoveLocal(view, CompanionsFlight.GetArrivalPosition(player, CompanionsLifecycle.GetTeleportOffset(taken++)), flatRotation, CompanionMove.DungeonWait, playerName, silent: true);
+                        CompanionsNetwork.MoveLocal(view, CompanionsFlight.GetArrivalPosition(player, CompanionsLifecycle.GetTeleportOffset(taken++)), flatRotation, CompanionMove.DungeonWait, playerName, control: true);
                     else
                     {
-                        CompanionsNetwork.MoveLocal(view, CompanionsFlight.GetArrivalPosition(destination, CompanionsLifecycle.GetTeleportOffset(taken++)), destinationRotation, CompanionMove.Follow, playerName, silent: true);
+                        CompanionsNetwork.MoveLocal(view, CompanionsFlight.GetArrivalPosition(destination, CompanionsLifecycle.GetTeleportOffset(taken++)), destinationRotation, CompanionMove.Follow, playerName, control: true);
                         Moved.Add(zdo.m_uid);
                     }
                     break;
@@ -152,7 +152,7 @@ internal static class CompanionsTeleport
         CompanionDefinition? sameCompanion = CompanionsInvoker.GetEquippedDefinition(player);
 
         bool sameCompanionTakenAlong = false;
-        CompanionsState.CollectLoaded(player, loaded: Loaded);
+        CompanionsState.CollectLoaded(player, null, Loaded);
         int taken = 0;
         for (int i = 0; i < Loaded.Count; i++)
         {
@@ -165,7 +165,7 @@ internal static class CompanionsTeleport
             if (!Moved.Contains(zdo.m_uid)) continue;
 
             if (!view.IsOwner()) view.ClaimOwnership();
-            CompanionsNetwork.MoveLocal(view, CompanionsFlight.GetArrivalPosition(player, CompanionsLifecycle.GetTeleportOffset(taken++)), flatRotation, CompanionMove.Follow, playerName, silent: true);
+            CompanionsNetwork.MoveLocal(view, CompanionsFlight.GetArrivalPosition(player, CompanionsLifecycle.GetTeleportOffset(taken++)), flatRotation, CompanionMove.Follow, playerName, control: true);
         }
 
         Loaded.Clear();

@@ -195,7 +195,7 @@ namespace Companions
                     "UpdateGui", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (target == null) return "(UpdateGui not found)";
                 // Harmony returns null for a method that has never been patched.
-                Patches info = Harmony.GetPatchInfo(target);
+                HarmonyLib.Patches info = Harmony.GetPatchInfo(target);
                 if (info == null) return "(no patches)";
                 var sb = new StringBuilder();
                 foreach (string owner in info.Owners) sb.Append(owner).Append("; ");

@@ -136,7 +136,7 @@ public class Plugin : BaseUnityPlugin
     {
         try
         {
-            CustomLocalization loc = LocalizationManager.Instance.GetLocalization();
+            CustomLocalization loc = Jotunn.Managers.LocalizationManager.Instance.GetLocalization();
             foreach (string lang in new[] { "English", "Polish" })
             {
                 Dictionary<string, string> t = new Dictionary<string, string>();

@@ -288,7 +288,7 @@ namespace Companions
             chest.m_openEffects = new EffectList();
             chest.m_closeEffects = new EffectList();
 
-            PieceManager.Instance.AddPiece(piece);
+            Jotunn.Managers.PieceManager.Instance.AddPiece(piece);
         }
 
         /// <summary>

@@ -40,6 +40,44 @@ namespace BepInEx
         public string Location { get; internal set; }
     }
 
+    /// <summary>Runs calls from other threads (a file watcher's events) on the main thread, at the next frame.</summary>
+    public class ThreadingHelper : UnityEngine.MonoBehaviour, System.ComponentModel.ISynchronizeInvoke
+    {
+        private static ThreadingHelper s_instance;
+        private readonly System.Collections.Concurrent.ConcurrentQueue<Action> m_queue = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+
+        public static ThreadingHelper Instance
+        {
+            get
+            {
+                if (s_instance == null)
+                {
+                    UnityEngine.GameObject go = new UnityEngine.GameObject("BepInEx_ThreadingHelper");
+                    UnityEngine.Object.DontDestroyOnLoad(go);
+                    s_instance = go.AddComponent<ThreadingHelper>();
+                }
+                return s_instance;
+            }
+        }
+
+        public static System.ComponentModel.ISynchronizeInvoke SynchronizingObject => Instance;
+
+        private void Update()
+        {
+            while (m_queue.TryDequeue(out Action a)) a();
+        }
+
+        public bool InvokeRequired => true;
+        public IAsyncResult BeginInvoke(Delegate method, object[] args)
+        {
+            m_queue.Enqueue(() => method.DynamicInvoke(args));
+            return null;
+        }
+        public object EndInvoke(IAsyncResult result) => null;
+        public object Invoke(Delegate method, object[] args) { BeginInvoke(method, args); return null; }
+    }
+
+
     public static class Paths
     {
         public static string BepInExRootPath = Path.Combine(Path.GetTempPath(), "bepinex-" + Environment.ProcessId);

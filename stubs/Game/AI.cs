@@ -22,7 +22,7 @@ public class Pathfinding : MonoBehaviour
     private void BuildTile(object tile) { }
 }
 
-public class BaseAI : MonoBehaviour
+public partial class BaseAI : MonoBehaviour
 {
     public enum AggravatedReason { Damage, Building, Theif }
     public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
@@ -34,8 +34,8 @@ public class BaseAI : MonoBehaviour
     public float m_fleeIfLowHealth;
     public string m_spawnMessage = "", m_deathMessage = "", m_alertedMessage = "";
     public bool m_canBeAlerted = true;
-    protected float m_stuckTimer, m_getOutOfCornerTimer;
-    protected Character m_character;
+    public float m_stuckTimer, m_getOutOfCornerTimer;
+    public Character m_character;
     protected ZNetView m_nview;
     protected bool m_alerted, m_aggravated;
     private static readonly List<BaseAI> s_instances = new List<BaseAI>();
@@ -145,46 +145,46 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public bool m_startsTamed, m_commandable;
     public EffectList m_tamedEffect = new EffectList(), m_sootheEffect = new EffectList(), m_petEffect = new EffectList();
     public ItemDrop m_saddleItem;
-    private Character _character;
-    private MonsterAI _monsterAI;
-    private ZNetView _nview;
+    public Character m_character;
+    public MonsterAI m_monsterAI;
+    public ZNetView m_nview;
 
     private void Awake()
     {
-        _character = GetComponent<Character>();
-        _monsterAI = GetComponent<MonsterAI>();
-        _nview = GetComponent<ZNetView>();
-        if (m_startsTamed && _character != null) _character.SetTamed(true);
-        _nview?.Register<ZDOID, bool>("Command", RPC_Command);
+        m_character = GetComponent<Character>();
+        m_monsterAI = GetComponent<MonsterAI>();
+        m_nview = GetComponent<ZNetView>();
+        if (m_startsTamed && m_character != null) m_character.SetTamed(true);
+        m_nview?.Register<ZDOID, bool>("Command", RPC_Command);
     }
 
-    public string GetHoverText() => _character != null ? _character.GetHoverName() : "";
-    public string GetHoverName() => _character != null ? _character.GetHoverName() : "";
+    public string GetHoverText() => m_character != null ? m_character.GetHoverName() : "";
+    public string GetHoverName() => m_character != null ? m_character.GetHoverName() : "";
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (hold || _character == null || !_character.IsTamed()) return false;
+        if (hold || m_character == null || !m_character.IsTamed()) return false;
         if (m_commandable) Command(user, true);
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public void Command(Humanoid user, bool message = true) => _nview?.InvokeRPC("Command", user.GetZDOID(), message);
+    public void Command(Humanoid user, bool message = true) => m_nview?.InvokeRPC("Command", user.GetZDOID(), message);
 
     public void RPC_Command(long sender, ZDOID characterID, bool message)
     {
-        if (_monsterAI == null) return;
+        if (m_monsterAI == null) return;
         GameObject player = ZNetScene.instance?.FindInstance(characterID);
-        if (_monsterAI.GetFollowTarget() != null) _monsterAI.SetFollowTarget(null);
-        else if (player != null) _monsterAI.SetFollowTarget(player);
+        if (m_monsterAI.GetFollowTarget() != null) m_monsterAI.SetFollowTarget(null);
+        else if (player != null) m_monsterAI.SetFollowTarget(player);
         UpdateSavedFollowTarget();
     }
 
     public void UpdateSavedFollowTarget()
     {
-        GameObject follow = _monsterAI != null ? _monsterAI.GetFollowTarget() : null;
+        GameObject follow = m_monsterAI != null ? m_monsterAI.GetFollowTarget() : null;
         Player p = follow != null ? follow.GetComponent<Player>() : null;
-        _nview?.GetZDO()?.Set(ZDOVars.s_follow, p != null ? p.GetPlayerName() : "");
+        m_nview?.GetZDO()?.Set(ZDOVars.s_follow, p != null ? p.GetPlayerName() : "");
     }
 
     public bool IsHungry() => false;
-    public void Tame() => _character?.SetTamed(true);
+    public void Tame() => m_character?.SetTamed(true);
 }

@@ -76,7 +76,7 @@ public class Skills : MonoBehaviour
     public void RaiseSkill(SkillType skill, float factor = 1f) => _levels[skill] = Mathf.Min(100f, GetSkillLevel(skill) + factor);
 }
 
-public class StatusEffect : ScriptableObject
+public partial class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public float m_ttl;
@@ -93,7 +93,7 @@ public class SE_Stats : StatusEffect
     public float m_staminaRegenMultiplier = 1f;
 }
 
-public class SEMan
+public partial class SEMan
 {
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
     public static readonly int s_statusEffectRested = "Rested".GetStableHashCode();
@@ -138,7 +138,7 @@ public class EffectList
     public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
 }
 
-public class Character : MonoBehaviour, Hoverable
+public partial class Character : MonoBehaviour, Hoverable
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
     protected static readonly List<Character> s_characters = new List<Character>();
@@ -160,7 +160,7 @@ public class Character : MonoBehaviour, Hoverable
     public EffectList m_hitEffects = new EffectList(), m_critHitEffects = new EffectList(), m_backstabHitEffects = new EffectList(), m_deathEffects = new EffectList();
     public Transform m_eye;
     public GameObject m_head;
-    public float m_lastHit;
+    public HitData m_lastHit;
     public Vector3 m_moveDir;
     public bool m_run;
     public bool m_walk;
@@ -194,7 +194,7 @@ public class Character : MonoBehaviour, Hoverable
         }
     }
 
-    protected virtual void OnDestroy() => s_characters.Remove(this);
+    public virtual void OnDestroy() => s_characters.Remove(this);
 
     protected virtual void FixedUpdate()
     {
@@ -263,13 +263,13 @@ public class Character : MonoBehaviour, Hoverable
     {
         if (IsDead() || hit == null) return;
         float damage = hit.GetTotalDamage();
-        m_lastHit = Time.time;
+        m_lastHit = hit;
         if (hit.m_staggerMultiplier > 0f && damage > GetMaxHealth() * 0.4f) Stagger(hit.m_dir);
         SetHealth(GetHealth() - damage);
         m_onDamaged?.Invoke(damage, hit.GetAttacker());
     }
 
-    protected virtual void OnDeath()
+    public virtual void OnDeath()
     {
         if (m_dead) return;
         m_dead = true;
@@ -284,7 +284,7 @@ public class Character : MonoBehaviour, Hoverable
     public void Stagger(Vector3 forceDirection) => m_staggerUntil = Time.time + 1f;
     public bool IsStaggering() => Time.time < m_staggerUntil;
 
-    public virtual string GetHoverText() => Localization.instance.Localize(m_name);
+    public virtual string GetHoverText() => TryGetComponent(out Tameable tameable) ? tameable.GetHoverText() : Localization.instance.Localize(m_name);
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
 
@@ -328,7 +328,7 @@ public class Character : MonoBehaviour, Hoverable
     public float GetRunSpeed() => m_runSpeed;
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem, m_hiddenRightItem, m_hiddenLeftItem;
     public GameObject[] m_defaultItems = new GameObject[0];
@@ -345,7 +345,7 @@ public class Humanoid : Character
         m_visEquipment = GetComponent<VisEquipment>();
     }
 
-    protected override void OnDestroy() => base.OnDestroy();
+    public override void OnDestroy() => base.OnDestroy();
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;
@@ -417,7 +417,7 @@ public class Humanoid : Character
     public bool HaveEitr(float amount = 0f) => true;
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
@@ -441,14 +441,14 @@ public class Player : Humanoid
         _playerID = GetZDOID().UserID != 0 ? GetZDOID().UserID : 1L;
     }
 
-    protected override void OnDestroy()
+    public override void OnDestroy()
     {
         s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
         base.OnDestroy();
     }
 
-    private void Update()
+    public void Update()
     {
         if (m_teleporting) UpdateTeleport(Time.deltaTime);
     }
@@ -462,7 +462,13 @@ public class Player : Humanoid
 
     public override bool IsPlayer() => true;
     public long GetPlayerID() => _playerID;
-    public void SetPlayerID(long playerID, string name) { _playerID = playerID; _playerName = name; }
+    public void SetPlayerID(long playerID, string name)
+    {
+        _playerID = playerID;
+        _playerName = name;
+        m_nview?.GetZDO()?.Set(ZDOVars.s_playerID, playerID);
+        m_nview?.GetZDO()?.Set(ZDOVars.s_playerName, name);
+    }
     public string GetPlayerName() => _playerName;
     public override string GetHoverName() => _playerName;
     public GameObject GetHoverObject() => m_hovering;
@@ -474,12 +480,12 @@ public class Player : Humanoid
     public float GetMaxCarryWeight() => m_maxCarryWeight;
     public float GetStamina() => m_stamina;
     public float GetMaxStamina() => 100f;
-    public void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
-    public bool HaveStamina(float amount = 0f) => m_stamina > amount;
+    public override void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
+    public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
     public Skills GetSkills() => GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) => GetSkills().RaiseSkill(skill, value);
-    public float GetSkillFactor(Skills.SkillType skill) => GetSkills().GetSkillFactor(skill);
+    public override float GetSkillFactor(Skills.SkillType skill) => GetSkills().GetSkillFactor(skill);
     public bool NoCostCheat() => false;
     public bool InPlaceMode() => false;
     public bool IsSleeping() => false;
@@ -492,7 +498,7 @@ public class Player : Humanoid
         if (this == m_localPlayer) MessageHud.instance?.ShowMessage(type, msg, amount, icon);
     }
 
-    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
+    public override bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
         ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
         if (drop == null || !drop.CanPickup()) return false;
@@ -530,14 +536,14 @@ public class Player : Humanoid
     private Vector3 m_teleportTarget;
     private Quaternion m_teleportRotation;
 
-    private void UpdateTeleport(float dt)
+    public void UpdateTeleport(float dt)
     {
         transform.position = m_teleportTarget;
         transform.rotation = m_teleportRotation;
         m_teleporting = false;
     }
 
-    protected override void OnDeath()
+    public override void OnDeath()
     {
         if (m_dead) return;
         m_dead = true;

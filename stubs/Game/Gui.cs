@@ -35,6 +35,9 @@ public class Localization
         _words["piece_container_open"] = "Open";
         _words["piece_container_empty"] = "Empty";
         _words["inventory_pickup"] = "Pick up";
+        _words["hud_tamefollow"] = "Follow";
+        _words["hud_tamestay"] = "Stay";
+        _words["msg_missingstation"] = "Requires a crafting station";
     }
 
     public string GetSelectedLanguage() => _language;
@@ -166,12 +169,21 @@ public class Hud : MonoBehaviour
 
 public class EnemyHud : MonoBehaviour
 {
-    public class HudData { public Character m_character; public GameObject m_gui; public GuiBar m_healthFast; }
+    public class HudData { public Character m_character; public GameObject m_gui; public GuiBar m_healthFast; public TMPro.TextMeshProUGUI m_name; }
     public static EnemyHud instance;
-    private readonly Dictionary<Character, HudData> _huds = new Dictionary<Character, HudData>();
+    public readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
-    public void ShowHud(Character c, bool isMount) { if (!_huds.ContainsKey(c)) _huds[c] = new HudData { m_character = c }; }
+
+    public void ShowHud(Character c, bool isMount)
+    {
+        if (m_huds.ContainsKey(c)) return;
+        GameObject gui = new GameObject("EnemyHud", typeof(RectTransform));
+        gui.transform.SetParent(transform, false);
+        HudData hud = m_huds[c] = new HudData { m_character = c, m_gui = gui, m_name = new GameObject("Name", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>() };
+        hud.m_name.transform.SetParent(gui.transform, false);
+        hud.m_name.text = c.GetHoverName();
+    }
 }
 
 public class GuiBar : MonoBehaviour
@@ -185,7 +197,7 @@ public class GuiBar : MonoBehaviour
 public class UITooltip : MonoBehaviour
 {
     public string m_topic = "", m_text = "";
-    public void Set(string topic, string text) { m_topic = topic; m_text = text; }
+    public void Set(string topic, string text, RectTransform anchor = null) { m_topic = topic; m_text = text; }
 }
 
 public class UIInputHandler : MonoBehaviour { }
@@ -193,6 +205,7 @@ public class UIInputHandler : MonoBehaviour { }
 public class AudioMan : MonoBehaviour
 {
     public static AudioMan instance;
+    public UnityEngine.Audio.AudioMixer m_masterMixer = new UnityEngine.Audio.AudioMixer("Master", "SFX", "Music", "GUI");
     public void Awake() => instance = this;
 }
 
@@ -215,6 +228,7 @@ public class Minimap : MonoBehaviour
     public static Minimap instance;
     public GameObject m_smallRoot;
     public List<PinData> m_pins = new List<PinData>();
+    public bool m_pinUpdateRequired;
     private bool _open;
 
     private void Awake()
@@ -236,5 +250,6 @@ public class Minimap : MonoBehaviour
     }
 
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
+    public Sprite GetSprite(PinType type) => Sprite.Create(new Texture2D(32, 32) { name = type.ToString() }, new Rect(0f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f));
     public bool RemovePin(Vector3 pos, float radius) => m_pins.RemoveAll(p => Utils.DistanceXZ(p.m_pos, pos) < radius) > 0;
 }

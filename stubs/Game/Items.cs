@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour, Hoverable, Interactable
+public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public class ItemData
     {
@@ -75,10 +75,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return copy;
         }
 
-        public float GetWeight() => m_shared.m_weight * m_stack;
+        public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
+        public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name && m_quality == other.m_quality && m_worldLevel == other.m_worldLevel;
         public float GetMaxDurability() => m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
-        public bool IsEquipable() => IsEquipable(m_shared.m_itemType);
-        public static bool IsEquipable(ItemType t) =>
+        public bool IsEquipable() => IsEquipableType(m_shared.m_itemType);
+        private static bool IsEquipableType(ItemType t) =>
             t == ItemType.Tool || t == ItemType.OneHandedWeapon || t == ItemType.TwoHandedWeapon || t == ItemType.TwoHandedWeaponLeft ||
             t == ItemType.Bow || t == ItemType.Shield || t == ItemType.Helmet || t == ItemType.Chest || t == ItemType.Legs ||
             t == ItemType.Shoulder || t == ItemType.Ammo || t == ItemType.Torch || t == ItemType.Utility || t == ItemType.Trinket;
@@ -94,12 +95,12 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
     public bool m_autoDestroy = true;
-    private ZNetView _nview;
+    public ZNetView m_nview;
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
     private void Awake()
     {
-        _nview = GetComponent<ZNetView>();
+        m_nview = GetComponent<ZNetView>();
         m_itemData = m_itemData.Clone();
         if (string.IsNullOrEmpty(m_itemData.m_shared.m_name)) m_itemData.m_shared.m_name = "$item_" + Utils.GetPrefabName(gameObject).ToLowerInvariant();
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = ZNetScene.instance?.GetPrefab(Utils.GetPrefabName(gameObject)) ?? ObjectDB.instance?.GetItemPrefab(Utils.GetPrefabName(gameObject));
@@ -113,10 +114,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public void OnPlayerDrop() { }
     public bool IsPiece() => GetComponent<Piece>() != null;
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize); Save(); }
-    public void Save() { ZDO z = _nview != null ? _nview.GetZDO() : null; if (z != null) SaveToZDO(m_itemData, z); }
+    public void Save() { ZDO z = m_nview != null ? m_nview.GetZDO() : null; if (z != null) SaveToZDO(m_itemData, z); }
     public bool RemoveOne()
     {
-        if (m_itemData.m_stack <= 1) { if (_nview != null) _nview.Destroy(); else Destroy(gameObject); return true; }
+        if (m_itemData.m_stack <= 1) { if (m_nview != null) m_nview.Destroy(); else Destroy(gameObject); return true; }
         m_itemData.m_stack--;
         Save();
         return true;
@@ -164,20 +165,22 @@ public class Inventory
 {
     private readonly List<ItemDrop.ItemData> _items = new List<ItemDrop.ItemData>();
     private string _name;
-    private int _width, _height;
+    public int m_width, m_height;
     private float _totalWeight;
     public Sprite m_bkg;
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { _name = name; m_bkg = bkg; _width = w; _height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { _name = name; m_bkg = bkg; m_width = w; m_height = h; }
+    /// <summary>A scratch inventory without a size limit (for reading a stored pack).</summary>
+    public Inventory(bool unlimited) : this("", null, 8, unlimited ? 1024 : 4) { }
 
     public string GetName() => _name;
-    public int GetWidth() => _width;
-    public int GetHeight() => _height;
-    public void SetHeight(int h) { _height = h; Changed(); }
+    public int GetWidth() => m_width;
+    public int GetHeight() => m_height;
+    public void SetHeight(int h) { m_height = h; Changed(); }
     public List<ItemDrop.ItemData> GetAllItems() => _items;
     public int NrOfItems() => _items.Count;
-    public int GetEmptySlots() => _width * _height - _items.Count;
+    public int GetEmptySlots() => m_width * m_height - _items.Count;
     public bool HaveEmptySlot() => GetEmptySlots() > 0;
     public bool IsTeleportable(bool teleportAll = false) => teleportAll || _items.All(i => i.m_shared.m_teleportable);
     public float GetTotalWeight() => _totalWeight;
@@ -237,7 +240,9 @@ public class Inventory
         return true;
     }
 
-    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
+    public bool AddItem(ItemDrop.ItemData item, Vector2i pos) => AddItem(item, item.m_stack, pos.x, pos.y);
+
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool updateWeight = true)
     {
         ItemDrop.ItemData part = item.Clone();
         part.m_stack = amount;
@@ -327,10 +332,10 @@ public class Inventory
 
     private Vector2i FindEmptySlot()
     {
-        for (int y = 0; y < _height; y++)
-            for (int x = 0; x < _width; x++)
+        for (int y = 0; y < m_height; y++)
+            for (int x = 0; x < m_width; x++)
                 if (GetItemAt(x, y) == null) return new Vector2i(x, y);
-        return new Vector2i(_items.Count % Math.Max(1, _width), _items.Count / Math.Max(1, _width));
+        return new Vector2i(_items.Count % Math.Max(1, m_width), _items.Count / Math.Max(1, m_width));
     }
 
     public void Changed()
@@ -360,6 +365,8 @@ public class Inventory
             pkg.Write(i.m_pickedUp);
         }
     }
+
+    public void Load(ZPackage pkg, bool ignoreVersion) => Load(pkg);
 
     public void Load(ZPackage pkg)
     {

@@ -67,7 +67,8 @@ public class ZDO
     public Quaternion GetRotation() => _rotation;
     public void SetRotation(Quaternion rot) => _rotation = rot;
     public long GetOwner() => _owner;
-    public void SetOwner(long uid) { _owner = uid; OwnerRevision++; }
+    public void SetOwner(long uid) { if (_owner != uid) SetOwnerInternal(uid); }
+    public void SetOwnerInternal(long uid) { _owner = uid; OwnerRevision++; }
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
     public bool HasOwner() => _owner != 0L;
     public void SetLocal() => SetOwner(ZDOMan.GetSessionID());
@@ -166,29 +167,32 @@ public class ZDOMan
     public static ZDOMan instance;
     private static long s_sessionID;
     private uint _nextId;
-    private readonly Dictionary<ZDOID, ZDO> _objects = new Dictionary<ZDOID, ZDO>();
+    private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
 
     public ZDOMan(long sessionID) { s_sessionID = sessionID; instance = this; }
     public static long GetSessionID() => s_sessionID;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash) => CreateNewZDO(new ZDOID(s_sessionID, ++_nextId), position, prefabHash);
+
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefabHash = 0)
     {
-        ZDO zdo = new ZDO { m_uid = new ZDOID(s_sessionID, ++_nextId) };
+        ZDO zdo = new ZDO { m_uid = uid };
         zdo.SetPosition(position);
         zdo.SetPrefab(prefabHash);
         zdo.SetOwner(s_sessionID);
-        _objects[zdo.m_uid] = zdo;
+        m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
 
-    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : _objects.TryGetValue(id, out ZDO z) ? z : null;
-    public void DestroyZDO(ZDO zdo) { if (zdo != null) _objects.Remove(zdo.m_uid); }
-    public IEnumerable<ZDO> All => _objects.Values;
+    public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
+    public void DestroyZDO(ZDO zdo) { if (zdo != null) HandleDestroyedZDO(zdo.m_uid); }
+    public void HandleDestroyedZDO(ZDOID uid) => m_objectsByID.Remove(uid);
+    public IEnumerable<ZDO> All => m_objectsByID.Values;
 
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
         int hash = prefab.GetStableHashCode();
-        if (index == 0) zdos.AddRange(_objects.Values.Where(z => z.GetPrefab() == hash));
+        if (index == 0) zdos.AddRange(m_objectsByID.Values.Where(z => z.GetPrefab() == hash));
         index = 1;
         return true;
     }
@@ -257,6 +261,9 @@ public class ZNetView : MonoBehaviour
     internal ZDO m_zdo;
     private readonly Dictionary<int, Delegate> _rpcs = new Dictionary<int, Delegate>();
     public static bool m_forceDisableInit;
+    /// <summary>Around making an object only for its ZDO: the caller destroys the object, the ZDO stays (nothing else differs here).</summary>
+    public static void StartGhostInit() { }
+    public static void FinishGhostInit() { }
 
     private void Awake()
     {
@@ -302,20 +309,24 @@ public class ZRoutedRpc
 {
     public static ZRoutedRpc instance;
     public const long Everybody = 0L;
-    private readonly Dictionary<int, Delegate> _functions = new Dictionary<int, Delegate>();
+    public readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    public Action<long> m_onNewPeer;
 
     public ZRoutedRpc(bool server) { instance = this; }
 
-    public void Register(string name, Action<long> f) => _functions[name.GetStableHashCode()] = f;
-    public void Register<T>(string name, Action<long, T> f) => _functions[name.GetStableHashCode()] = f;
-    public void Register<T, U>(string name, Action<long, T, U> f) => _functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => _functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => _functions[name.GetStableHashCode()] = f;
+    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T, U, V, B, K, M>(string name, Action<long, T, U, V, B, K, M> f) => m_functions[name.GetStableHashCode()] = f;
+    public long GetServerPeerID() => ZDOMan.GetSessionID();
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(Everybody, methodName, parameters);
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
-        if (_functions.TryGetValue(methodName.GetStableHashCode(), out Delegate d)) Deliver(d, parameters);
+        if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Delegate d)) Deliver(d, parameters);
     }
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)

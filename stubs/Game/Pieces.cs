@@ -8,7 +8,7 @@ using UnityEngine;
 
 public class StaticTarget : MonoBehaviour { }
 
-public class Piece : StaticTarget
+public partial class Piece : StaticTarget
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, All = 100 }
     [Flags] public enum UsageTagFlags { None = 0, Cooking = 1, Smelting = 2, Crafting = 4, Fermenting = 8, Farming = 16 }
@@ -54,12 +54,12 @@ public class Piece : StaticTarget
     public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
 }
 
-public class PieceTable : MonoBehaviour
+public partial class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
 }
 
-public class Recipe : ScriptableObject
+public partial class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
@@ -72,7 +72,7 @@ public class Recipe : ScriptableObject
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
-public class Attack
+public partial class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
     public AttackType m_attackType;
@@ -103,6 +103,16 @@ public class DropTable
     public float m_dropChance = 1f;
     public bool m_oneOfEach;
     public bool IsEmpty() => m_drops.Count == 0;
+    /// <summary>The drops as items: each drawn prefab with its stack.</summary>
+    public List<ItemDrop.ItemData> GetDropListItems() =>
+        GetDropList().GroupBy(p => p).Select(g =>
+        {
+            ItemDrop.ItemData item = g.Key.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = g.Key;
+            item.m_stack = g.Count();
+            return item;
+        }).ToList();
+
     public List<GameObject> GetDropList()
     {
         List<GameObject> list = new List<GameObject>();
@@ -118,7 +128,7 @@ public class DropTable
     }
 }
 
-public class CraftingStation : MonoBehaviour, Hoverable, Interactable
+public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
     public string m_name = "";
@@ -133,7 +143,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         s_allStations.FirstOrDefault(s => s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);
     public static CraftingStation GetCraftingStation(Vector3 point) =>
         s_allStations.Where(s => s != null && Vector3.Distance(s.transform.position, point) < s.m_useDistance + 2f).FirstOrDefault();
-    public int GetLevel() => 1;
+    public int GetLevel(bool checkExtensions = true) => 1;
     public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance + 2f;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Use");
     public string GetHoverName() => m_name;
@@ -146,7 +156,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-public class WearNTear : MonoBehaviour
+public partial class WearNTear : MonoBehaviour
 {
     public float m_health = 100f;
     private ZNetView _nview;
@@ -218,9 +228,15 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (hold || !(character is Player player)) return false;
         if (!CheckAccess(player.GetPlayerID())) { character.Message(MessageHud.MessageType.Center, "$msg_cantopen"); return true; }
-        if (IsInUse()) { character.Message(MessageHud.MessageType.Center, "$msg_inuse"); return true; }
-        InventoryGui.instance?.Show(this);
+        RPC_RequestOpen(ZDOMan.GetSessionID(), player.GetPlayerID());
         return true;
+    }
+
+    /// <summary>The owner's side of opening (on this machine the request arrives at once).</summary>
+    public void RPC_RequestOpen(long uid, long playerID)
+    {
+        if (IsInUse()) Player.GetPlayer(playerID)?.Message(MessageHud.MessageType.Center, "$msg_inuse");
+        else InventoryGui.instance?.Show(this);
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
@@ -228,9 +244,17 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public bool TakeAll(Humanoid character)
     {
         if (!(character is Player p) || !CheckAccess(p.GetPlayerID())) return false;
+        RPC_RequestTakeAll(ZDOMan.GetSessionID(), p.GetPlayerID());
+        return true;
+    }
+
+    /// <summary>The owner's side of taking everything: it moves into the player's inventory.</summary>
+    public void RPC_RequestTakeAll(long uid, long playerID)
+    {
+        Player p = Player.GetPlayer(playerID);
+        if (p == null) return;
         foreach (ItemDrop.ItemData i in m_inventory.GetAllItems().ToList())
             if (p.GetInventory().AddItem(i.Clone())) m_inventory.RemoveItem(i);
-        return true;
     }
 
     private void OnContainerChanged()
@@ -269,10 +293,11 @@ public class InventoryElement : MonoBehaviour
     public UnityEngine.UI.Text m_amount;
     public GameObject m_selected;
     public UITooltip m_tooltip;
+    public Vector2i Position => m_gridPos;
     public void Initialize(int x, int y) { m_gridPos = new Vector2i(x, y); }
 }
 
-public class InventoryGrid : MonoBehaviour
+public partial class InventoryGrid : MonoBehaviour
 {
     public enum Modifier { Select, Split, Move, Drop }
     public RectTransform m_gridRoot;
@@ -298,14 +323,19 @@ public class InventoryGrid : MonoBehaviour
     {
         if (_inventory == null) return;
         foreach (Transform t in m_gridRoot) Destroy(t.gameObject);
-        for (int y = 0; y < _inventory.GetHeight(); y++)
-            for (int x = 0; x < _inventory.GetWidth(); x++)
+        m_elements.Clear();
+        m_width = _inventory.GetWidth();
+        m_height = _inventory.GetHeight();
+        for (int y = 0; y < m_height; y++)
+            for (int x = 0; x < m_width; x++)
             {
                 GameObject go = new GameObject("Element", typeof(RectTransform));
                 go.transform.SetParent(m_gridRoot, false);
-                go.AddComponent<UIInputHandler>();
+                UIInputHandler handler = go.AddComponent<UIInputHandler>();
+                go.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => OnLeftDown(handler));
                 InventoryElement e = go.AddComponent<InventoryElement>();
                 e.Initialize(x, y);
+                m_elements.Add(e);
                 ItemDrop.ItemData item = _inventory.GetItemAt(x, y);
                 e.m_amount = go.AddComponent<UnityEngine.UI.Text>();
                 e.m_amount.text = item != null ? Localization.instance.Localize(item.m_shared.m_name) + (item.m_stack > 1 ? " x" + item.m_stack : "") : "";
@@ -317,7 +347,7 @@ public class InventoryGrid : MonoBehaviour
     public void OnLeftDown(UIInputHandler clickHandler)
     {
         InventoryElement e = clickHandler.GetComponent<InventoryElement>();
-        if (e == null) return;
+        if (e == null || !InventoryGui.IsVisible()) return;
         Modifier mod = Input.GetKey(KeyCode.LeftShift) ? Modifier.Move : Input.GetKey(KeyCode.LeftControl) ? Modifier.Split : Modifier.Select;
         m_onSelected?.Invoke(this, GetItem(e.m_gridPos), e.m_gridPos, mod);
     }
@@ -333,7 +363,12 @@ public class InventoryGui : MonoBehaviour
     public static InventoryGui instance;
     public InventoryGrid m_playerGrid;
     public InventoryGrid m_containerGrid;
+    public InventoryGrid ContainerGrid => m_containerGrid;
     public Container m_currentContainer;
+    public GameObject m_dragGo;
+    public ItemDrop.ItemData m_dragItem;
+    public Inventory m_dragInventory;
+    public int m_dragAmount = 1;
     public CraftingStation m_currentStation;
     public UnityEngine.UI.Text m_containerWeight;
     private bool _visible;
@@ -346,6 +381,10 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid = new GameObject("ContainerGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
         m_containerGrid.transform.SetParent(transform, false);
         m_playerGrid.m_onSelected = OnSelectedItem;
+        m_containerWeight = new GameObject("ContainerWeight", typeof(RectTransform)).AddComponent<UnityEngine.UI.Text>();
+        m_containerWeight.transform.SetParent(m_containerGrid.transform, false);
+        m_playerGrid.gameObject.SetActive(false);
+        m_containerGrid.gameObject.SetActive(false);
         m_containerGrid.m_onSelected = OnSelectedItem;
     }
 
@@ -357,11 +396,14 @@ public class InventoryGui : MonoBehaviour
     private void Update()
     {
         if (_visible && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab))) { Hide(); ClosedFrame = Time.frameCount; }
+        if (_visible && m_currentContainer != null) UpdateContainerWeight();
     }
 
     public void Show(Container container, int activeGroup = 1)
     {
         _visible = true;
+        m_playerGrid.gameObject.SetActive(true);
+        m_containerGrid.gameObject.SetActive(container != null);
         Player p = Player.m_localPlayer;
         if (container != null)
         {
@@ -370,7 +412,8 @@ public class InventoryGui : MonoBehaviour
             container.m_openEffects.Create(container.transform.position, container.transform.rotation);
             m_containerGrid.UpdateInventory(container.GetInventory(), p, null);
             UpdateContainerWeight();
-            GameOutput.Show("Window", container.m_name + ": " + string.Join(", ", container.GetInventory().GetAllItems().Select(i => Localization.instance.Localize(i.m_shared.m_name) + " x" + i.m_stack)));
+            GameOutput.Show("Window", container.m_name + ": " + string.Join(", ", container.GetInventory().GetAllItems().Select(i => Localization.instance.Localize(i.m_shared.m_name) + " x" + i.m_stack))
+                + " (" + container.GetInventory().GetWidth() + "x" + container.GetInventory().GetHeight() + ")");
         }
         if (p != null) m_playerGrid.UpdateInventory(p.GetInventory(), p, null);
     }
@@ -387,6 +430,8 @@ public class InventoryGui : MonoBehaviour
         CloseContainer();
         m_currentStation = null;
         _visible = false;
+        m_playerGrid.gameObject.SetActive(false);
+        m_containerGrid.gameObject.SetActive(false);
     }
 
     public void CloseContainer()

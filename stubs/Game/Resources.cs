@@ -7,13 +7,27 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
+    public int m_minAmountScaled = 1;
+    public bool m_dontScale;
+    public DropTable m_extraDrops = new DropTable();
     public float m_respawnTimeMinutes;
+    public float m_aggravateRange;
+    public bool m_tarPreventsPicking;
+    public bool m_pickEffectAtSpawnPoint;
     public string m_overrideName = "";
     public EffectList m_pickEffector = new EffectList();
-    private ZNetView _nview;
-    private void Awake() => _nview = GetComponent<ZNetView>();
-    public bool GetPicked() => _nview != null && _nview.GetZDO() != null && _nview.GetZDO().GetBool(ZDOVars.s_picked);
+    public ZNetView m_nview;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_nview?.Register<bool>("RPC_SetPicked", RPC_SetPicked);
+    }
+
+    public bool GetPicked() => m_nview != null && m_nview.GetZDO() != null && m_nview.GetZDO().GetBool(ZDOVars.s_picked);
+    public int GetEnabled => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().GetInt(ZDOVars.s_enabled, 1) : 1;
     public bool CanBePicked() => !GetPicked() && m_itemPrefab != null;
+    public Vector3 GetSpawnOffset() => Vector3.up * 0.2f;
     public string GetHoverText() => Localization.instance.Localize(GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
     public string GetHoverName() => m_overrideName.Length > 0 ? m_overrideName : m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : name;
 
@@ -21,14 +35,27 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
         if (repeat || !CanBePicked()) return false;
-        ItemDrop.ItemData item = m_itemPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = m_itemPrefab;
-        ItemDrop.DropItem(item, m_amount, transform.position + Vector3.up * 0.2f, Quaternion.identity);
-        if (m_respawnTimeMinutes > 0f && _nview?.GetZDO() != null) _nview.GetZDO().Set(ZDOVars.s_picked, true);
-        else if (_nview != null) _nview.Destroy();
-        else Destroy(gameObject);
+        Drop(m_itemPrefab, 0, m_amount);
+        m_nview?.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", true);
+        if (m_nview == null) Destroy(gameObject);
         return true;
     }
+
+    /// <summary>Drops a stack of an item next to the pickable (the offset spreads several stacks).</summary>
+    public void Drop(GameObject prefab, int offset, int stack)
+    {
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        ItemDrop.DropItem(item, stack, transform.position + GetSpawnOffset() + Vector3.right * 0.3f * offset, Quaternion.identity);
+    }
+
+    /// <summary>Used up, or waiting to regrow.</summary>
+    public void RPC_SetPicked(long sender, bool picked)
+    {
+        if (picked && m_respawnTimeMinutes <= 0f && m_nview.IsOwner()) m_nview.Destroy();
+        else m_nview.GetZDO()?.Set(ZDOVars.s_picked, picked);
+    }
+
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
@@ -55,13 +82,13 @@ public abstract class Breakable : MonoBehaviour, IDestructible
     }
 }
 
-public class TreeBase : Breakable { protected override float Amount(HitData hit) => hit.m_damage.m_chop; }
-public class TreeLog : Breakable { protected override float Amount(HitData hit) => hit.m_damage.m_chop; }
-public class MineRock : Breakable { protected override float Amount(HitData hit) => hit.m_damage.m_pickaxe; }
-public class MineRock5 : Breakable { protected override float Amount(HitData hit) => hit.m_damage.m_pickaxe; }
+public partial class TreeBase : Breakable { protected override float Amount(HitData hit) => hit.m_damage.m_chop; }
+public partial class TreeLog : Breakable { protected override float Amount(HitData hit) => hit.m_damage.m_chop; }
+public partial class MineRock : Breakable { protected override float Amount(HitData hit) => hit.m_damage.m_pickaxe; }
+public partial class MineRock5 : Breakable { protected override float Amount(HitData hit) => hit.m_damage.m_pickaxe; }
 public class Destructible : Breakable { protected override float Amount(HitData hit) => hit.GetTotalDamage() + hit.m_damage.m_chop + hit.m_damage.m_pickaxe; }
 
-public class RandomFlyingBird : MonoBehaviour
+public partial class RandomFlyingBird : MonoBehaviour
 {
     public GameObject m_flyingModel;
     public GameObject m_landedModel;

@@ -8,34 +8,34 @@ public interface Hoverable { string GetHoverText(); string GetHoverName(); }
 public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); bool UseItem(Humanoid user, ItemDrop.ItemData item); }
 public interface IDestructible { void Damage(HitData hit); }
 
-public class Door : MonoBehaviour { }
+public partial class Door : MonoBehaviour { }
 public partial class Bed : MonoBehaviour { }
-public class Chair : MonoBehaviour { }
-public class Ladder : MonoBehaviour { }
-public class CookingStation : MonoBehaviour { }
-public class Fermenter : MonoBehaviour { }
-public class Fireplace : MonoBehaviour { }
-public class Beehive : MonoBehaviour { }
-public class Smelter : MonoBehaviour { }
-public class TombStone : MonoBehaviour { }
-public class Fish : MonoBehaviour { }
-public class FishingFloat : MonoBehaviour { }
+public partial class Chair : MonoBehaviour { }
+public partial class Ladder : MonoBehaviour { }
+public partial class CookingStation : MonoBehaviour { }
+public partial class Fermenter : MonoBehaviour { }
+public partial class Fireplace : MonoBehaviour { }
+public partial class Beehive : MonoBehaviour { }
+public partial class Smelter : MonoBehaviour { }
+public partial class TombStone : MonoBehaviour { }
+public partial class Fish : MonoBehaviour { }
+public partial class FishingFloat : MonoBehaviour { }
 public partial class Floating : MonoBehaviour { }
 public partial class AutoJumpLedge : MonoBehaviour { }
 public class Trader : MonoBehaviour { }
-public class Ragdoll : MonoBehaviour { }
+public partial class Ragdoll : MonoBehaviour { }
 public class ZSyncTransform : MonoBehaviour { }
-public class PlayerController : MonoBehaviour { }
-public class CharacterDrop : MonoBehaviour { }
+public partial class PlayerController : MonoBehaviour { }
+public partial class CharacterDrop : MonoBehaviour { }
 public class Procreation : MonoBehaviour { }
 public class Growup : MonoBehaviour { }
 public class Sadle : MonoBehaviour { }
-public class Plant : MonoBehaviour { }
+public partial class Plant : MonoBehaviour { }
 public class Teleport : MonoBehaviour { }
 public class TeleportWorld : MonoBehaviour { }
-public class Projectile : MonoBehaviour { }
+public partial class Projectile : MonoBehaviour { }
 public class Aoe : MonoBehaviour { }
-public class VisEquipment : MonoBehaviour { }
+public partial class VisEquipment : MonoBehaviour { }
 public class FootStep : MonoBehaviour { }
 public class CharacterAnimEvent : MonoBehaviour { }
 public class LevelEffects : MonoBehaviour { }

@@ -86,6 +86,13 @@ public static class StandInWorld
         ("TurnipStew", ItemDrop.ItemData.ItemType.Consumable, 10, 1f, 18f),
         ("Bread", ItemDrop.ItemData.ItemType.Consumable, 10, 1f, 23f),
         ("LoxPie", ItemDrop.ItemData.ItemType.Consumable, 10, 1f, 80f),
+        ("Copper", ItemDrop.ItemData.ItemType.Material, 30, 12f, 0f),
+        ("Bronze", ItemDrop.ItemData.ItemType.Material, 30, 6f, 0f),
+        ("Silver", ItemDrop.ItemData.ItemType.Material, 30, 12f, 0f),
+        ("SurtlingCore", ItemDrop.ItemData.ItemType.Material, 50, 1f, 0f),
+        ("GreydwarfEye", ItemDrop.ItemData.ItemType.Material, 50, 0.2f, 0f),
+        ("TrophyEikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0f),
+        ("TrophyGoblinKing", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0f),
         ("Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 0f),
         ("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f, 0f),
         ("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 2f, 0f),
@@ -117,7 +124,7 @@ public static class StandInWorld
         net.AddComponent<Pathfinding>();
         net.AddComponent<ObjectDB>();
         GameObject gui = new GameObject("_GameMain", typeof(RectTransform));
-        foreach (Type t in new[] { typeof(MessageHud), typeof(Hud), typeof(Chat), typeof(Console), typeof(Menu), typeof(Minimap), typeof(InventoryGui), typeof(EnemyHud), typeof(AudioMan) })
+        foreach (Type t in new[] { typeof(MessageHud), typeof(Hud), typeof(Chat), typeof(Console), typeof(Menu), typeof(Minimap), typeof(InventoryGui), typeof(EnemyHud), typeof(AudioMan), typeof(UnifiedPopup) })
             gui.AddComponent(t);
         Jotunn.Managers.GUIManager.CustomGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform));
 
@@ -168,6 +175,12 @@ public static class StandInWorld
             if (name == "piece_workbench") go.AddComponent<CraftingStation>().m_name = "$piece_workbench";
             s_scene.Add(go);
         }
+        GameObject tomb = NewPrefab("Player_tombstone", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Floating), typeof(ZSyncTransform), typeof(TombStone));
+        Container grave = tomb.AddComponent<Container>();
+        grave.m_name = "Grave";
+        grave.m_width = 8;
+        grave.m_height = 4;
+        s_scene.Add(tomb);
         foreach (string name in new[] { "Pickable_Mushroom:Mushroom", "Pickable_Branch:Wood", "Pickable_Stone:Stone", "Pickable_Flint:Flint" })
         {
             string[] p = name.Split(':');

@@ -71,7 +71,7 @@ public static class Utils
     public static Vector3 DirectionXZ(Vector3 v) { v.y = 0f; return v.normalized; }
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public struct PlayerInfo
     {
@@ -80,6 +80,13 @@ public class ZNet : MonoBehaviour
         public ZDOID m_characterID;
         public bool m_publicPosition;
         public Vector3 m_position;
+        public CrossNetworkUserInfo m_userInfo;
+    }
+
+    public struct CrossNetworkUserInfo
+    {
+        public Splatform.PlatformUserID m_id;
+        public string m_displayName;
     }
 
     public static ZNet instance;
@@ -95,7 +102,7 @@ public class ZNet : MonoBehaviour
         if (ZRoutedRpc.instance == null) new ZRoutedRpc(true);
     }
 
-    private void Update() => _time += Time.deltaTime;
+    public void Update() => _time += Time.deltaTime;
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool IsServer() => true;
@@ -115,6 +122,7 @@ public class ZNet : MonoBehaviour
         {
             m_name = p.GetPlayerName(),
             m_characterID = p.GetZDOID(),
+            m_userInfo = new CrossNetworkUserInfo { m_id = new Splatform.PlatformUserID("Steam_" + p.GetPlayerID()), m_displayName = p.GetPlayerName() },
             m_publicPosition = true,
             m_position = p.transform.position
         }).ToList();
@@ -200,7 +208,7 @@ public class ObjectDB : MonoBehaviour
 
 public enum GlobalKeys { NoWorkbench, NoBuildCost, NoCraftCost, PlayerDamage, EnemyDamage, WorldLevel, Preset }
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     public float m_waterLevel = Physics.WaterLevel;
@@ -220,7 +228,7 @@ public class ZoneSystem : MonoBehaviour
     public bool IsBlocked(Vector3 p) => false;
 }
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;
@@ -231,15 +239,15 @@ public class Game : MonoBehaviour
     private readonly PlayerProfile _profile = new PlayerProfile();
 
     private void Awake() => instance = this;
-    private void Start() { }
+    private void Start() { if (Player.m_localPlayer != null) Player.m_localPlayer.OnSpawned(false); }
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public PlayerProfile GetPlayerProfile() => _profile;
-    public void SavePlayerProfile(bool setLogoutPoint) => _profile.Save();
+    public void SavePlayerProfile(bool setLogoutPoint, bool force = false) => _profile.Save();
     public int ScaleDrops(GameObject drop, int amount) => amount;
 }
 
-public class PlayerProfile
+public partial class PlayerProfile
 {
     public int Saves;
     public string m_playerName = "Player";

@@ -1,0 +1,8 @@
+namespace Companions;
+
+internal enum CompanionCollectionMode
+{
+    None,
+    MarkedItems,
+    AllItems,
+}

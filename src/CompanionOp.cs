@@ -1,0 +1,10 @@
+namespace Companions;
+
+internal enum CompanionOp
+{
+    Summon,
+    Check,
+    Unsummon,
+    Keep,
+    DeathDrop,
+}

@@ -1,0 +1,8 @@
+namespace Companions;
+
+internal enum CompanionSelectModifier
+{
+    Alt,
+    Ctrl,
+    Shift,
+}
