@@ -167,7 +167,7 @@ namespace Example
                 if (i < 0) continue;
                 lines[i] = key + " = " + edit.Substring(edit.IndexOf('=') + 1).Trim();
                 System.IO.File.WriteAllLines(file, lines);
-                System.Threading.Thread.Sleep(300);
+                System.Threading.Thread.Sleep(500);
                 Frames.Run(1f);
                 return;
             }
