@@ -289,7 +289,6 @@ namespace BepInEx.Configuration
         /// <summary>The main key went down this frame with the modifiers held and no other modifier.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
         public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
 
         private bool ModifiersHeld()
         {

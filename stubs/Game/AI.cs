@@ -26,7 +26,6 @@ public partial class BaseAI : MonoBehaviour
 {
     public enum AggravatedReason { Damage, Building, Theif }
     public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
-    public float m_viewRange = 50f, m_viewAngle = 90f, m_hearRange = 9999f;
     public float m_randomMoveInterval = 5f, m_randomMoveRange = 4f;
     public bool m_randomFly, m_serpentMovement, m_smoothMovement = true, m_avoidWater = true, m_avoidLand, m_avoidFire, m_afraidOfFire, m_passiveAggresive, m_aggravatable;
     public float m_flyAltitudeMin = 3f, m_flyAltitudeMax = 10f, m_flyAbsMinAltitude = 32f, m_moveMinAngle = 10f;
@@ -83,7 +82,6 @@ public partial class BaseAI : MonoBehaviour
     public bool IsAlerted() => m_alerted;
     public void SetAlerted(bool alert) => m_alerted = alert;
     public void Alert() => SetAlerted(true);
-    public bool IsAggravated() => m_aggravated;
     public void SetAggravated(bool aggro, AggravatedReason reason) => m_aggravated = aggro;
     public static void AggravateAllInArea(Vector3 point, float radius, AggravatedReason reason)
     {
@@ -92,7 +90,6 @@ public partial class BaseAI : MonoBehaviour
     }
     public bool IsSleeping() => false;
     public void Wakeup() { }
-    public Character GetCharacter() => m_character;
     public virtual bool IsEnemy(Character other) => IsEnemy(m_character, other);
     public static bool IsEnemy(Character a, Character b)
     {
@@ -104,8 +101,6 @@ public partial class BaseAI : MonoBehaviour
         if (a.GetFaction() == Character.Faction.AnimalsVeg || b.GetFaction() == Character.Faction.AnimalsVeg) return false;
         return aFriendly != bFriendly || !aFriendly;
     }
-    public virtual bool IsTakingOff() => false;
-    public bool HaveTarget() => false;
     public virtual Character GetTargetCreature() => null;
     public static Character FindClosestEnemy(Character me, Vector3 point, float maxDistance) =>
         Character.GetAllCharacters().Where(c => IsEnemy(me, c) && Vector3.Distance(c.transform.position, point) < maxDistance)
@@ -114,10 +109,9 @@ public partial class BaseAI : MonoBehaviour
 
 public class MonsterAI : BaseAI
 {
-    public float m_alertRange = 9999f, m_fallAsleepDistance = 75f, m_maxChaseDistance, m_minAttackInterval, m_circleTargetInterval;
+    public float m_fallAsleepDistance = 75f;
     public bool m_enableHuntPlayer, m_attackPlayerObjects = true, m_sleeping;
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    public float m_consumeRange = 2f, m_consumeSearchRange = 5f, m_consumeSearchInterval = 10f;
     public Character m_targetCreature;
     public StaticTarget m_targetStatic;
     protected GameObject m_follow;
@@ -131,20 +125,17 @@ public class MonsterAI : BaseAI
     public void SetFollowTarget(GameObject go) => m_follow = go;
     public GameObject GetFollowTarget() => m_follow;
     public override Character GetTargetCreature() => m_targetCreature;
-    public StaticTarget GetStaticTarget() => m_targetStatic;
     public void SetTarget(Character attacker) => m_targetCreature = attacker;
     public void SetHuntPlayer(bool hunt) => m_enableHuntPlayer = hunt;
-    public bool IsHuntPlayer() => m_enableHuntPlayer;
 }
 
 public class AnimalAI : BaseAI { }
 
 public class Tameable : MonoBehaviour, Interactable, Hoverable
 {
-    public float m_fedDuration = 30f, m_tamingTime = 1800f;
+    public float m_fedDuration = 30f;
     public bool m_startsTamed, m_commandable;
     public EffectList m_tamedEffect = new EffectList(), m_sootheEffect = new EffectList(), m_petEffect = new EffectList();
-    public ItemDrop m_saddleItem;
     public Character m_character;
     public MonsterAI m_monsterAI;
     public ZNetView m_nview;
@@ -185,6 +176,4 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         m_nview?.GetZDO()?.Set(ZDOVars.s_follow, p != null ? p.GetPlayerName() : "");
     }
 
-    public bool IsHungry() => false;
-    public void Tame() => m_character?.SetTamed(true);
 }

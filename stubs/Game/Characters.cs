@@ -39,17 +39,12 @@ public class HitData
     public Vector3 m_point;
     public Vector3 m_dir;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
     public float m_staggerMultiplier = 1f;
     public bool m_ranged;
-    public bool m_blockable = true;
-    public bool m_dodgeable = true;
     public int m_toolTier;
     public HitType m_hitType;
     public Skills.SkillType m_skill;
-    public float m_skillRaiseAmount = 1f;
     public ZDOID m_attacker;
-    public string m_statusEffect = "";
 
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public Character GetAttacker()
@@ -83,14 +78,11 @@ public partial class StatusEffect : ScriptableObject
     public float m_time;
     public Character m_character;
     public int NameHash() => name.GetStableHashCode();
-    public float GetRemaningTime() => m_ttl - m_time;
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 }
 
 public class SE_Stats : StatusEffect
 {
-    public float m_healthRegenMultiplier = 1f;
-    public float m_staminaRegenMultiplier = 1f;
 }
 
 public partial class SEMan
@@ -124,7 +116,6 @@ public partial class SEMan
         StatusEffect se = ObjectDB.instance?.GetStatusEffect(nameHash);
         return se != null ? AddStatusEffect(se, resetTime) : null;
     }
-    public bool RemoveStatusEffect(int nameHash, bool quiet = false) => _effects.RemoveAll(e => e.NameHash() == nameHash) > 0;
     internal void Update(float dt) { foreach (StatusEffect e in _effects) e.m_time += dt; _effects.RemoveAll(e => e.IsDone()); }
 }
 
@@ -135,7 +126,6 @@ public class EffectList
     public EffectData[] m_effectPrefabs = new EffectData[0];
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID source = default) =>
         m_effectPrefabs.Where(e => e.m_enabled && e.m_prefab != null).Select(e => UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot)).ToArray();
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
 }
 
 public partial class Character : MonoBehaviour, Hoverable
@@ -147,15 +137,11 @@ public partial class Character : MonoBehaviour, Hoverable
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public bool m_dontHideBossHud;
-    public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
     public bool m_flying;
     public float m_health = 10f;
-    public float m_walkSpeed = 1.6f, m_speed = 4f, m_runSpeed = 7f, m_crouchSpeed = 2f, m_swimSpeed = 2f, m_flyFastSpeed = 12f, m_flySlowSpeed = 5f;
-    public float m_turnSpeed = 300f, m_runTurnSpeed = 300f, m_acceleration = 1f, m_jumpForce = 10f;
-    public bool m_tolerateWater = true, m_tolerateFire, m_tolerateSmoke = true, m_tolerateTar;
-    public float m_staggerDamageFactor;
+    public float m_walkSpeed = 1.6f, m_speed = 4f, m_runSpeed = 7f, m_swimSpeed = 2f, m_flyFastSpeed = 12f, m_flySlowSpeed = 5f;
+    public float m_acceleration = 1f, m_jumpForce = 10f;
     public HitData.DamageModifiers m_damageModifiers;
     public EffectList m_hitEffects = new EffectList(), m_critHitEffects = new EffectList(), m_backstabHitEffects = new EffectList(), m_deathEffects = new EffectList();
     public Transform m_eye;
@@ -226,7 +212,6 @@ public partial class Character : MonoBehaviour, Hoverable
     public BaseAI GetBaseAI() => m_baseAI != null ? m_baseAI : m_baseAI = GetComponent<BaseAI>();
     public SEMan GetSEMan() => m_seman ??= new SEMan(this);
     public Faction GetFaction() => m_faction;
-    public string GetGroup() => m_group;
     public int GetLevel() => m_level;
     public void SetLevel(int level)
     {
@@ -301,40 +286,32 @@ public partial class Character : MonoBehaviour, Hoverable
     public bool IsOnGround() => m_flying || transform.position.y <= Physics.GroundHeight + 0.05f;
     public bool IsFlying() => m_flying;
     public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0f;
-    public bool IsEncumbered() => false;
     public bool IsTeleporting() => m_teleporting;
     protected bool m_teleporting;
     public virtual bool InCutscene() => false;
     public virtual bool IsCrouching() => false;
     public float GetStealthFactor() => 1f;
-    public bool IsDebugFlying() => false;
     public Ship GetStandingOnShip() => null;
     public virtual bool IsAttached() => false;
-    public bool IsBlocking() => false;
     public bool InAttack() => false;
     public virtual bool StartAttack(Character target, bool secondaryAttack) => false;
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void SetRun(bool run) => m_run = run;
     public void SetWalk(bool walk) => m_walk = walk;
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) => m_lookDir = dir;
-    public Vector3 GetLookDir() => m_lookDir;
     public Vector3 GetMoveDir() => m_moveDir;
     public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : Vector3.zero;
     public void UpdateGroundContact(float dt) { }
     public void OnJump() { }
     public void Jump(bool force = false) => OnJump();
     public void TeleportTo(Vector3 pos, Quaternion rot) { transform.position = pos; transform.rotation = rot; }
-    public float GetWalkSpeed() => m_walkSpeed;
-    public float GetRunSpeed() => m_runSpeed;
 }
 
 public partial class Humanoid : Character
 {
-    public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem, m_hiddenRightItem, m_hiddenLeftItem;
+    public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem, m_hiddenRightItem;
     public GameObject[] m_defaultItems = new GameObject[0];
-    public GameObject[] m_randomWeapon = new GameObject[0];
     public ItemDrop.ItemData m_unarmedWeapon;
-    public Attack m_currentAttack;
     public VisEquipment m_visEquipment;
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
 
@@ -349,7 +326,6 @@ public partial class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && item.m_equipped;
@@ -414,7 +390,6 @@ public partial class Humanoid : Character
     public virtual bool IsTeleportable() => m_inventory.GetAllItems().All(i => i.m_shared.m_teleportable);
     public bool IsWeaponLoaded() => true;
     public void ResetLoadedWeapon() { }
-    public bool HaveEitr(float amount = 0f) => true;
 }
 
 public partial class Player : Humanoid
@@ -422,8 +397,6 @@ public partial class Player : Humanoid
     public static Player m_localPlayer;
     public static readonly List<Player> s_players = new List<Player>();
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-    public float m_maxCarryWeight = 300f;
-    public float m_autoPickupRange = 2f;
     private long _playerID;
     private string _playerName = "Player";
     private readonly HashSet<string> _uniques = new HashSet<string>();
@@ -474,20 +447,13 @@ public partial class Player : Humanoid
     public GameObject GetHoverObject() => m_hovering;
     public bool TakeInput() => !Console.IsVisible() && !InventoryGui.IsVisible() && !Menu.IsVisible();
     public bool HaveUniqueKey(string name) => _uniques.Contains(name);
-    public void AddUniqueKey(string name) => _uniques.Add(name);
-    public bool RemoveUniqueKey(string name) => _uniques.Remove(name);
     public void UnlockTrophy(string name) => m_trophies.Add(name);
-    public float GetMaxCarryWeight() => m_maxCarryWeight;
-    public float GetStamina() => m_stamina;
-    public float GetMaxStamina() => 100f;
     public override void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
     public Skills GetSkills() => GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) => GetSkills().RaiseSkill(skill, value);
     public override float GetSkillFactor(Skills.SkillType skill) => GetSkills().GetSkillFactor(skill);
-    public bool NoCostCheat() => false;
-    public bool InPlaceMode() => false;
     public bool IsSleeping() => false;
     public override bool InCutscene() => false;
     public bool InIntro() => false;

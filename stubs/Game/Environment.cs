@@ -17,9 +17,6 @@ public class EnvMan : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsNight() => Night;
-    public static bool IsDay() => !Night;
     public static bool IsDaylight() => !Night;
     public static bool IsWet() => Wet;
-    public static bool IsCold() => false;
-    public static bool IsFreezing() => false;
 }

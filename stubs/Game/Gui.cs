@@ -41,8 +41,6 @@ public class Localization
     }
 
     public string GetSelectedLanguage() => _language;
-    public void SetLanguage(string language) { _language = language; Refresh(); }
-    public List<string> GetLanguages() => new List<string> { "English", "Polish" };
     public void AddWord(string key, string value) => _words[key.TrimStart('$')] = value;
 
     /// <summary>Takes the translations that Jotunn's localizations hold for the selected language.</summary>
@@ -65,7 +63,6 @@ public class MessageHud : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showAmountOne = false) =>
         GameOutput.Show(type.ToString(), amount > 1 ? text + " x" + amount : text);
-    public void MessageAll(MessageType type, string text) => ShowMessage(type, text);
 }
 
 public class Terminal : MonoBehaviour
@@ -127,8 +124,6 @@ public static class ZInput
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
-    public static bool GetButton(string name) => false;
-    public static bool GetButtonDown(string name) => name == "Use" ? Input.GetKeyDown(KeyCode.E) : false;
     public static bool IsGamepadActive() => false;
     public static bool IsNonClassicFunctionality() => false;
 }
@@ -164,7 +159,6 @@ public class Hud : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool InRadial() => false;
-    public static bool IsPieceSelectionVisible() => false;
 }
 
 public class EnemyHud : MonoBehaviour
@@ -188,9 +182,8 @@ public class EnemyHud : MonoBehaviour
 
 public class GuiBar : MonoBehaviour
 {
-    public float m_value, m_maxValue = 1f;
+    public float m_value;
     public void SetValue(float v) => m_value = v;
-    public void SetMaxValue(float v) => m_maxValue = v;
     public void SetColor(Color c) { }
 }
 
@@ -222,8 +215,6 @@ public class Minimap : MonoBehaviour
         public bool m_checked;
         public long m_ownerID;
         public string m_author = "";
-        public bool m_doubleSize;
-        public bool m_animate;
     }
     public static Minimap instance;
     public GameObject m_smallRoot;

@@ -35,19 +35,18 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public bool m_canBeReparied = true;
-            public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen;
-            public float m_blockPower, m_timedBlockBonus = 1.5f, m_armor;
+            public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime;
+            public float m_blockPower, m_timedBlockBonus = 1.5f;
             public string m_ammoType = "";
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public AnimationState m_animationState;
             public AiTarget m_aiTargetType;
-            public float m_aiAttackRange = 2f, m_aiAttackRangeMin, m_aiAttackInterval = 2f;
-            public bool m_aiWhenFlying = true, m_aiWhenWalking = true, m_aiWhenSwiming = true;
+            public float m_aiAttackRange = 2f;
+            public bool m_aiWhenSwiming = true;
             public HitData.DamageTypes m_damages;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public StatusEffect m_equipStatusEffect;
-            public StatusEffect m_consumeStatusEffect;
             public PieceTable m_buildPieces;
             public Sprite[] m_icons = new Sprite[0];
             public int m_toolTier;
@@ -66,7 +65,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
-        public float m_lastAttackTime;
 
         public ItemData Clone()
         {
@@ -85,7 +83,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             t == ItemType.Shoulder || t == ItemType.Ammo || t == ItemType.Torch || t == ItemType.Utility || t == ItemType.Trinket;
         public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.Bow ||
             m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft || m_shared.m_itemType == ItemType.Torch;
-        public bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
         public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public HitData.DamageTypes GetDamage() => m_shared.m_damages;
@@ -94,7 +91,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ZNetView m_nview;
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
@@ -109,10 +105,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     private void OnDestroy() => s_instances.Remove(this);
 
-    public static List<ItemDrop> GetInstances() => s_instances.Where(i => i != null).ToList();
     public bool CanPickup(bool autoPickupDelay = true) => true;
     public void OnPlayerDrop() { }
-    public bool IsPiece() => GetComponent<Piece>() != null;
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize); Save(); }
     public void Save() { ZDO z = m_nview != null ? m_nview.GetZDO() : null; if (z != null) SaveToZDO(m_itemData, z); }
     public bool RemoveOne()

@@ -50,7 +50,6 @@ public class ZDO
     public ZDOID m_uid;
     public ObjectType Type;
     public bool Persistent = true;
-    public bool Distant;
     public uint DataRevision;
     public uint OwnerRevision;
     private long _owner;
@@ -71,8 +70,6 @@ public class ZDO
     public void SetOwnerInternal(long uid) { _owner = uid; OwnerRevision++; }
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
     public bool HasOwner() => _owner != 0L;
-    public void SetLocal() => SetOwner(ZDOMan.GetSessionID());
-    public Vector2i GetSector() => ZoneSystem.GetZone(_position);
 
     private void Put(int hash, object value) { _values[hash] = value; DataRevision++; }
     private T Read<T>(int hash, T def) => _values.TryGetValue(hash, out object v) && v is T t ? t : def;
@@ -116,11 +113,6 @@ public class ZDO
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
     public ZDOID GetZDOID(int hash) => new ZDOID(Read(hash, 0L), (uint)Read(hash + 1, 0L));
     public ZDOID GetZDOID(KeyValuePair<int, int> hashPair) => GetZDOID(hashPair.Key);
-    public bool RemoveInt(int hash) => _values.Remove(hash);
-    public bool RemoveLong(int hash) => _values.Remove(hash);
-    public bool RemoveFloat(int hash) => _values.Remove(hash);
-    public bool RemoveVec3(int hash) => _values.Remove(hash);
-    public bool RemoveZDOID(int hash) => _values.Remove(hash) | _values.Remove(hash + 1);
 
     public void Serialize(ZPackage pkg)
     {
@@ -214,8 +206,6 @@ public class ZPackage
     public byte[] GetArray() { _writer.Flush(); return _stream.ToArray(); }
     public string GetBase64() => Convert.ToBase64String(GetArray());
     public int Size() => (int)_stream.Length;
-    public int GetPos() => (int)_stream.Position;
-    public void SetPos(int pos) => _stream.Position = pos;
     public void Clear() { _stream.SetLength(0); _stream.Position = 0; }
 
     public void Write(int v) => _writer.Write(v);
@@ -237,14 +227,12 @@ public class ZPackage
     public int ReadInt() => _reader.ReadInt32();
     public uint ReadUInt() => _reader.ReadUInt32();
     public long ReadLong() => _reader.ReadInt64();
-    public ulong ReadULong() => _reader.ReadUInt64();
     public float ReadSingle() => _reader.ReadSingle();
     public double ReadDouble() => _reader.ReadDouble();
     public bool ReadBool() => _reader.ReadBoolean();
     public byte ReadByte() => _reader.ReadByte();
     public string ReadString() => _reader.ReadString();
     public byte[] ReadByteArray() => _reader.ReadBytes(_reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
     public Vector2i ReadVector2i() => new Vector2i(ReadInt(), ReadInt());
     public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
@@ -257,7 +245,6 @@ public class ZNetView : MonoBehaviour
     public bool m_persistent = true;
     public bool m_distant;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     internal ZDO m_zdo;
     private readonly Dictionary<int, Delegate> _rpcs = new Dictionary<int, Delegate>();
     public static bool m_forceDisableInit;
@@ -287,7 +274,6 @@ public class ZNetView : MonoBehaviour
     public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     public void ClaimOwnership() => m_zdo?.SetOwner(ZDOMan.GetSessionID());
     public void Destroy() { ZDOMan.instance?.DestroyZDO(m_zdo); UnityEngine.Object.Destroy(gameObject); }
-    public void SetPersistent(bool persistent) { m_persistent = persistent; if (m_zdo != null) m_zdo.Persistent = persistent; }
 
     public void Register(string name, Action<long> f) => _rpcs[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => _rpcs[name.GetStableHashCode()] = f;
@@ -358,7 +344,6 @@ public class ZNetPeer
 {
     public long m_uid;
     public string m_playerName = "";
-    public Vector3 m_refPos;
     public ZRpc m_rpc = new ZRpc();
     public ZDOID m_characterID;
     public bool IsReady() => true;

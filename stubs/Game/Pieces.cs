@@ -19,7 +19,6 @@ public partial class Piece : StaticTarget
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public bool m_recover = true;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
@@ -34,7 +33,6 @@ public partial class Piece : StaticTarget
     public EffectList m_placeEffect = new EffectList();
     public bool m_canBeRemoved = true;
     public bool m_enabled = true;
-    public UsageTagFlags m_usageTags;
     private ZNetView _nview;
 
     private void Awake()
@@ -47,11 +45,9 @@ public partial class Piece : StaticTarget
 
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces) =>
         pieces.AddRange(s_allPieces.Where(x => x != null && Vector3.Distance(x.transform.position, p) < radius));
-    public static List<Piece> GetAllPieces() => s_allPieces.Where(x => x != null).ToList();
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
     public long GetCreator() => _nview != null && _nview.GetZDO() != null ? _nview.GetZDO().GetLong(ZDOVars.s_creator) : 0L;
     public void SetCreator(long uid) => _nview?.GetZDO()?.Set(ZDOVars.s_creator, uid);
-    public bool IsCreator() => Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
 }
 
 public partial class PieceTable : MonoBehaviour
@@ -64,11 +60,8 @@ public partial class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
@@ -78,15 +71,12 @@ public partial class Attack
     public AttackType m_attackType;
     public string m_attackAnimation = "";
     public float m_attackStamina = 20f;
-    public float m_attackEitr;
-    public float m_attackHealth;
     public bool m_requiresReload;
     public bool m_consumeItem;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
     public float m_attackRange = 1.5f;
     public Humanoid m_character;
-    public ItemDrop.ItemData m_weapon;
     private void GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir)
     {
         spawnPoint = m_character != null ? m_character.GetEyePoint() : Vector3.zero;
@@ -101,7 +91,6 @@ public class DropTable
     public List<DropData> m_drops = new List<DropData>();
     public int m_dropMin = 1, m_dropMax = 1;
     public float m_dropChance = 1f;
-    public bool m_oneOfEach;
     public bool IsEmpty() => m_drops.Count == 0;
     /// <summary>The drops as items: each drawn prefab with its stack.</summary>
     public List<ItemDrop.ItemData> GetDropListItems() =>
@@ -133,8 +122,8 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f, m_rangeBuild = 10f, m_useDistance = 2f;
-    public bool m_craftRequireRoof = true, m_craftRequireFire = true, m_showBasicRecipies;
+    public float m_rangeBuild = 10f, m_useDistance = 2f;
+    public bool m_craftRequireRoof = true, m_craftRequireFire = true;
     public Transform m_roofCheckPoint;
     public EffectList m_craftItemEffects = new EffectList(), m_craftItemDoneEffects = new EffectList(), m_repairItemDoneEffects = new EffectList();
     private void Awake() { s_allStations.Add(this); if (m_roofCheckPoint == null) m_roofCheckPoint = transform; }
@@ -144,7 +133,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public static CraftingStation GetCraftingStation(Vector3 point) =>
         s_allStations.Where(s => s != null && Vector3.Distance(s.transform.position, point) < s.m_useDistance + 2f).FirstOrDefault();
     public int GetLevel(bool checkExtensions = true) => 1;
-    public bool InUseDistance(Humanoid human) => Vector3.Distance(human.transform.position, transform.position) < m_useDistance + 2f;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Use");
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -291,8 +279,6 @@ public class InventoryElement : MonoBehaviour
     public Vector2i m_gridPos;
     public UnityEngine.UI.Image m_icon;
     public UnityEngine.UI.Text m_amount;
-    public GameObject m_selected;
-    public UITooltip m_tooltip;
     public Vector2i Position => m_gridPos;
     public void Initialize(int x, int y) { m_gridPos = new Vector2i(x, y); }
 }
@@ -456,5 +442,4 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), p, null);
     }
 
-    public bool IsContainerOpen() => m_currentContainer != null;
 }

@@ -104,6 +104,5 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetFloat(string name, float value) => _values[name] = value;
     public void SetFloat(int hash, float value) => _values[hash.ToString()] = value;
     public void SetTrigger(string name) => _values[name] = true;
-    public void SetInt(string name, int value) => _values[name] = value;
     public bool GetBool(string name) => _values.TryGetValue(name, out object v) && v is bool b && b;
 }

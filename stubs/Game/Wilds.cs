@@ -157,7 +157,6 @@ public partial class Player
     /// <summary>Under a roof: inside a dungeon or building interior in this world.</summary>
     public bool InShelter() => InInterior();
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-    public void AddKnownRecipe(Recipe recipe) => m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
 }
 
 public partial class SEMan
@@ -264,7 +263,6 @@ public partial class ZoneSystem
 /// <summary>Lifts a character touching it onto the ledge.</summary>
 public partial class AutoJumpLedge
 {
-    public float m_upForce = 10f;
     public void OnTriggerStay(Collider collider)
     {
         Character c = collider != null ? collider.GetComponent<Character>() : null;

@@ -40,7 +40,6 @@ public static class ZDOVars
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_ownerName = "ownerName".GetStableHashCode();
     public static readonly int s_owner = "owner".GetStableHashCode();
-    public static readonly int s_tamedName = "TamedName".GetStableHashCode();
     public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
@@ -48,13 +47,7 @@ public static class ZDOVars
     public static readonly int s_variant = "variant".GetStableHashCode();
     public static readonly int s_crafterID = "crafterID".GetStableHashCode();
     public static readonly int s_crafterName = "crafterName".GetStableHashCode();
-    public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_pickedUp = "picked".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
-    public static readonly int s_pickedTime = "picked_time".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
-    public static readonly int s_dataCount = "dataCount".GetStableHashCode();
-    public static readonly int s_seed = "seed".GetStableHashCode();
 }
 
 public static class Utils
@@ -67,8 +60,6 @@ public static class Utils
         return (i >= 0 ? name.Substring(0, i) : name).Trim();
     }
     public static float DistanceXZ(Vector3 a, Vector3 b) { float dx = a.x - b.x, dz = a.z - b.z; return Mathf.Sqrt(dx * dx + dz * dz); }
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
-    public static Vector3 DirectionXZ(Vector3 v) { v.y = 0f; return v.normalized; }
 }
 
 public partial class ZNet : MonoBehaviour
@@ -76,7 +67,6 @@ public partial class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
-        public string m_host;
         public ZDOID m_characterID;
         public bool m_publicPosition;
         public Vector3 m_position;
@@ -107,15 +97,12 @@ public partial class ZNet : MonoBehaviour
 
     public bool IsServer() => true;
     public bool IsDedicated() => Dedicated;
-    public static bool IsSinglePlayer => true;
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(_time + 3600);
     public double GetTimeSeconds() => _time + 3600;
-    public long GetUID() => ZDOMan.GetSessionID();
     public List<ZNetPeer> GetPeers() => _peers;
     public ZNetPeer GetPeer(long uid) => _peers.FirstOrDefault(p => p.m_uid == uid);
     public long GetServerPeerID() => ZDOMan.GetSessionID();
     public Vector3 GetReferencePosition() => Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
-    public bool IsAdmin(string hostName) => false;
 
     public List<PlayerInfo> GetPlayerList() =>
         Player.GetAllPlayers().Select(p => new PlayerInfo
@@ -135,7 +122,6 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     internal readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> _instances = new Dictionary<ZDO, ZNetView>();
 
@@ -158,13 +144,11 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject p) && p != null ? p : null;
-    public int GetPrefabHash(GameObject prefab) => prefab.name.GetStableHashCode();
 
     internal void AddInstance(ZDO zdo, ZNetView view) => _instances[zdo] = view;
     internal void RemoveInstance(ZDO zdo) => _instances.Remove(zdo);
     public ZNetView FindInstance(ZDO zdo) => zdo != null && _instances.TryGetValue(zdo, out ZNetView v) && v != null ? v : null;
     public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance?.GetZDO(id))?.gameObject;
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
     public bool IsAreaReady(Vector3 point) => true;
     public static bool InActiveArea(Vector2i zone, Vector3 refPoint) => true;
     public static bool InActiveArea(Vector3 point, Vector3 refPoint) => true;
@@ -222,7 +206,6 @@ public partial class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
     public void SetGlobalKey(string name) => _globalKeys.Add(name.ToLowerInvariant());
     public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
-    public void RemoveGlobalKey(string name) => _globalKeys.Remove(name.ToLowerInvariant());
     public float GetGroundHeight(Vector3 p) => Physics.GroundHeight;
     public bool GetGroundHeight(Vector3 p, out float height) { height = Physics.GroundHeight; return true; }
     public bool IsBlocked(Vector3 p) => false;
@@ -234,8 +217,6 @@ public partial class Game : MonoBehaviour
     public static int m_worldLevel;
     public static float m_durabilityRate = 1f;
     public static float m_moveStaminaRate = 1f;
-    public static float m_playerDamageRate = 1f;
-    public static float m_enemyDamageRate = 1f;
     private readonly PlayerProfile _profile = new PlayerProfile();
 
     private void Awake() => instance = this;

@@ -75,9 +75,6 @@ namespace Jotunn.Entities
     {
         public abstract string Name { get; }
         public abstract string Help { get; }
-        public virtual bool IsCheat => false;
-        public virtual bool IsNetwork => false;
-        public virtual bool OnlyServer => false;
         public abstract void Run(string[] args);
         public virtual List<string> CommandOptionList() => new List<string>();
     }

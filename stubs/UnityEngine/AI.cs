@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         public bool isDone { get; internal set; } = true;
         public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation = true;
     }
 }
 
@@ -21,8 +20,7 @@ namespace UnityEngine.AI
 
     public struct NavMeshBuildSettings
     {
-        public int agentTypeID;
-        public float agentRadius, agentHeight, agentSlope, agentClimb;
+        public float agentClimb;
     }
 
     public struct NavMeshBuildSource
@@ -90,12 +88,10 @@ namespace UnityEngine.AI
     {
         public Vector3[] corners { get; internal set; } = new Vector3[0];
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public void ClearCorners() { corners = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
     }
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
 
         /// <summary>The point on the ground below or above the given one, if that is within maxDistance.</summary>
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)

@@ -48,7 +48,6 @@ namespace UnityEngine
             return bundle;
         }
 
-        public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? LoadFromMemory(File.ReadAllBytes(path)) : null;
         public static AssetBundle LoadFromStream(Stream stream)
         {
             using MemoryStream copy = new MemoryStream();
@@ -56,8 +55,6 @@ namespace UnityEngine
             return LoadFromMemory(copy.ToArray());
         }
 
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_loaded.ToArray();
-        public string[] GetAllAssetNames() => m_assets.Keys.ToArray();
         public bool Contains(string name) => Find(name) != null;
         public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
@@ -162,9 +159,7 @@ namespace UnityEngine
             return true;
         }
 
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = color; }
-        public Color[] GetPixels() => (Color[])m_pixels.Clone();
         public void SetPixels(Color[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
         public void Apply() { }
     }
@@ -224,7 +219,6 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly Dictionary<int, Color> m_colors = new Dictionary<int, Color>();
-        public bool isEmpty => m_colors.Count == 0;
         public void Clear() => m_colors.Clear();
         public void SetColor(int nameID, Color value) => m_colors[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
@@ -439,7 +433,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name => "main";
-        public bool isLoaded => true;
         public bool IsValid() => true;
     }
 }

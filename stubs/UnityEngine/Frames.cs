@@ -99,18 +99,15 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, deltaTime = 0.05f, unscaledTime, realtimeSinceStartup, timeScale = 1f, fixedTime;
+        public static float time, deltaTime = 0.05f, unscaledTime, realtimeSinceStartup;
         public static int frameCount;
         public static float fixedDeltaTime => deltaTime;
-        public static float unscaledDeltaTime => deltaTime;
-        public static double timeAsDouble => time;
     }
 
     public static class Application
     {
         public static bool isBatchMode;
         public static bool isPlaying = true;
-        public static string persistentDataPath = System.IO.Path.GetTempPath();
     }
 
     public static class Debug
@@ -121,7 +118,5 @@ namespace UnityEngine
         public static void LogWarning(object message) => Sink("[Warning] " + message);
         public static void LogError(object message) => Sink("[Error] " + message);
         public static void LogException(Exception e) => Sink("[Exception] " + e);
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float t = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c, float t = 0f) { }
     }
 }

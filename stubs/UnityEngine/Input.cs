@@ -44,8 +44,6 @@ namespace UnityEngine
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static bool anyKey => s_held.Count > 0;
         public static bool anyKeyDown => s_down.Count > 0;
-        public static float GetAxis(string axis) => 0f;
     }
 }

@@ -8,7 +8,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52, HideInHierarchy = 1 }
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
@@ -19,7 +18,6 @@ namespace UnityEngine
         private readonly int _id = ++s_nextId;
         internal bool m_destroyed;
         private string _name = "";
-        public HideFlags hideFlags;
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
         public int GetInstanceID() => _id;
@@ -399,7 +397,6 @@ namespace UnityEngine
         internal List<(string method, float at, float repeat)> m_invokes = new List<(string, float, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
 
-        public bool useGUILayout = true;
 
         internal void ResetForClone()
         {
@@ -454,7 +451,6 @@ namespace UnityEngine
         public void StopAllCoroutines() { foreach (Coroutine c in m_coroutines.ToList()) StopCoroutine(c); }
 
         public void Invoke(string methodName, float time) => m_invokes.Add((methodName, Time.time + time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes.Add((methodName, Time.time + time, repeatRate));
         public void CancelInvoke() => m_invokes.Clear();
         public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.method == methodName);
         public bool IsInvoking(string methodName) => m_invokes.Any(i => i.method == methodName);

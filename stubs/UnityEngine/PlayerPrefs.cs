@@ -8,7 +8,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, object> s_values = new Dictionary<string, object>();
         public static void SetFloat(string key, float value) => s_values[key] = value;
         public static float GetFloat(string key, float defaultValue = 0f) => s_values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
-        public static bool HasKey(string key) => s_values.ContainsKey(key);
         public static void Save() { }
     }
 }

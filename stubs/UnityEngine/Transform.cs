@@ -44,7 +44,6 @@ namespace UnityEngine
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
@@ -52,8 +51,6 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 s = lossyScale;
@@ -62,8 +59,6 @@ namespace UnityEngine
         }
         public void LookAt(Vector3 target) { Vector3 d = target - position; if (d.sqrMagnitude > 0f) rotation = Quaternion.LookRotation(d); }
         public void LookAt(Transform target) => LookAt(target.position);
-        public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-        public void Translate(Vector3 d) => position += d;
 
         public Transform Find(string n)
         {
@@ -77,9 +72,6 @@ namespace UnityEngine
         }
 
         public void SetAsFirstSibling() { if (_parent != null) { _parent.m_children.Remove(this); _parent.m_children.Insert(0, this); } }
-        public void SetAsLastSibling() { if (_parent != null) { _parent.m_children.Remove(this); _parent.m_children.Add(this); } }
-        public void SetSiblingIndex(int i) { if (_parent != null) { _parent.m_children.Remove(this); _parent.m_children.Insert(Mathf.Clamp(i, 0, _parent.m_children.Count), this); } }
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent.m_children.IndexOf(this);
         public bool IsChildOf(Transform p) { for (Transform t = this; t != null; t = t._parent) if (t == p) return true; return false; }
     }
 
@@ -87,8 +79,6 @@ namespace UnityEngine
     {
         public Vector2 anchorMin, anchorMax, pivot = new Vector2(0.5f, 0.5f), anchoredPosition, sizeDelta, offsetMin, offsetMax;
         public Rect rect => new Rect(0, 0, sizeDelta.x, sizeDelta.y);
-        public enum Axis { Horizontal, Vertical }
-        public void SetSizeWithCurrentAnchors(Axis axis, float size) { if (axis == Axis.Horizontal) sizeDelta.x = size; else sizeDelta.y = size; }
         internal void CopyTo(RectTransform r) { r.anchorMin = anchorMin; r.anchorMax = anchorMax; r.pivot = pivot; r.anchoredPosition = anchoredPosition; r.sizeDelta = sizeDelta; r.offsetMin = offsetMin; r.offsetMax = offsetMax; }
     }
 }
