@@ -82,6 +82,8 @@ namespace Companions.Tests
             using TestWorld w = new TestWorld("console pet adopt boar", "console pet level 12", "wait 1", "key LeftControl+U", "click COMPANION");
             Assert.Contains("Name saved.", w.Do("field 1", "type Snout", "click Rename", "screen"));
             Assert.Equal("Snout", Pet.PetName);
+            w.Do("field 1", "type ", "click Rename");
+            Assert.Equal("Boar", Pet.PetName);
             Assert.Contains("You have none of its favorite food.", w.Do("click Feed favorite food", "screen"));
             w.Do("click Stay");
             Assert.Equal(Mode.Stay, Pet.Mode);
