@@ -248,5 +248,46 @@ namespace Companions.Tests
             Assert.Contains("Wolf is now your companion.", w.Do("click Make active", "screen"));
             Assert.Equal("wolf", Manager.Roster.Active);
         }
+        [Fact]
+        public void WorkTalentsFillTheBagsAndEmptyThemIntoAChest()
+        {
+            using TestWorld w = new TestWorld();
+            Plugin.SwapCooldownMinutes.Value = 0f;
+            w.Do("console pet adopt boar", "wait 1", "key U", "key U", "spawn Pickable_Mushroom 3 3", "wait 8");
+            Assert.Equal(1, Pet.Bag.GetInventory().CountItems("$item_mushroom"));
+            w.Do("give Wood 10", "give DeerHide 4", "give Resin 4", "build NC_Lair 4 -4");
+            for (int i = 0; i < 3; i++) Pet.Bag.GetInventory().AddItem("Stone", 50, 1, 0, 0L, "");
+            Learn("b_pantry");
+            w.Do("wait 8");
+            Assert.Equal(1, Lair.Nearest(new Vector3(4f, 0f, -4f), 1f).Chest.GetInventory().CountItems("$item_mushroom"));
+
+            w.Do("console pet adopt troll", "wait 1", "key U", "key U", "spawn Rock_3 5 0");
+            Learn("t_haul");
+            w.Do("wait 12");
+            Assert.Empty(Object.FindObjectsByType<MineRock>(FindObjectsSortMode.None));
+            Assert.True(Pet.Bag.GetInventory().CountItems("$item_stone") >= 2);
+        }
+
+        [Fact]
+        public void FightTalentsAnswerWhatHappensToTheOwner()
+        {
+            using TestWorld w = new TestWorld("console pet adopt wolf", "wait 1");
+            Character wolf = Pet.GetComponent<Character>();
+            Learn("w_lick");
+            wolf.SetHealth(wolf.GetMaxHealth() / 2f);
+            w.Do("wait 8");
+            Assert.True(wolf.GetHealth() > wolf.GetMaxHealth() / 2f);
+
+            Learn("w_rescue");
+            Learn("w_taunt");
+            w.Player.SetHealth(w.Player.GetMaxHealth() * 0.2f);
+            w.Do("spawn Greyling 30 0");
+            MonsterAI foe = Object.FindObjectsByType<MonsterAI>(FindObjectsSortMode.None).First(a => a.name.StartsWith("Greyling"));
+            foe.transform.position = w.Player.transform.position + Vector3.right * 3f;
+            foe.SetTarget(w.Player);
+            w.Do("wait 2");
+            Assert.True(Pet.BuffUntil > Time.time);
+            Assert.Equal(wolf, foe.GetTargetCreature());
+        }
     }
 }

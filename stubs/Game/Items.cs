@@ -104,6 +104,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 
     private void OnDestroy() => s_instances.Remove(this);
+    public static List<ItemDrop> GetInstances() => s_instances.FindAll(i => i != null);
 
     public bool CanPickup(bool autoPickupDelay = true) => true;
     public void OnPlayerDrop() { }
