@@ -179,8 +179,7 @@ namespace Companions
             }
             if (best == null) return false;
             if (!MoveTo(dt, best.transform.position, 1.5f, false)) return true;
-            foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(bag.GetAllItems()))
-                if (best.GetInventory().CanAddItem(it, -1) && best.GetInventory().AddItem(it.Clone())) bag.RemoveItem(it);
+            Manager.Transfer(bag, best.GetInventory());
             return true;
         }
 
@@ -253,10 +252,11 @@ namespace Companions
                 if (taunted) c.TauntTimer = c.Val("w_taunt");
             }
 
-            if (c.Rank("l_stomp") > 0 && now >= c.StompReady && foes.FindAll(e => Vector3.Distance(e.transform.position, transform.position) < 5f).Count >= 2)
+            List<Character> close = foes.FindAll(e => Vector3.Distance(e.transform.position, transform.position) < 5f);
+            if (c.Rank("l_stomp") > 0 && now >= c.StompReady && close.Count >= 2)
             {
                 c.StompReady = now + 20f;
-                foreach (Character e in foes.FindAll(e => Vector3.Distance(e.transform.position, transform.position) < 5f))
+                foreach (Character e in close)
                 {
                     HitData hit = new HitData();
                     hit.m_damage.m_blunt = c.Val("l_stomp") * Species.DamageMult(c.Level);
