@@ -91,7 +91,9 @@ namespace Example
                 case "map": foreach (Minimap.PinData p in Minimap.instance.m_pins) Print("[Map] " + p.m_name + " at " + p.m_pos.ToString("F0")); break;
                 case "config": EditConfig(rest); break;
                 case "hurt": HitData hit = new HitData(); hit.m_damage.m_damage = F(a[0]); Player.Damage(hit); Frames.Tick(); break;
-                case "teleport": Player.TeleportTo(new Vector3(F(a[0]), a.Length > 2 ? F(a[2]) : 0f, F(a[1])), Player.transform.rotation, true); Frames.Run(1f); break;
+                case "teleport": Teleport(new Vector3(F(a[0]), a.Length > 2 ? F(a[2]) : 0f, F(a[1]))); break;
+                case "attack": Attack(); break;
+                case "setting": Setting(rest); break;
                 default: Print("[Host] unknown action: " + verb); break;
             }
             return true;
@@ -133,7 +135,6 @@ namespace Example
             Frames.Tick();
         }
 
-        /// <summary>Uses what the player looks at ("use", "use alt"), or uses an item of the inventory on it ("use Raspberry").</summary>
         /// <summary>Clicks a button by its label, holding a key if one comes first ("LeftShift+Wood x5").</summary>
         private void Click(string label)
         {
@@ -154,18 +155,26 @@ namespace Example
             Frames.Tick();
         }
 
-        /// <summary>Edits a setting in the config files as a player would in a text editor: "[Section] Key = value" (the section may be left out).</summary>
+        /// <summary>Reads "[Section] Key = value"; the section may be left out.</summary>
+        private static (string section, string key, string value) SettingLine(string edit)
+        {
+            string section = edit.StartsWith("[") ? edit.Substring(1, edit.IndexOf(']') - 1) : null;
+            int from = section == null ? 0 : section.Length + 2;
+            return (section, edit.Substring(from, edit.IndexOf('=') - from).Trim(), edit.Substring(edit.IndexOf('=') + 1).Trim());
+        }
+
+        /// <summary>Edits a setting in the config files as a player would in a text editor.</summary>
         private void EditConfig(string edit)
         {
-            string section = edit.StartsWith("[") ? edit.Substring(0, edit.IndexOf(']') + 1) : null;
-            string key = edit.Substring(section?.Length ?? 0, edit.IndexOf('=') - (section?.Length ?? 0)).Trim();
+            var (name, key, value) = SettingLine(edit);
+            string section = name == null ? null : "[" + name + "]";
             foreach (string file in System.IO.Directory.GetFiles(Paths.ConfigPath, "*.cfg"))
             {
                 string[] lines = System.IO.File.ReadAllLines(file);
                 string at = null;
                 int i = Array.FindIndex(lines, l => (at = l.StartsWith("[") ? l.Trim() : at) != null && (section == null || at == section) && l.StartsWith(key + " ="));
                 if (i < 0) continue;
-                lines[i] = key + " = " + edit.Substring(edit.IndexOf('=') + 1).Trim();
+                lines[i] = key + " = " + value;
                 System.IO.File.WriteAllLines(file, lines);
                 System.Threading.Thread.Sleep(500);
                 Frames.Run(1f);
@@ -174,6 +183,37 @@ namespace Example
             Print("[Host] no setting " + edit);
         }
 
+        /// <summary>Sets a setting as the game's in-game mod settings menu does; BepInEx saves the file.</summary>
+        private void Setting(string edit)
+        {
+            var (section, key, value) = SettingLine(edit);
+            BepInEx.Configuration.ConfigEntryBase entry = Plugins.SelectMany(p => p.Config.Keys.Select(d => p.Config[d]))
+                .FirstOrDefault(e => (section == null || e.Definition.Section == section) && e.Definition.Key == key);
+            if (entry == null) Print("[Host] no setting " + edit);
+            else entry.SetSerializedValue(value);
+            Frames.Tick();
+        }
+
+        /// <summary>Travels as through a portal, which refuses a player who isn't teleportable; a dungeon entrance (above 4000) doesn't ask.</summary>
+        private void Teleport(Vector3 to)
+        {
+            if (to.y <= 4000f && !Player.IsTeleportable()) Player.Message(MessageHud.MessageType.Center, "$msg_noteleport");
+            else Player.TeleportTo(to, Player.transform.rotation, true);
+            Frames.Run(1f);
+        }
+
+        /// <summary>Strikes the creature the player looks at.</summary>
+        private void Attack()
+        {
+            Character target = Player.GetHoverObject() != null ? Player.GetHoverObject().GetComponent<Character>() : null;
+            if (target == null) { Print("[Host] nothing to hit"); return; }
+            float before = target.GetHealth();
+            Player.MeleeHit(target);
+            Print("[Host] hit " + target.GetHoverName() + ": health " + before.ToString("0.#", CultureInfo.InvariantCulture) + " -> " + target.GetHealth().ToString("0.#", CultureInfo.InvariantCulture));
+            Frames.Tick();
+        }
+
+        /// <summary>Uses what the player looks at ("use", "use alt"), or uses an item of the inventory on it ("use Raspberry").</summary>
         private void Use(string what)
         {
             GameObject go = Player.GetHoverObject();

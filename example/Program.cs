@@ -18,6 +18,7 @@ namespace Example
                 if (!host.Do(line)) break;
             }
             host.Stop();
+            if (Directory.Exists(BepInEx.Paths.BepInExRootPath)) Directory.Delete(BepInEx.Paths.BepInExRootPath, true);
             return 0;
         }
     }

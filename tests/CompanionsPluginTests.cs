@@ -77,14 +77,12 @@ namespace Companions.Tests
         }
 
         [Fact]
-        public void StrayCompanionIsSentAwayWhenThePlayerSpawns()
+        public void CompanionIsSentAwayWhenThePlayerRespawnsWithoutTheCharm()
         {
-            using TestWorld w = Fresh("spawn RDC_companion_02 5 5");
-            ZNetView stray = ZNetScene.instance.FindInstance(ZDOMan.instance.All.First(z => z.GetPrefab() == "RDC_companion_02".GetStableHashCode()));
-            stray.GetZDO().Set(CompanionsState.OwnerKey, w.Player.GetPlayerID());
-            w.Player.OnSpawned(false);
-            w.Do("wait 3");
-            Assert.True(stray == null);
+            using TestWorld w = Summoned("hurt 1000", "wait 2");
+            Assert.Single(Companions(w));
+            w.Do("wait 12");
+            Assert.Empty(Companions(w));
         }
 
         [Fact]

@@ -154,15 +154,20 @@ namespace Companions.Tests
         }
 
         [Fact]
+        public void ComesBackAfterItsOwnerDied()
+        {
+            using TestWorld w = new TestWorld("console pet adopt wolf", "wait 3", "hurt 1000", "wait 15");
+            Assert.Contains("You're back!", w.All);
+            Assert.Contains("spawned True", w.Do("console pet info"));
+        }
+
+        [Fact]
         public void CompanionsNeitherHurtNorAreHurtByFriends()
         {
             using TestWorld w = new TestWorld("console pet adopt wolf", "wait 1");
             Character wolf = Pet.GetComponent<Character>();
             float hp = wolf.GetHealth();
-            HitData hit = new HitData();
-            hit.m_damage.m_slash = 50f;
-            hit.SetAttacker(w.Player);
-            wolf.Damage(hit);
+            w.Do(System.FormattableString.Invariant($"look {wolf.transform.position.x} {wolf.transform.position.z}"), "attack");
             Assert.Equal(hp, wolf.GetHealth());
             Assert.False(BaseAI.IsEnemy(wolf, w.Player));
 
@@ -181,12 +186,12 @@ namespace Companions.Tests
             Assert.Contains("Boar", boar.GetHoverText());
             boar.SetLevel(3);
             Assert.Equal(1, boar.GetLevel());
-            Assert.True(w.Player.IsTeleportable());
-            Pet.Bag.GetInventory().AddItem("Iron", 1, 1, 0, 0L, "");
-            ObjectDB.instance.GetItemPrefab("Iron").GetComponent<ItemDrop>().m_itemData.m_shared.m_teleportable = false;
-            Pet.Bag.GetInventory().GetAllItems()[0].m_shared.m_teleportable = false;
-            Assert.False(w.Player.IsTeleportable());
-            Assert.Contains("can't pass through a portal", w.All);
+            Pet.Bag.GetInventory().AddItem("Copper", 1, 1, 0, 0L, "");
+            Assert.Contains("can't pass through a portal", w.Do("teleport 100 100"));
+            Assert.Equal(0f, w.Player.transform.position.x);
+            Pet.Bag.GetInventory().RemoveAll();
+            w.Do("teleport 100 100");
+            Assert.Equal(100f, w.Player.transform.position.x);
             w.Do("key LeftControl+U", "key Escape");
             Assert.False(global::Menu.IsVisible());
         }
@@ -196,9 +201,8 @@ namespace Companions.Tests
         {
             using TestWorld w = new TestWorld("console pet adopt boar", "wait 1");
             Assert.Contains("Right behind you.", w.Do("key U", "wait 2", "key U", "wait 2", "key U"));
-            Plugin.Language.Value = CompanionLanguage.Polish;
-            Assert.Contains("Poczekam tutaj.", w.Do("wait 2", "key U"));
-            Plugin.Language.Value = CompanionLanguage.English;
+            Assert.Contains("Poczekam tutaj.", w.Do("setting Language = Polish", "wait 2", "key U"));
+            w.Do("setting Language = English");
 
             PetData d = Manager.Active;
             d.Talents["b_dig"] = 1;

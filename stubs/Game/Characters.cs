@@ -513,11 +513,33 @@ public partial class Player : Humanoid
     {
         if (m_dead) return;
         m_dead = true;
+        CreateTombStone();
         m_onDeath?.Invoke();
         Message(MessageHud.MessageType.Center, "$msg_youdied");
+        if (this == m_localPlayer) Game.instance?.RequestRespawn(10f);
     }
 
-    /// <summary>Brings a dead player back (the host's respawn).</summary>
+    /// <summary>What the player carries, worn items too, goes into a grave where it fell.</summary>
+    private void CreateTombStone()
+    {
+        if (m_inventory.NrOfItems() == 0) return;
+        UnequipAllItems();
+        GameObject grave = Instantiate(ZNetScene.instance.GetPrefab("Player_tombstone"), GetCenterPoint(), transform.rotation);
+        grave.GetComponent<Container>().GetInventory().MoveAll(m_inventory);
+    }
+
+    /// <summary>A melee blow on the target with the current weapon, bare hands without one, as the game's attack lands it.</summary>
+    public void MeleeHit(Character target)
+    {
+        ItemDrop.ItemData weapon = m_rightItem ?? m_leftItem;
+        HitData hit = new HitData { m_point = target.GetCenterPoint(), m_dir = (target.transform.position - transform.position).normalized };
+        hit.m_damage = weapon != null ? weapon.GetDamage() : new HitData.DamageTypes { m_blunt = 2f };
+        hit.m_skill = weapon != null ? weapon.m_shared.m_skillType : Skills.SkillType.Unarmed;
+        hit.SetAttacker(this);
+        target.Damage(hit);
+    }
+
+    /// <summary>Brings a dead player back (the game's respawn).</summary>
     public void OnSpawned(bool spawnValkyrie)
     {
         m_dead = false;

@@ -28,6 +28,7 @@ public class Localization
         _words["msg_noroom"] = "Your inventory is full";
         _words["msg_added"] = "Added";
         _words["msg_youdied"] = "You died";
+        _words["msg_noteleport"] = "You can't teleport while carrying that";
         _words["msg_missingrequirement"] = "Missing requirements";
         _words["msg_cantuseon"] = "That can't be used here";
         _words["msg_cantopen"] = "You can't open this";

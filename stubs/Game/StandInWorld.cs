@@ -98,6 +98,9 @@ public static class StandInWorld
         ("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 2f, 0f),
     };
 
+    // what a portal doesn't let through
+    private static readonly string[] s_metals = { "Copper", "Bronze", "Silver", "Iron", "BlackMetal" };
+
     // name, health, faction, flying bird
     private static readonly (string, float, Character.Faction, bool)[] s_creatures =
     {
@@ -138,12 +141,14 @@ public static class StandInWorld
             s.m_maxStackSize = stack;
             s.m_weight = weight;
             s.m_food = food;
+            s.m_teleportable = Array.IndexOf(s_metals, name) < 0;
             go.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = go;
             ObjectDB.instance.m_items.Add(go);
             Localization.instance.AddWord("item_" + name.ToLowerInvariant(), name);
         }
         GameObject hammer = ObjectDB.instance.GetItemPrefab("Hammer");
         hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
+        ObjectDB.instance.GetItemPrefab("AxeStone").GetComponent<ItemDrop>().m_itemData.m_shared.m_damages = new HitData.DamageTypes { m_slash = 14f, m_chop = 15f };
 
         foreach (var (name, health, faction, bird) in s_creatures)
         {

@@ -223,6 +223,17 @@ public partial class Game : MonoBehaviour
     private void Start() { if (Player.m_localPlayer != null) Player.m_localPlayer.OnSpawned(false); }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    private float _respawnAt = -1f;
+    /// <summary>The dead local player spawns again at the start point (the origin) after the delay.</summary>
+    public void RequestRespawn(float delay) => _respawnAt = Time.time + delay;
+    private void Update()
+    {
+        if (_respawnAt < 0f || Time.time < _respawnAt || Player.m_localPlayer == null) return;
+        _respawnAt = -1f;
+        Player.m_localPlayer.transform.position = Vector3.zero;
+        Player.m_localPlayer.OnSpawned(false);
+    }
+
     public PlayerProfile GetPlayerProfile() => _profile;
     public void SavePlayerProfile(bool setLogoutPoint, bool force = false) => _profile.Save();
     public int ScaleDrops(GameObject drop, int amount) => amount;
