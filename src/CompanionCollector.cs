@@ -528,7 +528,7 @@ public sealed class CompanionCollector : MonoBehaviour
 
     private bool CanCollect()
     {
-        return _active && AnyModeEnabled && IsFollowing && _view != null && _view.IsValid() && _view.IsOwner() && _inventory != null && !CompanionWeight.IsOverweight(_view.GetZDO()) &&
+        return _active && AnyModeEnabled && _view != null && _view.IsValid() && _view.IsOwner() && _inventory != null && !CompanionWeight.IsOverweight(_view.GetZDO()) &&
                !_view.GetZDO().GetBool(CompanionsFlight.DungeonWaitKey, false) && !IsOwnerBiomeLocked();
     }
 

@@ -163,7 +163,7 @@ namespace Companions
                 // Heading for the pile itself allows a wider arrival radius than
                 // heading for a picked standing spot.
                 bool reached = RENVOLOR_Nav.Move(ai, Time.deltaTime, _stand,
-                    _stand == pos ? 1.5f : 0.6f, run: true, tag: _tag);
+                    _stand == pos ? 1.5f : 0.6f, run: false, tag: _tag);
                 if (RENVOLOR_Mover.GaveUp(ai)) { Why = "no way to get to it"; return -1; }
                 // Arrival has to be continuous: any tick out of range clears _arrivedAt, and only
                 // more than 3 s spent at the spot while still out of hammer reach counts as

@@ -136,14 +136,17 @@ namespace Companions.Tests
         }
 
         [Theory]
-        [InlineData("None", "")]
-        [InlineData("MarkedItems", "$item_wood:4")]
-        [InlineData("AllItems", "$item_wood:4 $item_stone:1 $item_mushroom:1")]
-        public void CollectsDropsAndPickablesByMode(string mode, string expected)
+        [InlineData("None", false, "")]
+        [InlineData("MarkedItems", false, "$item_wood:5")]
+        [InlineData("AllItems", false, "$item_wood:5 $item_stone:1 $item_mushroom:1")]
+        [InlineData("AllItems", true, "$item_wood:4")]
+        public void CollectsDropsAndPickablesByMode(string mode, bool staying, string expected)
         {
             using TestWorld w = Summoned("config 03.01 - Mode = " + mode, "config 04.01 - Mode = " + mode, "give Wood 3");
             Key(w, "LeftShift+E");
-            w.Do("click LeftShift+Wood x3", "click LeftAlt+Wood x3", "key Escape", "spawn Wood 6 6", "spawn Stone 8 4", "spawn Pickable_Mushroom 4 -4", "spawn Stone 90 0", "wait 12");
+            w.Do("click LeftShift+Wood x3", "click LeftAlt+Wood x3", "key Escape");
+            if (staying) Key(w, "E");
+            w.Do("spawn Wood 3 2", "spawn Wood 6 6", "spawn Stone 8 4", "spawn Pickable_Mushroom 4 -4", "spawn Stone 90 0", "wait 12");
             Assert.Equal(expected, string.Join(" ", Chest(w).GetAllItems().Select(i => i.m_shared.m_name + ":" + i.m_stack)).Replace("$item_wood:3", ""));
         }
 
