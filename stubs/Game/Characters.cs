@@ -531,7 +531,7 @@ public partial class Player : Humanoid
     /// <summary>A melee blow on the target with the current weapon, bare hands without one, as the game's attack lands it.</summary>
     public void MeleeHit(Character target)
     {
-        ItemDrop.ItemData weapon = m_rightItem ?? m_leftItem;
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
         HitData hit = new HitData { m_point = target.GetCenterPoint(), m_dir = (target.transform.position - transform.position).normalized };
         hit.m_damage = weapon != null ? weapon.GetDamage() : new HitData.DamageTypes { m_blunt = 2f };
         hit.m_skill = weapon != null ? weapon.m_shared.m_skillType : Skills.SkillType.Unarmed;
