@@ -126,7 +126,7 @@ namespace Companions
             string current = zdo.GetString(platformKey);
             // Never overwrites a value of another platform kind; only fills an empty one or
             // updates the same kind.
-            if (current != platform && !SamePlatform(current, platform))
+            if (current != platform && (current.Length == 0 || SamePlatform(current, platform)))
             {
                 zdo.Set(platformKey, platform);
             }
