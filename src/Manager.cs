@@ -450,7 +450,7 @@ namespace Companions
             Inventory inv = c.Bag.GetInventory();
             // The height is set before loading so saved items in lower rows are not lost while
             // they are read.
-            inv.SetHeight(System.Math.Max(1, BagRows(d)));
+            inv.SetHeight(System.Math.Max(40, BagRows(d)));
             if (!string.IsNullOrEmpty(d.Bag))
             {
                 try { inv.Load(new ZPackage(d.Bag)); }

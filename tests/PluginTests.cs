@@ -140,17 +140,21 @@ namespace Companions.Tests
         [Fact]
         public void KnockoutInsteadOfDeathThenReviveAtTheLair()
         {
-            using TestWorld w = new TestWorld("console pet adopt wolf", "wait 1",
+            using TestWorld w = new TestWorld("console pet adopt boar", "wait 1", "console pet level 12",
                 "give Wood 10", "give DeerHide 4", "give Resin 4", "build NC_Lair 1 1");
+            Learn("b_pouch");
+            for (int i = 0; i < 5; i++) Pet.Bag.GetInventory().AddItem("Stone", 50, 1, 0, 0L, "");
             Pet.GetComponent<Character>().SetHealth(0f);
             w.Do("wait 1");
-            Assert.Contains("Wolf is knocked out", w.All);
+            Assert.Contains("Boar is knocked out", w.All);
             Assert.Null(Pet);
             Assert.Contains("still knocked out", w.Do("key U"));
-            w.Do("give DeerMeat 1", "key LeftControl+U", "click COMPANION");
-            Assert.Contains("gets back on its feet", w.Do("click Revive", "screen"));
+            // Talents reset while it is knocked out: the saddlebags' second row goes back to the player.
+            w.Do("give Coins 100", "key LeftControl+U", "click TALENTS", "click Reset talents (100× Coins)", "click COMPANION");
+            Assert.Contains("gets back on its feet", w.Do("give Raspberry 1", "click Revive", "screen"));
             w.Do("key Escape", "wait 2");
             Assert.NotNull(Pet);
+            Assert.Equal(50, w.Player.GetInventory().CountItems("$item_stone"));
         }
 
         [Fact]
