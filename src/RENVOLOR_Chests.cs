@@ -52,8 +52,8 @@ namespace Companions
         {
             // A null chest counts as in use, so callers turn it down.
             if (c == null) return true;
-            if (c.IsInUse()) return true;
             ZNetView nv = c.GetComponent<ZNetView>();
+            if (c.IsInUse() && !(nv != null && nv.IsValid() && nv.IsOwner())) return true;
             // A chest another client currently holds open is locked to us.
             return nv != null && nv.IsValid() && !nv.IsOwner()
                 && nv.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1;
