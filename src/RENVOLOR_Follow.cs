@@ -211,7 +211,12 @@ namespace Companions
             {
                 track.Steps.Add(pos);
                 if (track.Steps.Count > 400)
+                {
                     track.Steps.RemoveAt(0);
+                    foreach (State s in s_s.Values)
+                        if (s.TargetId == id && s.PathIdx > 0)
+                            s.PathIdx--;
+                }
             }
             // Trail points are flat-spaced 0.75 m apart and capped at 40, which is roughly 30 m.
             // TrailPoint walks back along them.
