@@ -2743,7 +2743,7 @@ namespace Companions
                 }
             }
             // Done at the top, or within 0.5 m of the target on the flat.
-            if (atTop || dir.sqrMagnitude < 0.25f)
+            if (atTop || (!toFoot && dir.sqrMagnitude < 0.25f))
             {
                 s.ClimbUntil = 0;
                 s.NextPlan = 0;
