@@ -73,9 +73,9 @@ namespace Companions
                 if (skip != null && skip.TryGetValue(pile.GetInstanceID(), out until) && Time.time < until) continue;
                 if (!PrivateArea.CheckAccess(pile.transform.position, 0f, flash: false, wardCheck: false)) continue;
                 // Each metre of height above the ground costs as much as 20 m of distance. A pile
-                // 10 m away on a 3 m roof scores 10 - 60 = -50, a ground pile 25 m away scores 25,
-                // so the roof pile wins, while 70 m away on the ground would score 70.
-                float score = Vector3.Distance(me, pile.transform.position) - HeightAboveGround(pile.transform.position) * 20f;
+                // 10 m away on a 3 m roof scores 10 + 60 = 70, a ground pile 25 m away scores 25,
+                // so the ground pile wins, while 70 m away on the ground would score 70.
+                float score = Vector3.Distance(me, pile.transform.position) + HeightAboveGround(pile.transform.position) * 20f;
                 if (score < bestScore)
                 {
                     bestScore = score;
