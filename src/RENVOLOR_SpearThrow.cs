@@ -189,7 +189,8 @@ namespace Companions
             if (s_states.TryGetValue(ai, out State st) && st.Thrown != null) return false; // its spear never came back
             ItemDrop.ItemData cur = hum.GetCurrentWeapon();
             // An already equipped throwable wins even if a stronger one is in the pack.
-            if (IsThrowable(cur) && MayThrow(hum, cur, prey)) return true; // already holding one
+            if (IsThrowable(cur) && !(cur.m_shared.m_useDurability && cur.m_durability <= 0f)
+                && MayThrow(hum, cur, prey)) return true; // already holding one
             Inventory inv = hum.GetInventory();
             if (inv == null) return false;
             ItemDrop.ItemData best = null;
