@@ -114,12 +114,12 @@ internal static class CompanionsTracker
 		if (companionDefinition != null)
 		{
 			Known.Add(zdo.m_uid);
-			long @long = zdo.GetLong(CompanionsState.OwnerKey, 0L);
-			if (@long != 0L)
+			long owner = zdo.GetLong(CompanionsState.OwnerKey, 0L);
+			if (owner != 0L)
 			{
 				// A pet that has appeared with an owner ends the owner's pending reservation for
 				// that prefab, so another summon is allowed at once rather than after ten seconds.
-				Reservations.Remove((@long, prefab));
+				Reservations.Remove((owner, prefab));
 			}
 		}
 		else if (IsCrate(prefab) && zdo.GetLong(CompanionsContainer.CargoOwnerKey, 0L) != 0L)
@@ -137,21 +137,21 @@ internal static class CompanionsTracker
 
 	internal static List<ZDO> GetOwned(long playerId, string platform, CompanionDefinition definition = null)
 	{
-		List<ZDO> list = new List<ZDO>();
+		List<ZDO> owned = new List<ZDO>();
 		// Player id 0 means no player, so it never matches anything.
 		if (playerId == 0L || ZDOMan.instance == null)
 		{
-			return list;
+			return owned;
 		}
-		foreach (ZDOID item in Known)
+		foreach (ZDOID id in Known)
 		{
-			ZDO zDO = ZDOMan.instance.GetZDO(item);
-			if (CompanionsState.IsCompanion(zDO) && (definition == null || CompanionsRegistry.ForCompanion(zDO) == definition) && CompanionsState.MatchesOwner(zDO, playerId, platform))
+			ZDO zdo = ZDOMan.instance.GetZDO(id);
+			if (CompanionsState.IsCompanion(zdo) && (definition == null || CompanionsRegistry.ForCompanion(zdo) == definition) && CompanionsState.MatchesOwner(zdo, playerId, platform))
 			{
-				list.Add(zDO);
+				owned.Add(zdo);
 			}
 		}
-		return list;
+		return owned;
 	}
 
 	/// <summary>
@@ -162,12 +162,12 @@ internal static class CompanionsTracker
 	{
 		(long, int) key = (playerId, definition.CompanionPrefab.GetStableHashCode());
 		float time = Time.time;
-		if (Reservations.TryGetValue(key, out var value) && time < value)
+		if (Reservations.TryGetValue(key, out var until) && time < until)
 		{
 			return false;
 		}
 		// Written even when an old reservation has expired, which restarts the window.
-		Reservations[key] = time + 10f;
+		Reservations[key] = time + ReservationSeconds;
 		return true;
 	}
 
@@ -218,13 +218,13 @@ internal static class CompanionsTracker
 		{
 			return _scanPrefabs;
 		}
-		List<string> list = new List<string>();
+		List<string> prefabs = new List<string>();
 		for (int i = 0; i < CompanionsRegistry.All.Length; i++)
 		{
-			list.Add(CompanionsRegistry.All[i].CompanionPrefab);
+			prefabs.Add(CompanionsRegistry.All[i].CompanionPrefab);
 		}
-		list.Add("RDC_CargoCrate");
-		_scanPrefabs = list.ToArray();
+		prefabs.Add("RDC_CargoCrate");
+		_scanPrefabs = prefabs.ToArray();
 		return _scanPrefabs;
 	}
 
@@ -234,16 +234,16 @@ internal static class CompanionsTracker
 		{
 			return;
 		}
-		string[] array = GetScanPrefabs();
+		string[] prefabs = GetScanPrefabs();
 		// At most ScanStepsPerFrame (4) iterative calls per frame, so the initial index of
 		// existing pets and crates is spread over several frames instead of stalling one.
-		int num = 4;
-		while (num > 0 && !_indexReady)
+		int steps = ScanStepsPerFrame;
+		while (steps > 0 && !_indexReady)
 		{
 			// GetAllZDOsWithPrefabIterative fills ScanBuffer and advances _scanIndex across calls;
 			// it returns true only once the current prefab is fully walked, so observing waits
 			// until then and the cursor resets for the next prefab.
-			if (ZDOMan.instance.GetAllZDOsWithPrefabIterative(array[_scanPrefab], ScanBuffer, ref _scanIndex))
+			if (ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefabs[_scanPrefab], ScanBuffer, ref _scanIndex))
 			{
 				for (int i = 0; i < ScanBuffer.Count; i++)
 				{
@@ -254,12 +254,12 @@ internal static class CompanionsTracker
 				// The index counts as ready only after every companion prefab and the cargo crate
 				// have each been walked once; ScanStep is a no-op afterwards and new objects
 				// arrive through the CreateNewZDO patch.
-				if (++_scanPrefab >= array.Length)
+				if (++_scanPrefab >= prefabs.Length)
 				{
 					_indexReady = true;
 				}
 			}
-			num--;
+			steps--;
 		}
 	}
 
@@ -277,74 +277,74 @@ internal static class CompanionsTracker
 		}
 		// Grouping, catch-up and map sending run once per TickInterval (1 s); only the index scan
 		// runs every frame.
-		_nextTick = time + 1f;
+		_nextTick = time + TickInterval;
 		CompanionsPeers.Update();
 		GroupByOwner();
 		// Pet positions are left off the map when the icon setting is off, but crates are still
 		// sent.
-		bool num = CompanionsPlugin.ShowMapIcon?.Value ?? true;
+		bool showPets = CompanionsPlugin.ShowMapIcon?.Value ?? true;
 		bool enabled = CompanionsCatchUp.Enabled;
 		float distance = CompanionsCatchUp.Distance;
 		List<ZDO> allCharacterZDOS = ZNet.instance.GetAllCharacterZDOS();
 		for (int i = 0; i < allCharacterZDOS.Count; i++)
 		{
-			ZDO zDO = allCharacterZDOS[i];
-			long @long = zDO.GetLong(ZDOVars.s_playerID, 0L);
-			if (@long == 0L)
+			ZDO character = allCharacterZDOS[i];
+			long playerId = character.GetLong(ZDOVars.s_playerID, 0L);
+			if (playerId == 0L)
 			{
 				continue;
 			}
-			string platformId = CompanionsState.GetPlatformId(zDO.m_uid);
-			ByOwner.TryGetValue(@long, out var value);
+			string platformId = CompanionsState.GetPlatformId(character.m_uid);
+			ByOwner.TryGetValue(playerId, out var owned);
 			// FilterByAccount fills the shared OwnedBuffer and returns it, so source is only valid
 			// until the next call with that buffer; it is consumed before the next character in
 			// this loop.
-			List<ZDO> source = FilterByAccount(value, CompanionsState.OwnerPlatformKey, platformId, OwnedBuffer);
-			if (enabled && source != null && source.Count > 0 && !CompanionsCatchUp.IsSuppressed(zDO))
+			List<ZDO> source = FilterByAccount(owned, CompanionsState.OwnerPlatformKey, platformId, OwnedBuffer);
+			if (enabled && source != null && source.Count > 0 && !CompanionsCatchUp.IsSuppressed(character))
 			{
-				CatchUp(zDO, @long, platformId, source, distance);
+				CatchUp(character, playerId, platformId, source, distance);
 			}
 			MapBuffer.Clear();
-			if (num && source != null)
+			if (showPets && source != null)
 			{
 				MapBuffer.AddRange(source);
 			}
-			CratesByOwner.TryGetValue(@long, out var value2);
+			CratesByOwner.TryGetValue(playerId, out var crates);
 			// CrateBuffer is separate from OwnedBuffer because source is still read through
 			// MapBuffer's copy; only MapBuffer is copied, so the order of AddRange matters less
 			// than buffer reuse.
-			List<ZDO> list = FilterByAccount(value2, CompanionsContainer.CargoOwnerPlatformKey, platformId, CrateBuffer);
-			if (list != null)
+			List<ZDO> ownCrates = FilterByAccount(crates, CompanionsContainer.CargoOwnerPlatformKey, platformId, CrateBuffer);
+			if (ownCrates != null)
 			{
-				MapBuffer.AddRange(list);
+				MapBuffer.AddRange(ownCrates);
 			}
-			LastMapCount.TryGetValue(@long, out var value3);
+			LastMapCount.TryGetValue(playerId, out var lastCount);
 			// A map packet is sent whenever something is listed, and once more with zero entries
 			// after the list empties, so the owner's icons are cleared; after that, nothing is
 			// sent while the count stays zero.
-			if (MapBuffer.Count != 0 || value3 != 0)
+			if (MapBuffer.Count != 0 || lastCount != 0)
 			{
-				LastMapCount[@long] = MapBuffer.Count;
-				SendMap(zDO, MapBuffer);
+				LastMapCount[playerId] = MapBuffer.Count;
+				SendMap(character, MapBuffer);
 			}
 		}
 	}
 
 	private static void AddToGroup(Dictionary<long, List<ZDO>> groups, long owner, ZDO zdo)
 	{
-		if (!groups.TryGetValue(owner, out var value))
+		if (!groups.TryGetValue(owner, out var group))
 		{
-			value = new List<ZDO>();
-			groups[owner] = value;
+			group = new List<ZDO>();
+			groups[owner] = group;
 		}
-		value.Add(zdo);
+		group.Add(zdo);
 	}
 
 	private static void ClearGroups(Dictionary<long, List<ZDO>> groups)
 	{
-		foreach (List<ZDO> value in groups.Values)
+		foreach (List<ZDO> group in groups.Values)
 		{
-			value.Clear();
+			group.Clear();
 		}
 	}
 
@@ -354,20 +354,20 @@ internal static class CompanionsTracker
 		// owners with no pets left keep an empty list.
 		ClearGroups(ByOwner);
 		Stale.Clear();
-		foreach (ZDOID item in Known)
+		foreach (ZDOID id in Known)
 		{
-			ZDO zDO = ZDOMan.instance.GetZDO(item);
-			if (!CompanionsState.IsCompanion(zDO))
+			ZDO companion = ZDOMan.instance.GetZDO(id);
+			if (!CompanionsState.IsCompanion(companion))
 			{
 				// Entries whose ZDO is gone or no longer a companion are collected and removed
 				// after the loop, because a HashSet cannot be changed while it is enumerated.
-				Stale.Add(item);
+				Stale.Add(id);
 			}
 			else
 			{
 				// Pets with owner 0 are grouped under key 0, which no player id matches since
 				// characters with id 0 are skipped.
-				AddToGroup(ByOwner, zDO.GetLong(CompanionsState.OwnerKey, 0L), zDO);
+				AddToGroup(ByOwner, companion.GetLong(CompanionsState.OwnerKey, 0L), companion);
 			}
 		}
 		for (int i = 0; i < Stale.Count; i++)
@@ -382,14 +382,14 @@ internal static class CompanionsTracker
 			ZDO zdo = ZDOMan.instance.GetZDO(knownCrate);
 			// A crate whose ZDO is gone or whose cargo owner was cleared is dropped from the
 			// index.
-			long num = ((zdo == null) ? 0 : zdo.GetLong(CompanionsContainer.CargoOwnerKey, 0L));
-			if (num == 0L)
+			long owner = ((zdo == null) ? 0 : zdo.GetLong(CompanionsContainer.CargoOwnerKey, 0L));
+			if (owner == 0L)
 			{
 				Stale.Add(knownCrate);
 			}
 			else
 			{
-				AddToGroup(CratesByOwner, num, zdo);
+				AddToGroup(CratesByOwner, owner, zdo);
 			}
 		}
 		for (int j = 0; j < Stale.Count; j++)
@@ -402,38 +402,38 @@ internal static class CompanionsTracker
 	{
 		Vector3 position = character.GetPosition();
 		Quaternion rotation = character.GetRotation();
-		bool flag = Character.InInterior(position);
+		bool ownerIndoors = Character.InInterior(position);
 		long owner = character.GetOwner();
 		CompanionRequester requester = new CompanionRequester(owner, playerId, platform, character.GetString(ZDOVars.s_playerName, string.Empty), position, rotation.eulerAngles.y, hasPosition: true);
-		int num = 0;
+		int moved = 0;
 		for (int i = 0; i < companions.Count; i++)
 		{
-			ZDO zDO = companions[i];
-			Vector3 position2 = zDO.GetPosition();
-			float num2 = Vector3.Distance(position2, position);
-			bool flag2 = Character.InInterior(position2) == flag;
+			ZDO zdo = companions[i];
+			Vector3 at = zdo.GetPosition();
+			float distance = Vector3.Distance(at, position);
+			bool sameInterior = Character.InInterior(at) == ownerIndoors;
 			// Pets inside the owner's peer area, or not eligible, lose their counter, so the two
 			// ticks must be back to back.
-			if (CompanionsNetwork.IsInPeerArea(zDO, owner) || !CompanionsCatchUp.IsEligible(zDO, flag2, num2, maxDistance))
+			if (CompanionsNetwork.IsInPeerArea(zdo, owner) || !CompanionsCatchUp.IsEligible(zdo, sameInterior, distance, maxDistance))
 			{
-				FarTicks.Remove(zDO.m_uid);
+				FarTicks.Remove(zdo.m_uid);
 				continue;
 			}
-			FarTicks.TryGetValue(zDO.m_uid, out var value);
-			value++;
+			FarTicks.TryGetValue(zdo.m_uid, out var ticks);
+			ticks++;
 			// A pet must be found far away on two consecutive ticks before it is moved, so a
 			// single odd reading does not teleport it; with a one second tick that is about two
 			// seconds.
-			if (value < 2)
+			if (ticks < 2)
 			{
-				FarTicks[zDO.m_uid] = value;
+				FarTicks[zdo.m_uid] = ticks;
 				continue;
 			}
-			FarTicks.Remove(zDO.m_uid);
-			// num only counts pets actually moved this tick, so each one gets its own teleport
+			FarTicks.Remove(zdo.m_uid);
+			// moved only counts pets actually moved this tick, so each one gets its own teleport
 			// offset around the owner (0, 1, 2, ...).
-			Vector3 position3 = CompanionsFlight.GetArrivalPosition(position, CompanionsLifecycle.GetTeleportOffset(num++));
-			CompanionsNetwork.MoveCompanion(zDO, requester, position3, rotation, CompanionMove.Follow | CompanionMove.Effect);
+			Vector3 arrival = CompanionsFlight.GetArrivalPosition(position, CompanionsLifecycle.GetTeleportOffset(moved++));
+			CompanionsNetwork.MoveCompanion(zdo, requester, arrival, rotation, CompanionMove.Follow | CompanionMove.Effect);
 		}
 	}
 
@@ -448,10 +448,10 @@ internal static class CompanionsTracker
 			MapPackage.Write(entries.Count);
 			for (int i = 0; i < entries.Count; i++)
 			{
-				ZDO zDO = entries[i];
-				MapPackage.Write(zDO.m_uid);
-				MapPackage.Write(zDO.GetPrefab());
-				MapPackage.Write(zDO.GetPosition());
+				ZDO zdo = entries[i];
+				MapPackage.Write(zdo.m_uid);
+				MapPackage.Write(zdo.GetPrefab());
+				MapPackage.Write(zdo.GetPosition());
 			}
 			CompanionsNetwork.SendMapPositions(owner, MapPackage);
 		}
