@@ -10,7 +10,7 @@ namespace Companions
         /// Per-companion movement state, one per game object, kept across calls to Go. Timestamps
         /// are Time.time values; Next* fields hold the earliest time a check may run again.
         /// </summary>
-        private class S
+        private class MoveState
         {
             public string Tag = "";
             public Vector3 Goal, Dest;
@@ -27,7 +27,7 @@ namespace Companions
             /// <summary>
             /// Unstick's step counter; see Unstick.
             /// </summary>
-            public int Ladder;
+            public int UnstickStep;
             /// <summary>
             /// How many times Unstick has gone through its detour step since the last real gain on
             /// the main route.
@@ -109,7 +109,7 @@ namespace Companions
         /// <summary>
         /// Keyed by the companion's game object instance id. Entries are never removed here.
         /// </summary>
-        private static readonly Dictionary<int, S> s_s = new Dictionary<int, S>();
+        private static readonly Dictionary<int, MoveState> s_states = new Dictionary<int, MoveState>();
         private class Opened { public Door Door; public float At; }
         /// <summary>
         /// Doors each companion opened, so Tick can close them again behind it.
@@ -145,9 +145,9 @@ namespace Companions
         }
 
         /// <summary>
-        /// Standing-still anchor for FollowWatch, kept apart from S's own.
+        /// Standing-still anchor for FollowWatch, kept apart from MoveState's own.
         /// </summary>
-        private class F { public Vector3 Anchor; public float AnchorTime; }
+        private class FollowAnchor { public Vector3 Anchor; public float AnchorTime; }
 
         private static readonly List<Vector3> s_tmp = new List<Vector3>();
         private static readonly List<Vector3> s_tmp2 = new List<Vector3>();
@@ -172,7 +172,7 @@ namespace Companions
         /// </summary>
         private static readonly Dictionary<int, float> s_leafClosed = new Dictionary<int, float>();
         private static readonly List<Door> s_doors = new List<Door>();
-        private static readonly Dictionary<int, F> s_follow = new Dictionary<int, F>();
+        private static readonly Dictionary<int, FollowAnchor> s_follow = new Dictionary<int, FollowAnchor>();
 
         private static int s_mask = -1;
 
@@ -192,19 +192,19 @@ namespace Companions
         /// Creates state on first use. Peek never does, so the public queries report nothing for a
         /// companion Go has never moved.
         /// </summary>
-        private static S Get(Component c)
+        private static MoveState Get(Component c)
         {
             if (c == null) return null;
-            S s;
-            if (!s_s.TryGetValue(c.gameObject.GetInstanceID(), out s)) { s = new S(); s_s[c.gameObject.GetInstanceID()] = s; }
+            MoveState s;
+            if (!s_states.TryGetValue(c.gameObject.GetInstanceID(), out s)) { s = new MoveState(); s_states[c.gameObject.GetInstanceID()] = s; }
             return s;
         }
 
-        private static S Peek(Component c)
+        private static MoveState Peek(Component c)
         {
             if (c == null) return null;
-            S s;
-            return s_s.TryGetValue(c.gameObject.GetInstanceID(), out s) ? s : null;
+            MoveState s;
+            return s_states.TryGetValue(c.gameObject.GetInstanceID(), out s) ? s : null;
         }
 
         private static void Dbg(string msg)
@@ -228,19 +228,19 @@ namespace Companions
         /// </summary>
         public static bool OwnsMovement(Component c)
         {
-            S s = Peek(c);
+            MoveState s = Peek(c);
             return s != null && Time.time - s.LastGo < 0.3f;
         }
 
         public static bool GaveUp(CompanionAI ai)
         {
-            S s = Peek(ai);
+            MoveState s = Peek(ai);
             return s != null && s.GaveUp;
         }
 
         public static bool RoutePartial(CompanionAI ai)
         {
-            S s = Peek(ai);
+            MoveState s = Peek(ai);
             // A route to a temporary detour doesn't count as partial for callers. Only answers
             // within 0.5 s of the last Go.
             return s != null && Time.time - s.LastGo < 0.5f && s.Partial && !s.HasDetour;
@@ -253,13 +253,13 @@ namespace Companions
 
         public static float RouteSwim(CompanionAI ai)
         {
-            S s = Peek(ai);
+            MoveState s = Peek(ai);
             return s != null && Time.time - s.LastGo < 0.5f ? s.RouteSwim : 0f;
         }
 
         public static float RouteLength(CompanionAI ai)
         {
-            S s = Peek(ai);
+            MoveState s = Peek(ai);
             // 0 when no path was found or Go isn't being called.
             return s != null && Time.time - s.LastGo < 0.5f && s.PathOk && s.Path.Count > 0
                 ? Remaining(s, ai.transform.position) : 0f;
@@ -267,7 +267,7 @@ namespace Companions
 
         public static bool OnTheWayUp(CompanionAI ai)
         {
-            S s = Peek(ai);
+            MoveState s = Peek(ai);
             float now = Time.time;
             return s != null && now - s.LastGo < 1f
                 && (now < s.ClimbUntil || s.LadderPending || s.DescendLadder || now < s.StepUntil || s.OnChain);
@@ -275,13 +275,13 @@ namespace Companions
 
         public static bool OnLadderChain(CompanionAI ai)
         {
-            S s = Peek(ai);
+            MoveState s = Peek(ai);
             return s != null && s.OnChain && Time.time - s.LastGo < 1f;
         }
 
         public static bool Progressing(CompanionAI ai)
         {
-            S s = Peek(ai);
+            MoveState s = Peek(ai);
             // 10 s without a 0.75 m gain toward the goal counts as not progressing.
             float secs = 10f;
             return s != null && !s.GaveUp && Time.time - s.ProgressTime < secs;
@@ -294,13 +294,13 @@ namespace Companions
 
         public static bool KeepAlive(Component c)
         {
-            S s = Peek(c);
+            MoveState s = Peek(c);
             return s != null && !s.GaveUp && Time.time - s.LastGo < 0.5f && Time.time - s.ProgressTime < 10f;
         }
 
         public static void Release(CompanionAI ai)
         {
-            S s = Peek(ai);
+            MoveState s = Peek(ai);
             if (s == null) return;
             // LastGo 0 puts every windowed query (OwnsMovement, RoutePartial, RouteSwim and the
             // rest) back to idle at once.
@@ -317,7 +317,7 @@ namespace Companions
         // does nothing about movement. Returns true once they are there.
         public static bool Go(CompanionAI ai, float dt, Vector3 goal, float dist, bool allowRun, string tag)
         {
-            return Go(ai, dt, goal, dist, allowRun, tag, 0);
+            return Go(ai, dt, goal, dist, allowRun, tag, SpeedAuto);
         }
 
         // speed: 0 = auto, 1 = walk, 2 = jog, 3 = run.
@@ -352,7 +352,7 @@ namespace Companions
         private static bool GoInner(CompanionAI ai, Vector3 goal, float dist, bool allowRun, string tag, int speed)
         {
             float now = Time.time;
-            S s = Get(ai);
+            MoveState s = Get(ai);
             Character c = ai.GetComponent<Character>();
             Vector3 pos = ai.transform.position;
             // New target only when it genuinely moved.
@@ -370,7 +370,7 @@ namespace Companions
                 if (move > 1.5f)
                 {
                     // ...and a new target is worth a fresh look at the route too, not just the stuck work.
-                    s.MainBest = float.MaxValue; s.Ladder = 0; s.Passes = 0; s.GaveUp = false;
+                    s.MainBest = float.MaxValue; s.UnstickStep = 0; s.Passes = 0; s.GaveUp = false;
                 }
             }
             else if (move > 1.5f && !s.HasDetour && s.RouteDoor == null)
@@ -426,7 +426,7 @@ namespace Companions
             // step and passes so the next stuck spell starts from the top.
             if (!s.HasDetour && s.RouteDoor == null && remain < s.MainBest - 1.5f)
             {
-                s.MainBest = remain; s.Ladder = 0; s.Passes = 0;
+                s.MainBest = remain; s.UnstickStep = 0; s.Passes = 0;
             }
             // Anchor = standing still - any movement clearly beyond step jitter resets it.
             if (Vector3.Distance(pos, s.Anchor) > 0.6f) { s.Anchor = pos; s.AnchorTime = now; }
@@ -714,7 +714,7 @@ namespace Companions
             if (InFire(pos + dir * 0.8f) && !InFire(goal))
             {
                 // headed into fire - hop over if there's floor past it, else find a way out.
-                Vector3 fz;
+                Vector3 exitDir;
                 // Hops only if 2.5 m ahead is clear of fire and has floor within 1.2 m below, and
                 // at most once per second.
                 if (c.IsOnGround() && now >= s.NextHop && !InFire(pos + dir * 2.5f) && !DropAhead(pos, dir, 2.5f, 1.2f))
@@ -722,15 +722,15 @@ namespace Companions
                     s.NextHop = now + 1;
                     ai.transform.rotation = Quaternion.LookRotation(dir);
                     c.Jump(false);
-                    Rigidbody fzl = ai.GetComponent<Rigidbody>();
-                    if (fzl != null) { Vector3 fzv = fzl.linearVelocity; fzv.x = dir.x * 6; fzv.z = dir.z * 6; fzl.linearVelocity = fzv; }
+                    Rigidbody rb = ai.GetComponent<Rigidbody>();
+                    if (rb != null) { Vector3 v = rb.linearVelocity; v.x = dir.x * 6; v.z = dir.z * 6; rb.linearVelocity = v; }
                     s.StepDir = dir; s.StepRun = true; s.StepUntil = now + 0.6f;
                     Dbg("[Move|" + tag + "] jumping over a fire at " + Fmt(pos + dir * 1.2f));
                     return false;
                 }
                 // Otherwise take the first direction, fanned out from the heading, that is
                 // fire-free and has floor. Without one, it walks on.
-                if (FireExit(pos, dir, out fz)) dir = fz;
+                if (FireExit(pos, dir, out exitDir)) dir = exitDir;
             }
             // Never walk off a cliff - stop at the edge.
             float edge;
@@ -796,7 +796,7 @@ namespace Companions
         }
 
         // New target (or a new leg): fresh clocks, best-effort path to where we're going.
-        private static void Reset(S s, Vector3 goal, Vector3 pos, float now, string tag)
+        private static void Reset(MoveState s, Vector3 goal, Vector3 pos, float now, string tag)
         {
             // A ladder already under way survives a new goal that still needs it.
             bool useLive = s.UseLadder != null && s.Tag == tag && now <= s.LadderUntil && goal.y > pos.y + 1.5f;
@@ -836,7 +836,7 @@ namespace Companions
             s.ProgressTime = now;
             s.AnchorTime = now;
             s.Anchor = pos;
-            s.Ladder = 0;
+            s.UnstickStep = 0;
             s.StepUntil = 0;
             s.HasDetour = false;
             s.GaveUp = false;
@@ -920,7 +920,7 @@ namespace Companions
         }
 
         // The goal is well above us: walk to a nearby usable ladder whose top gets us closer and use it.
-        private static bool TryLadder(CompanionAI ai, S s, Vector3 pos, float now, string tag)
+        private static bool TryLadder(CompanionAI ai, MoveState s, Vector3 pos, float now, string tag)
         {
             // Searched at most every 2 s, whether or not one is found.
             s.NextLadderSearch = now + 2;
@@ -962,7 +962,7 @@ namespace Companions
 
         // Walks up to the ladder gameobject and triggers its "Use Ladder" interaction -
         // the game handles getting onto it and climbing.
-        private static bool UseLadderNow(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static bool UseLadderNow(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             Ladder lad = s.UseLadder;
             if (lad == null || now > s.LadderUntil)
@@ -984,7 +984,7 @@ namespace Companions
             s.HasDetour = false;
             s.NextPlan = 0;
             s.Path.Clear();
-            s.Ladder = 0;
+            s.UnstickStep = 0;
             s.Passes = 0;
             s.MainBest = float.MaxValue;
             // The ladder moves the companion, so route, progress and anchor start over from the
@@ -998,14 +998,14 @@ namespace Companions
             return true;
         }
 
-        private static void Halt(CompanionAI ai, Character c, S s)
+        private static void Halt(CompanionAI ai, Character c, MoveState s)
         {
             ai.StopMoving();
             if (c != null && s.Walking) { c.SetWalk(false); s.Walking = false; }
         }
 
         // Track run/walk transitions explicitly.
-        private static void Steer(CompanionAI ai, Character c, S s, Vector3 dir, bool run, bool walk)
+        private static void Steer(CompanionAI ai, Character c, MoveState s, Vector3 dir, bool run, bool walk)
         {
             // SetWalk is called only on a change. s.Walking mirrors the game state so Halt and
             // Tick can switch it off.
@@ -1016,7 +1016,7 @@ namespace Companions
 
         // ---------------------------------------------------------------- planning
 
-        private static void Plan(CompanionAI ai, Character c, S s, Vector3 pos, float now)
+        private static void Plan(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now)
         {
             // Plans at most once a second unless something sets NextPlan to 0.
             s.NextPlan = now + 1;
@@ -1221,12 +1221,12 @@ namespace Companions
         /// Skips corners within 0.6 m on the flat and 1.6 m in height (height is ignored while
         /// swimming). The last corner is never passed.
         /// </summary>
-        private static void AdvanceCorner(S s, Vector3 pos)
+        private static void AdvanceCorner(MoveState s, Vector3 pos)
         {
             while (s.Corner < s.Path.Count - 1 && Flat(pos, s.Path[s.Corner]) < 0.6f && (s_swimming || Mathf.Abs(pos.y - s.Path[s.Corner].y) < 1.6f)) s.Corner++;
         }
 
-        private static Vector3 NextCorner(S s, Vector3 pos)
+        private static Vector3 NextCorner(MoveState s, Vector3 pos)
         {
             if (s.Path.Count == 0) return s.Dest;
             int i = Mathf.Clamp(s.Corner, 0, s.Path.Count - 1);
@@ -1236,7 +1236,7 @@ namespace Companions
             return s.Path[i];
         }
 
-        private static float Remaining(S s, Vector3 pos)
+        private static float Remaining(MoveState s, Vector3 pos)
         {
             if (s.Path.Count == 0) return Vector3.Distance(pos, s.Dest);
             float d = 0;
@@ -1252,7 +1252,7 @@ namespace Companions
         }
 
         // Stuck: try the ways out one after another, one step per call.
-        private static void Unstick(CompanionAI ai, Character c, S s, Vector3 pos, Vector3 target, float now, string tag, float still, float noCloser)
+        private static void Unstick(CompanionAI ai, Character c, MoveState s, Vector3 pos, Vector3 target, float now, string tag, float still, float noCloser)
         {
             string why = still >= StillTime ? "standing still " + still.ToString("F0") + "s" : "no closer for " + noCloser.ToString("F0") + "s";
             s.AnchorTime = now;
@@ -1274,7 +1274,7 @@ namespace Companions
             // The step counter: the value before the increment picks this call's way out, so stuck
             // calls run through 0, 1, 2 and on. Any special move that starts at step 0 sets it
             // back to 0, so the next stuck spell starts again from ladders and hops.
-            int step = s.Ladder++;
+            int step = s.UnstickStep++;
             Vector3 dir = target - pos;
             dir.y = 0;
             // If the target is under our feet, the facing direction is used instead.
@@ -1282,12 +1282,12 @@ namespace Companions
             dir.Normalize();
             // At step 0 the special moves go first, in this order; the first that starts sets the
             // counter back to 0.
-            if (step == 0 && TryLadder(ai, s, pos, now, tag)) { s.Ladder = 0; return; }
-            if (step == 0 && TryStartLadderClimb(ai, c, s, pos, now, tag)) { s.Ladder = 0; return; }
-            if (step == 0 && TryHopUp(ai, c, s, pos, now, tag)) { s.Ladder = 0; return; }
-            if (step == 0 && TryLadderDown(ai, c, s, pos, now, tag)) { s.Ladder = 0; return; }
-            if (step == 0 && TryDropDown(ai, c, s, pos, now, tag)) { s.Ladder = 0; return; }
-            if (step == 0 && TryStartClimb(ai, c, s, pos, now, tag, why)) { s.Ladder = 0; return; }
+            if (step == 0 && TryLadder(ai, s, pos, now, tag)) { s.UnstickStep = 0; return; }
+            if (step == 0 && TryStartLadderClimb(ai, c, s, pos, now, tag)) { s.UnstickStep = 0; return; }
+            if (step == 0 && TryHopUp(ai, c, s, pos, now, tag)) { s.UnstickStep = 0; return; }
+            if (step == 0 && TryLadderDown(ai, c, s, pos, now, tag)) { s.UnstickStep = 0; return; }
+            if (step == 0 && TryDropDown(ai, c, s, pos, now, tag)) { s.UnstickStep = 0; return; }
+            if (step == 0 && TryStartClimb(ai, c, s, pos, now, tag, why)) { s.UnstickStep = 0; return; }
             // Order of tries: 0 is a door, an open leaf, or a sidestep to the left-back; 1 is a
             // hop; 2 is a sidestep to the right-back; 3 is a hop; 4 is a detour round, else a hop;
             // 5 is a hop, then either round again or give up. Passes counts trips through step 4.
@@ -1325,7 +1325,7 @@ namespace Companions
                 case 4:
                     // A third pass through step 4 goes straight to giving up. 99 matches no case,
                     // so the recursive call lands in default.
-                    if (++s.Passes > 2) { s.Ladder = 99; Unstick(ai, c, s, pos, target, now, tag, still, noCloser); break; }
+                    if (++s.Passes > 2) { s.UnstickStep = 99; Unstick(ai, c, s, pos, target, now, tag, still, noCloser); break; }
                     Vector3 det;
                     if (FindDetour(pos, s.Goal, dir, out det))
                     {
@@ -1343,7 +1343,7 @@ namespace Companions
                     // After the first pass the counter restarts at 0. After the second, 6 makes
                     // the next call land in default and give up. A real gain on the main route
                     // (MainBest) sets Ladder and Passes back to 0 in GoInner.
-                    s.Ladder = s.Passes >= 2 ? 6 : 0;
+                    s.UnstickStep = s.Passes >= 2 ? 6 : 0;
                     break;
                 default:
                     s.GaveUp = true; s.GaveUpAt = now;
@@ -1360,7 +1360,7 @@ namespace Companions
         /// Steps 45° off straight back, left or right first, then straight back, then sideways, for
         /// 1.2 s at walking pace.
         /// </summary>
-        private static void Sidestep(CompanionAI ai, Character c, S s, Vector3 pos, Vector3 dir, float now, string tag, string why, bool leftFirst)
+        private static void Sidestep(CompanionAI ai, Character c, MoveState s, Vector3 pos, Vector3 dir, float now, string tag, string why, bool leftFirst)
         {
             Vector3 back = -dir;
             Vector3 l = Quaternion.Euler(0, -45, 0) * back;
@@ -1379,14 +1379,14 @@ namespace Companions
 
         public static bool Climbing(CompanionAI ai)
         {
-            S s = Peek(ai);
+            MoveState s = Peek(ai);
             return s != null && Time.time < s.ClimbUntil && Time.time - s.LastGo < 0.5f;
         }
 
         // ---------------------------------------------------------------- ladders
 
         // Counts climbs of the same ladder; one that keeps bringing us back is left alone for a while.
-        private static void NoteLadderClimb(S s, float now, string tag)
+        private static void NoteLadderClimb(MoveState s, float now, string tag)
         {
             Vector2 use; // x = climbs, y = time of the first one
             // The window runs 120 s from the first climb. A fourth climb inside it, say at 0, 30,
@@ -1720,7 +1720,7 @@ namespace Companions
             return found;
         }
 
-        private static void StartChain(S s, List<LadderStep> chain, int idx, Vector3 pos, float now, string tag, bool down = false)
+        private static void StartChain(MoveState s, List<LadderStep> chain, int idx, Vector3 pos, float now, string tag, bool down = false)
         {
             s.Chain = chain;
             s.ChainIdx = idx;
@@ -1745,7 +1745,7 @@ namespace Companions
                 CompanionsPlugin.Log.LogInfo("[Move|" + tag + "] climbing a chain of " + (chain.Count - idx) + " ladders up to " + chain[chain.Count - 1].Top.ToString("F1") + " (first foot " + Fmt(chain[idx].Foot) + ")");
         }
 
-        private static void ChainStepReset(S s, Vector3 pos, float now)
+        private static void ChainStepReset(MoveState s, Vector3 pos, float now)
         {
             s.ChainProgressAt = now;
             s.ChainBestY = pos.y;
@@ -1758,14 +1758,14 @@ namespace Companions
             s.ChainRestUntil = 0;
         }
 
-        private static void EndChain(S s, float now)
+        private static void EndChain(MoveState s, float now)
         {
             // Clears tried ladders and search gaps so the next frame may look for a ladder again
             // at once.
             s.LadderClimbsTried.Clear();
             s.OnChain = false;
             s.NextPlan = 0;
-            s.Ladder = 0;
+            s.UnstickStep = 0;
             s.Passes = 0;
             s.MainBest = float.MaxValue;
             s.ProgressTime = now;
@@ -1774,7 +1774,7 @@ namespace Companions
             s.NextLadderSearch = 0;
         }
 
-        private static bool UseKnownChain(S s, Vector3 pos, float needY, float now, string tag)
+        private static bool UseKnownChain(MoveState s, Vector3 pos, float needY, float now, string tag)
         {
             s_knownChains.RemoveAll(k => now > k.Until);
             foreach (KnownChain known in s_knownChains)
@@ -1805,7 +1805,7 @@ namespace Companions
             if (s_knownChains.Count > 20) s_knownChains.RemoveAt(0);
         }
 
-        private static void RunChain(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static void RunChain(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             if (s.Chain == null || s.ChainIdx >= s.Chain.Count) { EndChain(s, now); return; }
             if (s.ChainDown) { RunChainDown(ai, c, s, pos, now, tag); return; }
@@ -2072,7 +2072,7 @@ namespace Companions
             return chain;
         }
 
-        private static void RunChainDown(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static void RunChainDown(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             LadderStep step = s.Chain[s.ChainIdx];
             // A step is done when on the ground within 0.6 m of its bottom.
@@ -2156,7 +2156,7 @@ namespace Companions
         }
 
         // Which way to face at the top of a ladder: toward the foot of the next one close by, else the goal.
-        private static Vector3 NextFootDir(S s, Vector3 pos)
+        private static Vector3 NextFootDir(MoveState s, Vector3 pos)
         {
             Vector3 dir = s.Goal - pos;
             dir.y = 0;
@@ -2194,7 +2194,7 @@ namespace Companions
         }
 
         // Climb a ladder piece (or a chain of them) by walking into it, for ladders without a use interaction.
-        private static bool TryStartLadderClimb(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static bool TryStartLadderClimb(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             s.NextLadderClimbSearch = now + 2f;
             if (c.IsSwimming() || !c.IsOnGround() || now < s.ClimbUntil) return false;
@@ -2372,7 +2372,7 @@ namespace Companions
         }
 
         // At the top of a ladder: step or jump onto the floor beyond it.
-        private static void LadderTopHop(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static void LadderTopHop(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             // Aims at the last good spot when it isn't more than 1 m below and is within 40 m,
             // else the goal.
@@ -2436,7 +2436,7 @@ namespace Companions
             s.StepUntil = now + 0.5f;
         }
 
-        private static bool TryLadderDown(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static bool TryLadderDown(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             s.NextLadderClimbSearch = now + 2f;
             if (c.IsSwimming() || !c.IsOnGround() || s.DescendLadder || s.LadderPending) return false;
@@ -2530,7 +2530,7 @@ namespace Companions
             return true;
         }
 
-        private static void Descend(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static void Descend(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             // Done within 1 m of the foot's height.
             if (pos.y <= s.ClimbBase.y + 1f)
@@ -2538,7 +2538,7 @@ namespace Companions
                 s.DescendLadder = false;
                 s.DescendUntil = 0;
                 s.NextPlan = 0;
-                s.Ladder = 0;
+                s.UnstickStep = 0;
                 s.Passes = 0;
                 s.MainBest = float.MaxValue;
                 s.ProgressTime = now;
@@ -2559,7 +2559,7 @@ namespace Companions
 
         // ---------------------------------------------------------------- climbing out
 
-        private static bool TryStartClimb(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag, string why)
+        private static bool TryStartClimb(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag, string why)
         {
             // Only on a partial main route, standing, with at most three tries per goal.
             if (!s.MainPartial || c.IsSwimming() || !c.IsOnGround() || s.ClimbTries >= ClimbMaxTries) return false;
@@ -2587,7 +2587,7 @@ namespace Companions
         }
 
         // Walks 16 rays outward and picks the gentlest one that rises to needY without big steps (terrain may be steeper).
-        private static bool FindClimb(S s, Vector3 pos, float needY, out Vector3 top, out float steep)
+        private static bool FindClimb(MoveState s, Vector3 pos, float needY, out Vector3 top, out float steep)
         {
             top = Vector3.zero;
             steep = 0;
@@ -2637,7 +2637,7 @@ namespace Companions
             return best < float.MaxValue;
         }
 
-        private static void Climb(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static void Climb(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             Vector3 dir = s.ClimbTop - pos;
             dir.y = 0;
@@ -2675,7 +2675,7 @@ namespace Companions
                 s.ClimbUntil = 0;
                 s.ClimbLadder = false;
                 s.NextPlan = 0;
-                s.Ladder = 0;
+                s.UnstickStep = 0;
                 s.NextLadderClimbSearch = 0;
                 s.ProgressTime = now;
                 s.AnchorTime = now;
@@ -2727,7 +2727,7 @@ namespace Companions
                             s.ClimbUntil = 0;
                             s.ClimbLadder = false;
                             s.NextPlan = 0;
-                            s.Ladder = 0;
+                            s.UnstickStep = 0;
                             Halt(ai, c, s);
                             s.ProgressTime = now;
                             s.AnchorTime = now;
@@ -2747,7 +2747,7 @@ namespace Companions
             {
                 s.ClimbUntil = 0;
                 s.NextPlan = 0;
-                s.Ladder = 0;
+                s.UnstickStep = 0;
                 s.Passes = 0;
                 s.MainBest = float.MaxValue;
                 s.ProgressTime = now;
@@ -2791,7 +2791,7 @@ namespace Companions
                 // AnchorTime is set back by StillTime so Unstick runs on the next frame, starting
                 // from step 0.
                 s.AnchorTime = now - StillTime;
-                s.Ladder = 0;
+                s.UnstickStep = 0;
                 if (CompanionsPlugin.Log != null)
                     CompanionsPlugin.Log.LogInfo("[Move|" + tag + "] couldn't " + (s.ClimbLadder ? "get up the ladder" : "climb out") + " at " + Fmt(s.ClimbTop) + " (got to " + Fmt(pos) + ")");
                 if (s.ClimbLadder) MarkBadLadder(s.ClimbLadderId, now, 300f);
@@ -2814,7 +2814,7 @@ namespace Companions
                     {
                         s.ClimbUntil = 0;
                         s.AnchorTime = now - StillTime;
-                        s.Ladder = 0;
+                        s.UnstickStep = 0;
                         s.NextPlan = 0;
                         MarkBadLadder(s.ClimbLadderId, now, 120f);
                         if (CompanionsPlugin.Log != null)
@@ -2852,7 +2852,7 @@ namespace Companions
         }
 
         // Trapped well below the last spot a full route was found from - put them back there.
-        private static void Rescue(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static void Rescue(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             // Only from a partial main route, and not while swimming or fighting.
             if (!s.HasGood || !s.MainPartial || c.IsSwimming() || ai.IsInCombat) return;
@@ -3103,7 +3103,7 @@ namespace Companions
             return RENVOLOR_Water.DepthAt(hit.point) >= 1f;
         }
 
-        private static void Hop(CompanionAI ai, Character c, S s, Vector3 pos, Vector3 dir, float now, string tag, string why)
+        private static void Hop(CompanionAI ai, Character c, MoveState s, Vector3 pos, Vector3 dir, float now, string tag, string why)
         {
             // Can't jump from water or the air, or into a drop, so it sidesteps instead.
             if (c.IsSwimming() || !c.IsOnGround() || DropAhead(pos, dir, 1.5f, 1.2f))
@@ -3143,7 +3143,7 @@ namespace Companions
         }
 
         // Well above the goal: step off a safe drop that lands closer to its height.
-        private static bool TryDropDown(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static bool TryDropDown(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             if (c.IsSwimming() || !c.IsOnGround()) return false;
             Vector3 goal = s.Goal;
@@ -3209,7 +3209,7 @@ namespace Companions
         }
 
         // A little below the goal: jump up onto a ledge within jumping height.
-        private static bool TryHopUp(CompanionAI ai, Character c, S s, Vector3 pos, float now, string tag)
+        private static bool TryHopUp(CompanionAI ai, Character c, MoveState s, Vector3 pos, float now, string tag)
         {
             // At most 6 per goal.
             if (c.IsSwimming() || !c.IsOnGround() || s.HopUpTries >= 6) return false;
@@ -3325,7 +3325,7 @@ namespace Companions
 
         // ---------------------------------------------------------------- water
 
-        private static bool TryWaterJump(CompanionAI ai, Character c, S s, Vector3 pos, Vector3 dir, float now, string tag)
+        private static bool TryWaterJump(CompanionAI ai, Character c, MoveState s, Vector3 pos, Vector3 dir, float now, string tag)
         {
             float swimDepth = RENVOLOR_Water.SwimLimit(c);
             float jumpDepth = ModConfig.JumpWaterDepth == null ? 0.3f : ModConfig.JumpWaterDepth.Value;
@@ -3539,7 +3539,7 @@ namespace Companions
         }
 
         // Go through a doorway on the route square-on: line up in front of it, then head straight through.
-        private static Vector3 DoorwayLine(S s, Vector3 pos, Vector3 target, float now, string tag)
+        private static Vector3 DoorwayLine(MoveState s, Vector3 pos, Vector3 target, float now, string tag)
         {
             if (s.PassDoor == null && now >= s.NextDoorwayCheck)
             {
@@ -3601,7 +3601,7 @@ namespace Companions
         }
 
         // The nearest door whose doorway the next few metres of the route pass through; side = which side we're on.
-        private static Door DoorwayOnRoute(S s, Vector3 pos, out float side)
+        private static Door DoorwayOnRoute(MoveState s, Vector3 pos, out float side)
         {
             side = 0;
             if (s.Path.Count == 0) return null;
@@ -3938,7 +3938,7 @@ namespace Companions
             if (cs == null || ai == null) return;
             try
             {
-                S s = Peek(ai);
+                MoveState s = Peek(ai);
                 // Walk mode is switched off once Go hasn't been called for 0.5 s.
                 if (s != null && s.Walking && Time.time - s.LastGo > 0.5f)
                 {
@@ -3964,7 +3964,7 @@ namespace Companions
                     // Not while we are within 3.5 m on the flat and 3 m in height.
                     if (Flat(pos, at) < 3.5f && Mathf.Abs(pos.y - at.y) < 3f) continue;
                     // Not while still working round something within 8 m.
-                    if (s != null && Time.time - s.LastGo < 0.5f && (s.Ladder > 0 || s.HasDetour) && Flat(pos, at) < 8f) continue;
+                    if (s != null && Time.time - s.LastGo < 0.5f && (s.UnstickStep > 0 || s.HasDetour) && Flat(pos, at) < 8f) continue;
                     // Not with the local player within 2.5 m, or anyone in the doorway (1.2 m).
                     if (Player.m_localPlayer != null && Vector3.Distance(Player.m_localPlayer.transform.position, at) < 2.5f) continue;
                     if (AnyCharacterIn(at, 1.2f)) continue;
@@ -4005,10 +4005,10 @@ namespace Companions
                 if (ai == null || target == null || ModConfig.FollowStuckTeleport == null || !ModConfig.FollowStuckTeleport.Value) return;
                 float now = Time.time;
                 int id = ai.gameObject.GetInstanceID();
-                F f;
+                FollowAnchor f;
                 if (!s_follow.TryGetValue(id, out f))
                 {
-                    f = new F { Anchor = ai.transform.position, AnchorTime = now };
+                    f = new FollowAnchor { Anchor = ai.transform.position, AnchorTime = now };
                     s_follow[id] = f;
                 }
                 Vector3 pos = ai.transform.position;
@@ -4040,7 +4040,7 @@ namespace Companions
             return !Physics.Linecast(a + Vector3.up * 1.6f, b + Vector3.up * 1.6f, LayerMask.GetMask("Default", "static_solid", "piece", "terrain"));
         }
 
-        private static void Log(S s, Vector3 pos, float remain, float now, Character c)
+        private static void Log(MoveState s, Vector3 pos, float remain, float now, Character c)
         {
             if (now < s.NextLog || CompanionsPlugin.Log == null) return;
             // Logs at most every 3 s per companion.
@@ -4054,7 +4054,7 @@ namespace Companions
                 + (c.IsSwimming() ? ", swimming" : "")
                 + (noCloser > 3f ? ", no closer for " + noCloser.ToString("F0") + "s" : "")
                 + (still > 2f ? ", standing still " + still.ToString("F0") + "s" : "")
-                + (s.Ladder > 0 ? ", unstuck step " + s.Ladder : ""));
+                + (s.UnstickStep > 0 ? ", unstuck step " + s.UnstickStep : ""));
         }
     }
 }
