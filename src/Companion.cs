@@ -322,7 +322,7 @@ namespace Companions
                 if (p != null) p.Message(MessageHud.MessageType.Center, Loc.T("no_bag", PetName));
                 return;
             }
-            Bag.Interact((Humanoid)Player.m_localPlayer, false, false);
+            Bag.Interact(Player.m_localPlayer, false, false);
         }
 
         // ---------------- UI helpers ----------------

@@ -165,7 +165,7 @@ namespace Companions
             _center = transform.position;
             // Only in action mode 0 and only with home within 15 m; otherwise he idles round where
             // he stands.
-            if (Mode() == 0 && _setup != null && _setup.HasHomePosition()
+            if (Mode() == CompanionSetup.ModeFollow && _setup != null && _setup.HasHomePosition()
                 && Vector3.Distance(_setup.GetHomePosition(), transform.position) <= 15f)
                 _center = _setup.GetHomePosition();
 
@@ -287,7 +287,7 @@ namespace Companions
             }
             // keep the seat his while he walks over
             RENVOLOR_Follow.IdleClaimChair(_ai, _chair);
-            bool arrived = RENVOLOR_Mover.Go(_ai, Time.deltaTime, _chair.m_attachPoint.position, 0.8f, false, "Idle", 1);
+            bool arrived = RENVOLOR_Mover.Go(_ai, Time.deltaTime, _chair.m_attachPoint.position, 0.8f, false, "Idle", RENVOLOR_Mover.SpeedWalk);
             if (RENVOLOR_Mover.GaveUp(_ai))
             {
                 RENVOLOR_Follow.IdleStand(_ai, "couldn't get to the seat");
@@ -380,9 +380,9 @@ namespace Companions
             {
                 Component c = stations[Random.Range(0, stations.Count)];
                 stations.Remove(c);
-                Vector3 p2;
-                if (!RENVOLOR_Chests.PickApproachPiece(transform.position, c, out p2)) continue;
-                stand = p2;
+                Vector3 spot;
+                if (!RENVOLOR_Chests.PickApproachPiece(transform.position, c, out spot)) continue;
+                stand = spot;
                 look = c.transform.position + Vector3.up * 0.8f;
                 return true;
             }
@@ -391,7 +391,7 @@ namespace Companions
 
         private void UpdateWander()
         {
-            if (RENVOLOR_Mover.Go(_ai, Time.deltaTime, _goal, 0.8f, false, "Idle", 1))
+            if (RENVOLOR_Mover.Go(_ai, Time.deltaTime, _goal, 0.8f, false, "Idle", RENVOLOR_Mover.SpeedWalk))
             {
                 Pause(4f, 9f);                                    // see the sights before choosing again
                 // Pause has just picked a random look; this keeps it, and only a zero look is
@@ -456,7 +456,7 @@ namespace Companions
             // Walks until within 2.5 m, aiming for 2 m, so he does not stop and start at the edge.
             if (Vector3.Distance(at, theirs) > 2.5f)
             {
-                RENVOLOR_Mover.Go(_ai, Time.deltaTime, theirs, 2f, false, "Idle", 1);
+                RENVOLOR_Mover.Go(_ai, Time.deltaTime, theirs, 2f, false, "Idle", RENVOLOR_Mover.SpeedWalk);
                 if (RENVOLOR_Mover.GaveUp(_ai)) Pause(2f, 4f);
                 return;
             }

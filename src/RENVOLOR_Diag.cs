@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Companions
 {
     // Diagnostic: logs ONLY when a following companion is stuck — i.e. it's in the follow state but hasn't moved for
-    // several seconds while the player has walked away. That's the exact "stand there" failure, with its cause.
+    // several seconds while the player has walked away, with the cause.
     // Diagnosis only; gameplay unchanged.
     public static class RENVOLOR_Diag
     {
@@ -38,7 +38,7 @@ namespace Companions
                 // Only companions this client owns, set to follow, with action mode 0 are watched.
                 // Any other state ends tracking, so a later return to follow starts a new
                 // ten-second window.
-                if (nv == null || !nv.IsValid() || !nv.IsOwner() || !cs.GetFollow() || nv.GetZDO().GetInt(CompanionSetup.ActionModeHash, 0) != 0)
+                if (nv == null || !nv.IsValid() || !nv.IsOwner() || !cs.GetFollow() || nv.GetZDO().GetInt(CompanionSetup.ActionModeHash, 0) != CompanionSetup.ModeFollow)
                 {
                     s_track.Remove(id); // no longer in the follow-and-stand state → forget it
                     continue;
@@ -71,7 +71,7 @@ namespace Companions
                     continue;
                 }
 
-                // stuck and far, not in combat → the bug. Log once after 10s.
+                // stuck and far, not in combat: logged once after 10s.
                 if (!t.Logged && now - t.Since >= 10f)
                 {
                     // Set before reporting, so one stuck episode produces one warning even if

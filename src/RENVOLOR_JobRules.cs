@@ -17,7 +17,7 @@ namespace Companions
             if (cs == null) return false;
             ZNetView view = cs.GetComponent<ZNetView>();
             ZDO zdo = view != null ? view.GetZDO() : null;
-            return zdo != null && zdo.GetInt(CompanionSetup.ActionModeHash, 0) != 0;
+            return zdo != null && zdo.GetInt(CompanionSetup.ActionModeHash, 0) != (int)Companions.Mode.None;
         }
 
         /// <summary>

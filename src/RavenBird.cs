@@ -66,7 +66,7 @@ namespace Companions
 
             var z = _nv.GetZDO();
             bool landed = z.GetBool(ZLanded, false);
-            bool away = z.GetBool("nc_away", false);
+            bool away = z.GetBool(Companion.ZAway, false);
             // Models are toggled only when a synced flag changes, not every frame; _landedShown
             // starts true so a bird spawned in flight switches on its first frame.
             if (landed != _landedShown || away != _awayShown)
@@ -153,7 +153,7 @@ namespace Companions
                 // bird on every client.
                 if (_stateTime > 3f)
                 {
-                    z.Set("nc_away", true);
+                    z.Set(Companion.ZAway, true);
                     SetState(State.Away);
                 }
                 return;
@@ -174,7 +174,7 @@ namespace Companions
                         _onArrive = null;
                         cb();
                     }
-                    z.Set("nc_away", false);
+                    z.Set(Companion.ZAway, false);
                     if (owner != null)
                         transform.position = owner.transform.position + owner.transform.forward * -12f + Vector3.up * 10f;
                     SetState(State.Follow);
@@ -298,10 +298,10 @@ namespace Companions
             var d = target - transform.position;
             // Speed is capped at the distance divided by dt so one frame never overshoots the
             // target; dt is floored at 1 ms to avoid division by zero.
-            var dir = d.magnitude > 0.01f ? d.normalized * Mathf.Min(speed, d.magnitude / Mathf.Max(dt, 0.001f)) : Vector3.zero;
+            var wanted = d.magnitude > 0.01f ? d.normalized * Mathf.Min(speed, d.magnitude / Mathf.Max(dt, 0.001f)) : Vector3.zero;
             // Velocity eases towards the wanted one at rate 3 per second, giving curved flight
             // instead of instant turns.
-            _vel = Vector3.Lerp(_vel, dir, Mathf.Clamp01(dt * 3f));
+            _vel = Vector3.Lerp(_vel, wanted, Mathf.Clamp01(dt * 3f));
             transform.position += _vel * dt;
 
             var flat = new Vector3(_vel.x, 0f, _vel.z);

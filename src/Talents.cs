@@ -132,9 +132,9 @@ namespace Companions
 
         public static List<TalentDef> For(string species)
         {
-            var outp = new List<TalentDef>();
-            foreach (var t in All) if (t.Species == species) outp.Add(t);
-            return outp;
+            var result = new List<TalentDef>();
+            foreach (var t in All) if (t.Species == species) result.Add(t);
+            return result;
         }
 
         /// <summary>
