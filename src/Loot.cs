@@ -157,7 +157,7 @@ namespace Companions
                 LogDebug("back to what " + Loc(k.Name) + " dropped");
             }
             k.LastDrive = Time.time;
-            CompanionSetup se = ai.GetComponent<CompanionSetup>();
+            CompanionSetup cs = ai.GetComponent<CompanionSetup>();
             Humanoid hum = ai.GetComponent<Humanoid>();
             Inventory inv = hum != null ? hum.GetInventory() : null;
             ZNetView nv = ai.GetComponent<ZNetView>();
@@ -169,9 +169,9 @@ namespace Companions
             if (inv == null || zdo == null) abandon = "no pack";
             else if (!zdo.GetBool(CompanionSetup.AutoPickupHash, true)) abandon = "auto pickup is off";
             else if (Vector3.Distance(me, k.Pos) > MaxDist() + 5f) abandon = "too far away";
-            else if (RENVOLOR_Owner.Of(se) != null && se != null && se.GetFollow()
-                     && ai.GetFollowTarget() == RENVOLOR_Owner.Go(se)
-                     && Vector3.Distance(RENVOLOR_Owner.Of(se).transform.position, k.Pos) > MaxDist())
+            else if (RENVOLOR_Owner.Of(cs) != null && cs != null && cs.GetFollow()
+                     && ai.GetFollowTarget() == RENVOLOR_Owner.Go(cs)
+                     && Vector3.Distance(RENVOLOR_Owner.Of(cs).transform.position, k.Pos) > MaxDist())
                 abandon = "you've moved on";
             else if (inv.GetTotalWeight() >= CompanionTierData.MaxCarryWeight
                      || (inv.GetEmptySlots() == 0 && !RoomForAny(inv, k))) abandon = "pack is full";
@@ -208,10 +208,10 @@ namespace Companions
             // Walk to and pick up the nearest take-able drop
             if (st.Target != null)
             {
-                ZNetView nv2 = st.Target.GetComponent<ZNetView>();
+                ZNetView targetView = st.Target.GetComponent<ZNetView>();
                 // Drop the target if it has gone from the network, or after 12 s of chasing, so a
                 // stuck target gets re-picked.
-                if (nv2 == null || !nv2.IsValid() || Time.time - st.TargetSince > 12f) st.Target = null;
+                if (targetView == null || !targetView.IsValid() || Time.time - st.TargetSince > 12f) st.Target = null;
             }
             if (st.Target == null)
             {
@@ -273,10 +273,10 @@ namespace Companions
             // Nothing to pick up right now - stand by where it died. If the
             // site is in deep water, stop at the nearest dry point instead.
             Vector3 site = DrySpot(ai.GetComponent<Character>(), me, k.Pos);
-            Vector2 far = new Vector2(me.x - site.x, me.z - site.z);
+            Vector2 toSite = new Vector2(me.x - site.x, me.z - site.z);
             // Arrival is latched once, within 4 m on the horizontal plane, and is never reset
             // after that.
-            if (k.ArrivedAt < 0f && far.magnitude <= 4f)
+            if (k.ArrivedAt < 0f && toSite.magnitude <= 4f)
                 k.ArrivedAt = Time.time;
             bool arrived = k.ArrivedAt >= 0f;
 

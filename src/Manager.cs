@@ -18,7 +18,7 @@ namespace Companions
         private static float _parkedNearSince;
         private static float _respawnAt;
         private static float _saveTimer;
-        private static float _tick2;
+        private static float _travelSampleTimer;
         private static float _xpTick;
         private static float _bondTimer;
         private static bool _dirty;
@@ -338,10 +338,10 @@ namespace Companions
                 if (dist > warp && (!c.Def.Flying || !c.Away)) WarpNear(c, p);
             }
 
-            _tick2 -= Time.deltaTime;
-            if (_tick2 <= 0f)
+            _travelSampleTimer -= Time.deltaTime;
+            if (_travelSampleTimer <= 0f)
             {
-                _tick2 = 2f;
+                _travelSampleTimer = 2f;
                 float moved = Vector3.Distance(_lastPetPos, c.transform.position);
                 _lastPetPos = c.transform.position;
                 // A jump of 40 metres or more in two seconds is taken as a warp or teleport and
@@ -550,7 +550,7 @@ namespace Companions
             int gate = Species.RitualGate(d.Rituals);
             bool leveled = false;
             // Level 30 is the cap; surplus XP can raise several levels in one call.
-            while (d.Level < 30)
+            while (d.Level < Species.MaxLevel)
             {
                 float needed = Species.XpToNext(d.Level);
                 if (d.Xp < needed) break;
@@ -569,7 +569,7 @@ namespace Companions
                 OnLevelUp(c, d);
             }
             // At the cap XP is kept at zero.
-            if (d.Level >= 30) d.Xp = 0f;
+            if (d.Level >= Species.MaxLevel) d.Xp = 0f;
             if (leveled) _gateWarned = false;
         }
 
@@ -1129,7 +1129,7 @@ namespace Companions
                     ZPackage pkg = new ZPackage();
                     pkg.Write(me != null ? me.GetPlayerName() : "?");
                     pkg.Write(parcel);
-                    ZRoutedRpc.instance.InvokeRoutedRPC(target.m_characterID.UserID, "NC_Parcel", pkg);
+                    ZRoutedRpc.instance.InvokeRoutedRPC(target.m_characterID.UserID, Rpc.Parcel, pkg);
                     TopLeft(Loc.T("msg_courier_player", PetNameOf(Active), targetName));
                     if (Pet != null) { AddXp(Pet, 35f, "courier"); Line(Pet, "courier_done", false); }
                 }

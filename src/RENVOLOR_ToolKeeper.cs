@@ -199,9 +199,9 @@ namespace Companions
             if (panel && !st.PanelOpen) st.PanelHad = OwnedKinds(inv, mode);
             else if (!panel && st.PanelOpen && st.PanelHad != null)
             {
-                HashSet<int> now2 = OwnedKinds(inv, mode);
+                HashSet<int> ownedNow = OwnedKinds(inv, mode);
                 foreach (int kind in st.PanelHad)
-                    if (!now2.Contains(kind) && st.Refused.Add(kind))
+                    if (!ownedNow.Contains(kind) && st.Refused.Add(kind))
                     {
                         string n = KindName(kind);
                         // Strips the article so the log reads "its axe" instead of "its an axe".
@@ -215,7 +215,7 @@ namespace Companions
 
             bool atHome = cs.HasHomePosition() && AtHome(cs);
             if (atHome && !st.WasAtHome)
-                if (mode == 0 || (RENVOLOR_JobRules.KeepsFollow(mode) && (mode == 7 || cs.GetFollow())))
+                if (mode == CompanionSetup.ModeFollow || (RENVOLOR_JobRules.KeepsFollow(mode) && (mode == 7 || cs.GetFollow())))
                     if (!st.UnloadPending && st.Phase == 0 && UnloadList(cs, st, inv, mode).Count > 0)
                     {
                         st.UnloadPending = true;
@@ -360,12 +360,12 @@ namespace Companions
                     LogDebug("No station near home can repair \"" + broken.m_shared.m_name + "\" - looking for another in the chests");
                 }
 
-                Container chest2;
+                Container chest;
                 ItemDrop.ItemData found;
                 // The chest search is centred on home if it has one, while reach checks and the
                 // approach use its current position.
-                chest2 = FindBestInChests(cs.HasHomePosition() ? cs.GetHomePosition() : cs.transform.position, cs.transform.position, kind, launcher, out found);
-                if (chest2 == null) { st.KindCooldown[kind] = now + 60f;
+                chest = FindBestInChests(cs.HasHomePosition() ? cs.GetHomePosition() : cs.transform.position, cs.transform.position, kind, launcher, out found);
+                if (chest == null) { st.KindCooldown[kind] = now + 60f;
                     if (broken != null)
                     {
                         Log("\"" + broken.m_shared.m_name + "\" is broken and there's no other in the chests - following you");
@@ -381,7 +381,7 @@ namespace Companions
                 // Tools need a free slot. Food only needs room for one, and ammo needs room for
                 // the whole stack.
                 if (!RoomFor(inv, found, kind)) { st.KindCooldown[kind] = now + SearchRadius; Log("No room to carry " + KindName(kind)); continue; }
-                StartTrip(cs, st, ai, 1, chest2, kind, found.m_dropPrefab != null ? found.m_dropPrefab.name : null, null, now);
+                StartTrip(cs, st, ai, 1, chest, kind, found.m_dropPrefab != null ? found.m_dropPrefab.name : null, null, now);
                 return;
             }
         }
@@ -473,8 +473,8 @@ namespace Companions
             // A trip is stuck when the mover gave up, or when the distance has not shrunk for 45 s
             // and the mover reports no progress either.
             bool stuck = (st.NeedMove && RENVOLOR_Mover.GaveUp(ai)) ||
-                         (now - st.LastProgress > 45f && !RENVOLOR_Mover.Progressing(ai));
-            if (st.Chest == null || stuck || now - st.TripStart > 150f)
+                         (now - st.LastProgress > NoProgressTimeout && !RENVOLOR_Mover.Progressing(ai));
+            if (st.Chest == null || stuck || now - st.TripStart > TripTimeout)
             {
                 // Fetch cooldowns use the kind, and put-back cooldowns use the negated kind, so
                 // the two never block each other. Kind values start at 1, so a put-back key is
@@ -531,8 +531,8 @@ namespace Companions
             else if (st.Phase == 1)
             {
                 // Arrows and bait have to match the launcher it carries.
-                ItemDrop.ItemData launcher2 = st.Kind == K_ARROW ? BestInInventory(inv, K_BOW, null) : st.Kind == K_BAIT ? BestInInventory(inv, K_ROD, null) : null;
-                ItemDrop.ItemData found = BestIn(cinv, st.Kind, launcher2);
+                ItemDrop.ItemData launcher = st.Kind == K_ARROW ? BestInInventory(inv, K_BOW, null) : st.Kind == K_BAIT ? BestInInventory(inv, K_ROD, null) : null;
+                ItemDrop.ItemData found = BestIn(cinv, st.Kind, launcher);
                 if (found != null && RoomFor(inv, found, st.Kind))
                 {
                     string prefab = found.m_dropPrefab != null ? found.m_dropPrefab.name : st.Prefab;
@@ -667,10 +667,10 @@ namespace Companions
             Vector3 center = cs.HasHomePosition() ? cs.GetHomePosition() : cs.transform.position;
             CraftingStation best = null;
             float bestDist = float.MaxValue;
-            List<CraftingStation> s = RENVOLOR_Chests.Stations(center, SearchRadius);
-            for (int i = 0; i < s.Count; i++)
+            List<CraftingStation> stations = RENVOLOR_Chests.Stations(center, SearchRadius);
+            for (int i = 0; i < stations.Count; i++)
             {
-                CraftingStation stn = s[i];
+                CraftingStation stn = stations[i];
                 bool can;
                 // A throw from CanRepairAt counts as "can't repair here".
                 try { can = RepairController.CanRepairAt(stn, item); } catch { can = false; }
@@ -712,13 +712,13 @@ namespace Companions
                 return;
             }
             if (st.Station == null) { Log("The station is gone"); EndTrip(cs, st, ai, mode); return; }
-            Vector3 me2 = cs.transform.position;
+            Vector3 me = cs.transform.position;
             Vector3 sp = st.Station.transform.position;
-            float dist = RENVOLOR_Nav.ReachDist(me2, sp);
+            float dist = RENVOLOR_Nav.ReachDist(me, sp);
             if (dist < st.BestDist - 0.5f) { st.BestDist = dist; st.LastProgress = now; }
-            bool stuck2 = (st.NeedMove && RENVOLOR_Mover.GaveUp(ai)) ||
-                          (now - st.LastProgress > 45f && !RENVOLOR_Mover.Progressing(ai));
-            if (stuck2 || now - st.TripStart > 150f)
+            bool stuck = (st.NeedMove && RENVOLOR_Mover.GaveUp(ai)) ||
+                          (now - st.LastProgress > NoProgressTimeout && !RENVOLOR_Mover.Progressing(ai));
+            if (stuck || now - st.TripStart > TripTimeout)
             {
                 // Don't retry repairing this kind for a while - look for another in the chests.
                 st.RepairFailUntil[st.Kind] = now + 300f;
@@ -734,7 +734,7 @@ namespace Companions
             if (dist > UseDist) { st.NeedMove = true; return; }
             st.NeedMove = false;
             ai.StopMoving();
-            int @fixed = 0;
+            int repaired = 0;
             List<ItemDrop.ItemData> items = inv.GetAllItems();
             for (int i = 0; i < items.Count; i++)
             {
@@ -746,15 +746,15 @@ namespace Companions
                 // Repair sets durability straight to max, with no cost. Every damaged item this
                 // station can fix is repaired, not only the broken one the trip was for.
                 it.m_durability = it.GetMaxDurability();
-                @fixed++;
+                repaired++;
             }
             try
             {
-                if (@fixed > 0 && st.Station.m_repairItemDoneEffects != null)
+                if (repaired > 0 && st.Station.m_repairItemDoneEffects != null)
                     st.Station.m_repairItemDoneEffects.Create(sp, Quaternion.identity);
             }
             catch { }
-            Log("Repaired " + @fixed + " item(s) at " + st.Station.m_name);
+            Log("Repaired " + repaired + " item(s) at " + st.Station.m_name);
             EndTrip(cs, st, ai, mode);
         }
 
@@ -762,9 +762,8 @@ namespace Companions
         {
             CompanionTalk talk = cs.GetComponent<CompanionTalk>();
             if (talk == null) return;
-            // The numbers match K_PICK (2) and K_AXE (1).
-            string key = kind == 2 ? "hc_speech_broke_pickaxe" :
-                         kind == 1 ? "hc_speech_broke_axe" :
+            string key = kind == K_PICK ? "hc_speech_broke_pickaxe" :
+                         kind == K_AXE ? "hc_speech_broke_axe" :
                          "hc_speech_broke_tool";
             talk.Say(ModLocalization.Loc(key), false);
         }
