@@ -118,7 +118,7 @@ internal static class CompanionsCatchUp
 
         // A suppressed catch-up still lets left-behind companions rejoin below.
         bool enabled = Enabled && !IsSuppressed(netView.GetZDO());
-        float distance = Distance;
+        float range = Distance;
         Vector3 playerPosition = player.transform.position;
         bool playerInterior = Character.InInterior(playerPosition);
         // Only the player's heading; pitch and roll are dropped.
@@ -130,11 +130,11 @@ internal static class CompanionsCatchUp
             ZNetView view = Loaded[i];
             ZDO zdo = view.GetZDO();
             Vector3 position = view.transform.position;
-            float current = Vector3.Distance(position, playerPosition);
+            float distance = Vector3.Distance(position, playerPosition);
 
             // A companion left behind rejoins once the player is back on its side and within range, whatever the catch-up setting.
             bool sameSide = Character.InInterior(position) == playerInterior;
-            if (IsLeftBehind(zdo) && sameSide && current <= distance)
+            if (IsLeftBehind(zdo) && sameSide && distance <= range)
             {
                 // Ownership is taken before writing, so the cleared flag is written by this client
                 // as owner.
@@ -142,7 +142,7 @@ internal static class CompanionsCatchUp
                 zdo.Set(LeftBehindKey, false);
             }
 
-            if (!enabled || !IsEligible(zdo, sameSide, current, distance))
+            if (!enabled || !IsEligible(zdo, sameSide, distance, range))
                 continue;
 
             // A missing entry reads as 0. With CatchUpTicks at 2, the first far check stores 1 and

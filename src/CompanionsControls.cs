@@ -23,7 +23,7 @@ internal static class CompanionsControls
     internal static KeyboardShortcut CallKey => CompanionsPlugin.CallKey?.Value ?? CompanionsDefaults.CallKey;
     private static KeyboardShortcut FollowStayKey => CompanionsPlugin.FollowStayKey?.Value ?? CompanionsDefaults.FollowStayKey;
     private static KeyboardShortcut OpenChestKey => CompanionsPlugin.OpenChestKey?.Value ?? CompanionsDefaults.OpenChestKey;
-    private static CompanionSelectModifier SelectModifier => CompanionsPlugin.SelectModifier?.Value ?? CompanionSelectModifier.Alt;
+    private static CompanionSelectModifier SelectModifier => CompanionsPlugin.SelectModifier?.Value ?? CompanionsDefaults.SelectModifier;
     /// <summary>
     /// Labels are cached until InvalidateLabels runs, which must be called after a key binding
     /// changes.

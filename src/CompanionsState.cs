@@ -255,8 +255,8 @@ namespace Companions
                 }
             }
 
-            byte[] array = zdo.GetByteArray(ZDOVars.s_items);
-            if (array == null || array.Length == 0)
+            byte[] items = zdo.GetByteArray(ZDOVars.s_items);
+            if (items == null || items.Length == 0)
             {
                 return false;
             }
@@ -264,7 +264,7 @@ namespace Companions
             try
             {
                 Inventory inventory = new Inventory(true);
-                inventory.Load(new ZPackage(array));
+                inventory.Load(new ZPackage(items));
                 return inventory.NrOfItems() > 0;
             }
             catch

@@ -214,10 +214,10 @@ namespace Companions
         {
             try
             {
-                BindingFlags st = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+                BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
                 // GetMethod throws AmbiguousMatchException if the name is overloaded. The catch
                 // below reports that as a failed patch.
-                MethodInfo target = typeof(Humanoid).GetMethod(methodName, st);
+                MethodInfo target = typeof(Humanoid).GetMethod(methodName, flags);
                 if (target == null) { Info("[EQUIPDIAG] patch skipped, method not found: " + methodName); return; }
 
                 ParameterInfo[] ps = patchMethod.GetParameters();
@@ -230,9 +230,9 @@ namespace Companions
                     // The lookup flags include Static and NonPublic, which is needed to find the
                     // private static patch methods in this class.
                     if (pn == "prefix" && prefixName != null)
-                        args[i] = Activator.CreateInstance(hmType, new object[] { typeof(EquipDiag).GetMethod(prefixName, st) });
+                        args[i] = Activator.CreateInstance(hmType, new object[] { typeof(EquipDiag).GetMethod(prefixName, flags) });
                     else if (pn == "postfix" && postfixName != null)
-                        args[i] = Activator.CreateInstance(hmType, new object[] { typeof(EquipDiag).GetMethod(postfixName, st) });
+                        args[i] = Activator.CreateInstance(hmType, new object[] { typeof(EquipDiag).GetMethod(postfixName, flags) });
                 }
                 patchMethod.Invoke(harmony, args);
             }

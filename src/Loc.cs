@@ -616,7 +616,7 @@ namespace Companions
                 // Whatever value of CompanionLanguage that is, it is then handled like a stored
                 // setting. Values other than Polish and English fall through to the game's
                 // language.
-                CompanionLanguage c = (CompanionLanguage)(Plugin.Language != null ? Plugin.Language.Value : 0);
+                CompanionLanguage c = Plugin.Language != null ? Plugin.Language.Value : 0;
                 if (c == CompanionLanguage.Polish) return true;
                 if (c == CompanionLanguage.English) return false;
                 // Only the exact name "Polish" from the game's localization counts. Any other

@@ -230,11 +230,11 @@ namespace Companions
             // late.
             if (s_reach.TryGetValue(id, out memo) && UnityEngine.Time.time - memo.Key < 30f) return memo.Value;
             UnityEngine.Vector3 unused;
-            bool yes = PickApproach(me, chest, out unused);
+            bool reachable = PickApproach(me, chest, out unused);
             // The whole cache is dropped past 500 entries to keep its size bounded.
             if (s_reach.Count > 500) s_reach.Clear();
-            s_reach[id] = new System.Collections.Generic.KeyValuePair<float, bool>(UnityEngine.Time.time, yes);
-            return yes;
+            s_reach[id] = new System.Collections.Generic.KeyValuePair<float, bool>(UnityEngine.Time.time, reachable);
+            return reachable;
         }
 
         // Round numbers for the debug log.
@@ -300,11 +300,11 @@ namespace Companions
                             unrouted.Add(gp);
                             continue;
                         }
-                        float pc = 0f; UnityEngine.Vector3 pp = me;
+                        float pathCost = 0f; UnityEngine.Vector3 prevPoint = me;
                         // Cost is the walked path length from his position, not the straight line
                         // to the stand.
-                        for (int m = 0; m < s_path.Count; m++) { pc += UnityEngine.Vector3.Distance(pp, s_path[m]); pp = s_path[m]; }
-                        if (pc < bestCost) { bestCost = pc; spot = gp; found = true; }
+                        for (int m = 0; m < s_path.Count; m++) { pathCost += UnityEngine.Vector3.Distance(prevPoint, s_path[m]); prevPoint = s_path[m]; }
+                        if (pathCost < bestCost) { bestCost = pathCost; spot = gp; found = true; }
                     }
                 }
                 if (found) break; // innermost ring with a validated stand wins
@@ -377,12 +377,12 @@ namespace Companions
                     if (Pathfinding.instance == null || !Pathfinding.instance.GetPath(me, gp, s_path, RENVOLOR_CompanionNavMesh.AgentOrHumanoid, false, true, true) || s_path.Count == 0) continue;
                     UnityEngine.Vector3 last = s_path[s_path.Count - 1];
                     if (new UnityEngine.Vector2(last.x - gp.x, last.z - gp.z).magnitude > 0.6f || UnityEngine.Mathf.Abs(last.y - gp.y) > 1.0f) continue;
-                    float pc = 0f; UnityEngine.Vector3 pp = me;
-                    for (int m = 0; m < s_path.Count; m++) { pc += UnityEngine.Vector3.Distance(pp, s_path[m]); pp = s_path[m]; }
+                    float pathCost = 0f; UnityEngine.Vector3 prevPoint = me;
+                    for (int m = 0; m < s_path.Count; m++) { pathCost += UnityEngine.Vector3.Distance(prevPoint, s_path[m]); prevPoint = s_path[m]; }
                     // Only the first valid stand in a column is tried; a column's stand that costs
                     // no less than the best one so far is dropped.
-                    if (pc >= bestCost) break;
-                    bestCost = pc; spot = gp; found = true;
+                    if (pathCost >= bestCost) break;
+                    bestCost = pathCost; spot = gp; found = true;
                     break;
                 }
             }

@@ -5,7 +5,7 @@ using HarmonyLib;
 using UnityEngine;
 namespace Companions {
     public static class RENVOLOR_FishingFloat {
-        internal const string OwnerHash = "HC_FloatOwner";
+        internal const string OwnerKey = "HC_FloatOwner";
         private static float s_nextWarn;
         /// <summary>The float owned by the given companion, or null if it has none out.</summary>
         public static FishingFloat Of(Character c) {
@@ -16,7 +16,7 @@ namespace Companions {
                 var nv = NView(f);
                 if (nv == null || !nv.IsValid()) continue;
                 // Of returns the first float whose stored owner matches the companion.
-                if (nv.GetZDO().GetZDOID(OwnerHash) == id) return f;
+                if (nv.GetZDO().GetZDOID(OwnerKey) == id) return f;
             }
             return null;
         }
@@ -24,7 +24,7 @@ namespace Companions {
         internal static Character CompanionOwner(FishingFloat f) {
             var nv = NView(f);
             if (nv == null || !nv.IsValid()) return null;
-            var id = nv.GetZDO().GetZDOID(OwnerHash);
+            var id = nv.GetZDO().GetZDOID(OwnerKey);
             if (id.IsNone() || ZNetScene.instance == null) return null;
             var go = ZNetScene.instance.FindInstance(id);
             return go != null ? go.GetComponent<Character>() : null;
@@ -71,14 +71,14 @@ namespace Companions {
                     if (have != null && have != __instance && ZNetScene.instance != null)
                         ZNetScene.instance.Destroy(have.gameObject);
                     var z = nv.GetZDO();
-                    z.Set(OwnerHash, owner.GetZDOID());
+                    z.Set(OwnerKey, owner.GetZDOID());
                     z.Set(ZDOVars.s_rodOwner, owner.GetZDOID().UserID);
                     // The bait comes from the cast's ammo first, then the companion's current ammo
                     // item, then FishController.LastBait. It stays null if all three are missing.
                     var bait = ammo != null && ammo.m_dropPrefab != null
                         ? ammo.m_dropPrefab.name
-                        : (owner is Humanoid hbait && hbait.GetAmmoItem()?.m_dropPrefab != null
-                            ? hbait.GetAmmoItem().m_dropPrefab.name
+                        : (owner is Humanoid humanoid && humanoid.GetAmmoItem()?.m_dropPrefab != null
+                            ? humanoid.GetAmmoItem().m_dropPrefab.name
                             : FishController.LastBait(owner));
                     if (bait != null) z.Set(ZDOVars.s_bait, bait);
                     var tip = FindChild(owner.transform, "_RodTop");
@@ -112,7 +112,7 @@ namespace Companions {
                 try {
                     var nv = NView(__instance);
                     // Floats with no stored companion owner use the original GetOwner.
-                    if (nv == null || !nv.IsValid() || nv.GetZDO().GetZDOID(OwnerHash).IsNone()) return true;
+                    if (nv == null || !nv.IsValid() || nv.GetZDO().GetZDOID(OwnerKey).IsNone()) return true;
                     // This is null when the owning companion isn't loaded, and the original still
                     // doesn't run.
                     __result = CompanionOwner(__instance);
@@ -197,8 +197,8 @@ namespace Companions {
             if (uiPanel != null && uiPanel.IsNameInputFocused) { __result = false; return; }
             var radial = CompanionRadialMenu.Instance;
             if (radial != null && radial.IsVisible) { __result = false; return; }
-            var hzp = HomeZonePanel.Instance;
-            if (hzp != null && hzp.IsVisible) __result = false;
+            var homeZonePanel = HomeZonePanel.Instance;
+            if (homeZonePanel != null && homeZonePanel.IsVisible) __result = false;
         }
     }
     [HarmonyPatch(typeof(Player), "OnDeath")]
@@ -214,8 +214,8 @@ namespace Companions {
         private static void Postfix() {
             CompanionManager.RestoreFollowTargets();
             foreach (var companion in CompanionSetup.AllCompanions) {
-                var data = companion.GetComponent<CompanionAI>();
-                if (data != null) data.IgnorePlayerCollision();
+                var ai = companion.GetComponent<CompanionAI>();
+                if (ai != null) ai.IgnorePlayerCollision();
             }
             ReturnLogic.OnPlayerRespawn();
         }
@@ -254,8 +254,8 @@ namespace Companions {
             if (uiPanel != null && uiPanel.IsVisible) { __result = false; return; }
             var radial = CompanionRadialMenu.Instance;
             if (radial != null && radial.IsVisible) { __result = false; return; }
-            var hzp = HomeZonePanel.Instance;
-            if (hzp != null && hzp.IsVisible) __result = false;
+            var homeZonePanel = HomeZonePanel.Instance;
+            if (homeZonePanel != null && homeZonePanel.IsVisible) __result = false;
         }
     }
     [HarmonyPatch(typeof(TombStone), "Awake")]
