@@ -49,7 +49,7 @@ internal static class CompanionsTracker
 
 	private const float ReservationSeconds = 10f;
 
-	private static readonly int CargoCrateHash = "RDC_CargoCrate".GetStableHashCode();
+	private static readonly int CargoCrateHash = CompanionsAssets.CargoCratePrefab.GetStableHashCode();
 
 	private static readonly HashSet<ZDOID> Known = new HashSet<ZDOID>();
 
@@ -223,7 +223,7 @@ internal static class CompanionsTracker
 		{
 			prefabs.Add(CompanionsRegistry.All[i].CompanionPrefab);
 		}
-		prefabs.Add("RDC_CargoCrate");
+		prefabs.Add(CompanionsAssets.CargoCratePrefab);
 		_scanPrefabs = prefabs.ToArray();
 		return _scanPrefabs;
 	}
@@ -496,10 +496,10 @@ internal static class CompanionsAssets
 	internal static bool LoadBundle(out string error)
 	{
 		Assembly assembly = typeof(CompanionsAssets).Assembly;
-		string text = assembly.GetName().Name + ".assets." + "rd_comp";
-		if (assembly.GetManifestResourceInfo(text) == null)
+		string resourceName = assembly.GetName().Name + ".assets." + BundleName;
+		if (assembly.GetManifestResourceInfo(resourceName) == null)
 		{
-			error = "Embedded asset bundle '" + text + "' was not found. The mod was not loaded.";
+			error = "Embedded asset bundle '" + resourceName + "' was not found. The mod was not loaded.";
 			return false;
 		}
 		AssetBundle assetBundle = ItemManager.PrefabManager.RegisterAssetBundle(BundleName, "assets");
@@ -508,17 +508,16 @@ internal static class CompanionsAssets
 			error = "Asset bundle 'rd_comp' could not be loaded. The mod was not loaded.";
 			return false;
 		}
-		List<string> list = new List<string>();
-		CompanionDefinition[] all = CompanionsRegistry.All;
-		foreach (CompanionDefinition companionDefinition in all)
+		List<string> missing = new List<string>();
+		foreach (CompanionDefinition companionDefinition in CompanionsRegistry.All)
 		{
-			RequireAsset(assetBundle, companionDefinition.CompanionPrefab, list);
-			RequireAsset(assetBundle, companionDefinition.InvokerPrefab, list);
+			RequireAsset(assetBundle, companionDefinition.CompanionPrefab, missing);
+			RequireAsset(assetBundle, companionDefinition.InvokerPrefab, missing);
 		}
-		RequireEffects(assetBundle, list);
-		if (list.Count > 0)
+		RequireEffects(assetBundle, missing);
+		if (missing.Count > 0)
 		{
-			error = "Asset bundle 'rd_comp' is missing: " + string.Join(", ", list) + ". The mod was not loaded.";
+			error = "Asset bundle 'rd_comp' is missing: " + string.Join(", ", missing) + ". The mod was not loaded.";
 			return false;
 		}
 		Bundle = assetBundle;
@@ -529,23 +528,21 @@ internal static class CompanionsAssets
 	internal static void Register()
 	{
 		RegisterEffects();
-		CompanionDefinition[] all = CompanionsRegistry.All;
-		foreach (CompanionDefinition definition in all)
+		foreach (CompanionDefinition definition in CompanionsRegistry.All)
 		{
 			RegisterCompanion(definition);
 		}
 		RegisterDragonNest();
 		HasCargoCrate = RegisterCargoCrate();
-		DeathMapIcon = LoadMapIcon("ico_death");
+		DeathMapIcon = LoadMapIcon(DeathMapIconName);
 		// The asset name is used exactly as written in the bundle.
 		WeightIcon = LoadMapIcon("ico_weigth");
 		MapIcons.Clear();
-		CompanionDefinition[] all2 = CompanionsRegistry.All;
-		foreach (CompanionDefinition companionDefinition in all2)
+		foreach (CompanionDefinition companionDefinition in CompanionsRegistry.All)
 		{
 			// Every companion gets the same map icon asset; the per-Id map allows different icons
 			// later without changing GetMapIcon.
-			Sprite sprite = LoadMapIcon("ico_map");
+			Sprite sprite = LoadMapIcon(MapIconName);
 			if (sprite != null)
 			{
 				MapIcons[companionDefinition.Id] = sprite;
@@ -573,31 +570,29 @@ internal static class CompanionsAssets
 
 	private static void RegisterCompanion(CompanionDefinition definition)
 	{
-		GameObject gameObject = Bundle.LoadAsset<GameObject>(definition.CompanionPrefab);
-		if (gameObject == null)
+		GameObject prefab = Bundle.LoadAsset<GameObject>(definition.CompanionPrefab);
+		if (prefab == null)
 		{
 			throw new InvalidOperationException("The companion prefab could not be loaded: " + definition.CompanionPrefab);
 		}
-		CompanionsCreature.Configure(gameObject, definition);
-		ItemManager.PrefabManager.RegisterPrefab(gameObject, false);
+		CompanionsCreature.Configure(prefab, definition);
+		ItemManager.PrefabManager.RegisterPrefab(prefab, false);
 		Item item = new Item(Bundle, definition.InvokerPrefab);
-		ItemDrop component = item.Prefab.GetComponent<ItemDrop>();
-		if (component == null)
+		ItemDrop itemDrop = item.Prefab.GetComponent<ItemDrop>();
+		if (itemDrop == null)
 		{
 			throw new MissingComponentException("ItemDrop");
 		}
-		component.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Misc;
-		component.m_itemData.m_shared.m_maxStackSize = 1;
-		component.m_itemData.m_shared.m_name = definition.InvokerNameToken;
-		component.m_itemData.m_shared.m_description = definition.InvokerDescriptionToken;
-		component.m_itemData.m_shared.m_equipStatusEffect = null;
+		itemDrop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Misc;
+		itemDrop.m_itemData.m_shared.m_maxStackSize = 1;
+		itemDrop.m_itemData.m_shared.m_name = definition.InvokerNameToken;
+		itemDrop.m_itemData.m_shared.m_description = definition.InvokerDescriptionToken;
+		itemDrop.m_itemData.m_shared.m_equipStatusEffect = null;
 		CompanionsRegistry.BindInvoker(definition, item.Prefab);
 		item.Crafting.Add(definition.CraftingStation, definition.CraftingStationLevel);
-		(string, int)[] recipe = definition.Recipe;
-		for (int i = 0; i < recipe.Length; i++)
+		foreach (var (itemName, amount) in definition.Recipe)
 		{
-			var (text, num) = recipe[i];
-			item.RequiredItems.Add(text, num, 0);
+			item.RequiredItems.Add(itemName, amount, 0);
 		}
 		PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(item.Prefab, PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 	}
@@ -605,18 +600,17 @@ internal static class CompanionsAssets
 	private static bool RegisterCargoCrate()
 	{
 		// The crate is optional: without it HasCargoCrate is false and registration continues.
-		GameObject gameObject = Bundle.LoadAsset<GameObject>("RDC_CargoCrate");
-		if (gameObject == null)
+		GameObject prefab = Bundle.LoadAsset<GameObject>(CargoCratePrefab);
+		if (prefab == null)
 		{
 			return false;
 		}
 		// Includes inactive children so every container in the prefab gets the localized name.
-		Container[] componentsInChildren = gameObject.GetComponentsInChildren<Container>(includeInactive: true);
-		foreach (Container container in componentsInChildren)
+		foreach (Container container in prefab.GetComponentsInChildren<Container>(includeInactive: true))
 		{
 			container.m_name = "$companions_cargo_name";
 		}
-		ItemManager.PrefabManager.RegisterPrefab(gameObject, false);
+		ItemManager.PrefabManager.RegisterPrefab(prefab, false);
 		return true;
 	}
 
@@ -639,10 +633,10 @@ internal static class CompanionsAssets
 
 	private static void RegisterDragonNest()
 	{
-		BuildPiece buildPiece = new BuildPiece(Bundle, "piece_dragon_nest");
-		Piece component = buildPiece.Prefab.GetComponent<Piece>();
-		component.m_name = "$companions_piece_dragon_nest_name";
-		component.m_description = "$companions_piece_dragon_nest_description";
+		BuildPiece buildPiece = new BuildPiece(Bundle, DragonNestPrefab);
+		Piece piece = buildPiece.Prefab.GetComponent<Piece>();
+		piece.m_name = "$companions_piece_dragon_nest_name";
+		piece.m_description = "$companions_piece_dragon_nest_description";
 		buildPiece.Prefab.GetComponent<CraftingStation>().m_name = "$companions_piece_dragon_nest_name";
 		buildPiece.Category.Set(BuildPieceCategory.Crafting);
 		buildPiece.RequiredItems.Add("Copper", 20, true);
@@ -658,27 +652,22 @@ internal static class CompanionsAssets
 	private static IEnumerable<string> RequiredEffects()
 	{
 		HashSet<string> seen = new HashSet<string>();
-		CompanionDefinition[] all = CompanionsRegistry.All;
-		foreach (CompanionDefinition companionDefinition in all)
+		foreach (CompanionDefinition companionDefinition in CompanionsRegistry.All)
 		{
 			if (seen.Add(companionDefinition.BirthEffectPrefab))
 			{
 				yield return companionDefinition.BirthEffectPrefab;
 			}
 		}
-		string[] companionSoundEffects = CompanionSoundEffects;
-		for (int i = 0; i < companionSoundEffects.Length; i++)
+		foreach (string prefab in CompanionSoundEffects)
 		{
-			string prefab = companionSoundEffects[i];
 			if (seen.Add(prefab))
 			{
 				yield return prefab;
 			}
 		}
-		companionSoundEffects = DragonNestEffects;
-		for (int i = 0; i < companionSoundEffects.Length; i++)
+		foreach (string prefab in DragonNestEffects)
 		{
-			string prefab = companionSoundEffects[i];
 			if (seen.Add(prefab))
 			{
 				yield return prefab;
@@ -688,26 +677,25 @@ internal static class CompanionsAssets
 
 	private static void RequireEffects(AssetBundle bundle, List<string> missing)
 	{
-		foreach (string current in RequiredEffects())
+		foreach (string effect in RequiredEffects())
 		{
-			RequireAsset(bundle, current, missing);
+			RequireAsset(bundle, effect, missing);
 		}
 	}
 
 	private static void RegisterEffects()
 	{
-		foreach (string current in RequiredEffects())
+		foreach (string effect in RequiredEffects())
 		{
-			ItemManager.PrefabManager.RegisterPrefab(Bundle, current, false);
+			ItemManager.PrefabManager.RegisterPrefab(Bundle, effect, false);
 		}
 		// Optional effects are registered when present and never make loading fail.
-		string[] optionalEffects = OptionalEffects;
-		foreach (string assetName in optionalEffects)
+		foreach (string assetName in OptionalEffects)
 		{
-			GameObject gameObject = Bundle.LoadAsset<GameObject>(assetName);
-			if (gameObject != null)
+			GameObject prefab = Bundle.LoadAsset<GameObject>(assetName);
+			if (prefab != null)
 			{
-				ItemManager.PrefabManager.RegisterPrefab(gameObject, false);
+				ItemManager.PrefabManager.RegisterPrefab(prefab, false);
 			}
 		}
 	}
