@@ -363,8 +363,7 @@ namespace Companions
             Task brewIdle = brew ? BrewTask(false) : null;
             if (brewIdle != null) return brewIdle;
 
-            Task store2 = carried > 0 ? StoreTask() : null;
-            return store2 ?? HiveTask(true);
+            return (carried > 0 ? StoreTask() : null) ?? HiveTask(true);
         }
 
         private static int HoneyIn(Beehive hive)
@@ -513,7 +512,7 @@ namespace Companions
         private Task BrewTask(bool focus)
         {
             List<string> focusSet = CookCatalog.Focus();
-            foreach (string mead in focus ? (IEnumerable<string>)focusSet : CookCatalog.MeadBases)
+            foreach (string mead in focus ? focusSet : CookCatalog.MeadBases)
             {
                 if (!focus && focusSet.Contains(mead)) continue;
                 Recipe recipe = CookCatalog.RecipeFor(mead);
@@ -1296,11 +1295,11 @@ namespace Companions
                 Inventory inv = c.GetInventory();
                 if (HasItem(inv, item)) ranked.Add(c);
             }
-            Vector3 ref_ = transform.position;
-            ranked.Sort((a, b) => Vector3.Distance(ref_, a.transform.position).CompareTo(Vector3.Distance(ref_, b.transform.position)));
+            Vector3 origin = transform.position;
+            ranked.Sort((a, b) => Vector3.Distance(origin, a.transform.position).CompareTo(Vector3.Distance(origin, b.transform.position)));
             foreach (Container c in ranked)
             {
-                if (RENVOLOR_Chests.CanReach(ref_, c)) return c;
+                if (RENVOLOR_Chests.CanReach(origin, c)) return c;
                 _unreachable.Add(c.GetInstanceID());
                 Log("Skipping chest at " + c.transform.position.ToString("F1") + " - can't get within reach of it");
             }
@@ -1317,7 +1316,7 @@ namespace Companions
             if (sample == null) return null;
             bool keepFood = ModConfig.CookStoreWithCookedFood != null ? ModConfig.CookStoreWithCookedFood.Value : true;
 
-            Vector3 ref_ = _hasCookArea ? _cookArea : transform.position;
+            Vector3 origin = _hasCookArea ? _cookArea : transform.position;
             Container sameItem = null, cooked = null, empty = null;
             float dSame = float.MaxValue, dCooked = float.MaxValue, dEmpty = float.MaxValue;
             foreach (Container c in _chests)
@@ -1325,7 +1324,7 @@ namespace Companions
                 if (c == null || c.IsInUse() || _unreachable.Contains(c.GetInstanceID())) continue;
                 Inventory inv = c.GetInventory();
                 if (inv == null || !inv.CanAddItem(sample, 1)) continue;
-                float d = Vector3.Distance(ref_, c.transform.position);
+                float d = Vector3.Distance(origin, c.transform.position);
                 // The else chain puts each chest in one tier only, so a chest that fits a higher
                 // tier but is farther is never considered in a lower one.
                 if (keepFood && HasItem(inv, item) && d < dSame) { sameItem = c; dSame = d; }
@@ -1889,9 +1888,9 @@ namespace Companions
         private void UpdateTakingPile()
         {
             if (_pileTaker == null) { Finish(); return; }
-            int done = _pileTaker.Tick(_ai, _humanoid, _setup);
-            if (done == 0) return;
-            if (done < 0)
+            int outcome = _pileTaker.Tick(_ai, _humanoid, _setup);
+            if (outcome == 0) return;
+            if (outcome < 0)
             {
                 // A pile that could not be taken is skipped for 600 seconds.
                 if (_pileTaker.Pile != null) _pileSkip[_pileTaker.Pile.GetInstanceID()] = Time.time + 600f;

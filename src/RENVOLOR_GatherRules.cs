@@ -8,11 +8,11 @@ namespace Companions
     public static class RENVOLOR_GatherRules
     {
         /// <summary>
-        /// Per-companion state, keyed by Unity instance ID. Entries are created on first use by P
+        /// Per-companion state, keyed by Unity instance ID. Entries are created on first use by StateOf
         /// and are never removed here.
         /// </summary>
-        private static readonly Dictionary<int, Per> s_per = new Dictionary<int, Per>();
-        private class Per
+        private static readonly Dictionary<int, State> s_states = new Dictionary<int, State>();
+        private class State
         {
             public int     LimitRejects;
             public int     OtherRejects;
@@ -41,11 +41,11 @@ namespace Companions
         /// Returns this component's state, creating an empty one on first use. Use it only where a
         /// new entry is wanted. Read-only paths look the entry up with TryGetValue instead.
         /// </summary>
-        private static Per P(Component c)
+        private static State StateOf(Component c)
         {
             int id = c.GetInstanceID();
-            Per p;
-            if (!s_per.TryGetValue(id, out p)) { p = new Per(); s_per[id] = p; }
+            State p;
+            if (!s_states.TryGetValue(id, out p)) { p = new State(); s_states[id] = p; }
             return p;
         }
 
@@ -99,8 +99,8 @@ namespace Companions
             try
             {
                 GameObject go = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(prefab);
-                ItemDrop   id = go == null ? null : go.GetComponent<ItemDrop>();
-                return id == null ? null : RENVOLOR_List.Local(id.m_itemData.m_shared.m_name);
+                ItemDrop   drop = go == null ? null : go.GetComponent<ItemDrop>();
+                return drop == null ? null : RENVOLOR_List.Local(drop.m_itemData.m_shared.m_name);
             }
             catch { return null; }
         }
@@ -225,10 +225,10 @@ namespace Companions
             CompanionSetup s = c.GetComponent<CompanionSetup>();
             Vector3 from = s != null && s.HasHomePosition() ? s.GetHomePosition() : c.transform.position;
 
-            List<Container> cs = RENVOLOR_Chests.Near(from, 40f);
-            for (int i = 0; i < cs.Count; i++)
+            List<Container> chests = RENVOLOR_Chests.Near(from, 40f);
+            for (int i = 0; i < chests.Count; i++)
             {
-                Container ct = cs[i];
+                Container ct = chests[i];
                 // Containers on a character (a backpack) and graves are not counted as stock.
                 if (ct == null || ct.GetComponentInParent<Character>() != null
                     || ct.GetComponent<TombStone>() != null || ct.GetInventory() == null)
@@ -240,10 +240,10 @@ namespace Companions
             Piece.GetAllPiecesInRadius(from, 40f, s_piles);
             for (int i = 0; i < s_piles.Count; i++)
             {
-                Piece pie = s_piles[i];
+                Piece pile = s_piles[i];
                 // For a pile, the first requirement's item and amount are taken as its stock.
-                if (!UpkeepController.IsPile(pie)) continue;
-                Piece.Requirement r = pie.m_resources[0];
+                if (!UpkeepController.IsPile(pile)) continue;
+                Piece.Requirement r = pile.m_resources[0];
                 if (string.Equals(r.m_resItem.gameObject.name, item, StringComparison.OrdinalIgnoreCase))
                     total += r.m_amount;
             }
@@ -289,7 +289,7 @@ namespace Companions
 
             // The counters are zeroed before the scan so that only rejects from this scan decide
             // whether he reports "at its limit".
-            Per p = P(h);
+            State p = StateOf(h);
             p.LimitRejects = 0;
             p.OtherRejects = 0;
             GameObject go = h.ScanForTarget(mode);
@@ -314,7 +314,7 @@ namespace Companions
                 // With no target or no gathering mode, the list guard has nothing to say, so the
                 // target is allowed.
                 if (go == null || mode < 1 || mode > 3) return true;
-                Per p = P(h);
+                State p = StateOf(h);
 
                 // Trees: skip listed species and ones close to a building.
                 if (go.GetComponent<TreeBase>() != null)
@@ -500,8 +500,8 @@ namespace Companions
                 {
                     // The message is logged only when the flag first turns on, not on every
                     // refused pickup.
-                    if (!P(h).PackFull) Info("Pack is full - taking a load to the chest");
-                    P(h).PackFull = true;
+                    if (!StateOf(h).PackFull) Info("Pack is full - taking a load to the chest");
+                    StateOf(h).PackFull = true;
                     return false;
                 }
 
@@ -588,8 +588,8 @@ namespace Companions
         public static bool PackFull(HarvestController h)
         {
             // A read-only lookup, so asking about a companion with no state creates none.
-            Per p;
-            if (!s_per.TryGetValue(h.GetInstanceID(), out p) || !p.PackFull) return false;
+            State p;
+            if (!s_states.TryGetValue(h.GetInstanceID(), out p) || !p.PackFull) return false;
             Humanoid hum = h.GetComponent<Humanoid>();
             // The flag clears itself as soon as a slot is free or his inventory can't be read.
             if (hum == null || hum.GetInventory() == null || hum.GetInventory().HaveEmptySlot())
@@ -628,7 +628,7 @@ namespace Companions
                 // On equal ground the first candidate (position + side) is used.
                 Vector3 pick = gl >= gr ? left : right;
 
-                Per p = P(h);
+                State p = StateOf(h);
                 p.DodgePoint = pick;
                 p.DodgeUntil = Time.time + 2.5f;
                 Debug("Stepping aside from the falling " + (targetType == "TreeBase" ? "tree" : "log"));
@@ -640,8 +640,8 @@ namespace Companions
         // true so the stock logic skips. Clears once he's there or the timer's up.
         public static bool TickDodge(HarvestController h)
         {
-            Per p;
-            if (!s_per.TryGetValue(h.GetInstanceID(), out p)) return false;
+            State p;
+            if (!s_states.TryGetValue(h.GetInstanceID(), out p)) return false;
             // Pile in progress - walk to the stone spot and dump.
             if (p.PileActive)
             {
@@ -683,7 +683,7 @@ namespace Companions
         {
             try
             {
-                Per p = P(h);
+                State p = StateOf(h);
                 float now = Time.time;
                 // Reset the pause-window on a gap so a fresh overweight stretch
                 // gets one check rather than inheriting a stale TooHeavy latch.
@@ -758,9 +758,9 @@ namespace Companions
                 Vector3 worker = h.transform.position;
                 // At home the search covers 50m around the home position. Away from home it covers
                 // 30m around him.
-                bool atTent = s != null && s.HasHomePosition() && RENVOLOR_ToolKeeper.NearHome(s);
+                bool atHome = s != null && s.HasHomePosition() && RENVOLOR_ToolKeeper.NearHome(s);
 
-                List<Container> all = atTent
+                List<Container> all = atHome
                     ? RENVOLOR_Chests.Near(s.GetHomePosition(), 50f)
                     : RENVOLOR_Chests.Near(worker, 30f);
                 Container best = null; float bestD = float.MaxValue;
@@ -776,7 +776,7 @@ namespace Companions
                     if (c.GetComponentInParent<Character>() != null) continue;   // player's backpack
                     bool afloat = c.GetComponentInParent<Vagon>() != null
                                || c.GetComponentInParent<Ship>() != null;
-                    if (afloat && atTent) continue;                 // wagon/ship stays for transport
+                    if (afloat && atHome) continue;                 // wagon/ship stays for transport
                     if (RENVOLOR_Chests.InUse(c)) continue;
                     if (!PrivateArea.CheckAccess(c.transform.position, 0f, false, false)) continue;
 
@@ -876,7 +876,7 @@ namespace Companions
         {
             // Returns true if piling is already under way or has just started. Callers then leave
             // their usual work.
-            Per p = P(h);
+            State p = StateOf(h);
             if (p.PileActive) return true;
 
             Humanoid hum = h.GetComponent<Humanoid>();
@@ -914,7 +914,7 @@ namespace Companions
             return true;
         }
 
-        private static void DropStone(HarvestController h, Per p)
+        private static void DropStone(HarvestController h, State p)
         {
             Humanoid hum = h.GetComponent<Humanoid>();
             if (hum == null || hum.GetInventory() == null) return;
@@ -930,13 +930,13 @@ namespace Companions
                 // Each stack lands 0.4m up with up to 0.3m of random horizontal scatter, so the
                 // stacks don't all spawn in one point.
                 Vector3 d = p.PilePoint + Vector3.up * 0.4f + new Vector3(UnityEngine.Random.Range(-0.3f, 0.3f), 0f, UnityEngine.Random.Range(-0.3f, 0.3f));
-                int keptStack = it.m_stack;
-                ItemDrop drop = ItemDrop.DropItem(it, keptStack, d, Quaternion.identity);
+                int stack = it.m_stack;
+                ItemDrop drop = ItemDrop.DropItem(it, stack, d, Quaternion.identity);
                 if (drop == null) continue;
                 // Auto-pickup is off so the piled stone isn't collected again.
                 drop.m_autoPickup = false;
                 inv.RemoveItem(it);
-                n += keptStack;
+                n += stack;
             }
             // Dropping stone frees space, so the full-pack flag is cleared even if nothing was
             // dropped.
@@ -958,7 +958,7 @@ namespace Companions
                 GameObject tgt = h._target;
                 if (tgt == null || (tgt.GetComponent<TreeBase>() == null
                                  && tgt.GetComponent<TreeLog>()   == null)) return point;
-                Per p = P(h);
+                State p = StateOf(h);
                 int id = tgt.GetInstanceID();
 
                 // The scan runs only when the target changes. Calls for the same target reuse the
