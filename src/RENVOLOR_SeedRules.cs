@@ -53,17 +53,17 @@ namespace Companions
         static System.Collections.Generic.Dictionary<string, int>   s_countVal  = new System.Collections.Generic.Dictionary<string, int>();
 
         // per farm and zone key: the plant currently being worked and how many of it were planted in this group
-        class Rot { public string Cur; public int Count; }
+        class Rotation { public string Cur; public int Count; }
         /// <summary>
         /// Keyed by the farm's instance ID and then the zone key ("*" for Any zones), so each farm
         /// rotates each zone separately.
         /// </summary>
-        static System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<string, Rot>> s_rot
-            = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<string, Rot>>();
+        static System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<string, Rotation>> s_rot
+            = new System.Collections.Generic.Dictionary<int, System.Collections.Generic.Dictionary<string, Rotation>>();
 
         // ========== the PlantAny list ==========
         // Only crops actually on the list get planted.
-        class Fam
+        class Family
         {
             public string Seed;     // the plant that is planted and counted
             public string Source;   // the item whose planting yields Seed, else null
@@ -73,7 +73,7 @@ namespace Companions
             = new System.Collections.Generic.Dictionary<string, string>();
         static System.Collections.Generic.Dictionary<string, string> s_lower = new System.Collections.Generic.Dictionary<string, string>();
         static int s_mapCount = -1;
-        static System.Collections.Generic.List<Fam> s_list = new System.Collections.Generic.List<Fam>();
+        static System.Collections.Generic.List<Family> s_list = new System.Collections.Generic.List<Family>();
         static System.Collections.Generic.HashSet<string> s_warned = new System.Collections.Generic.HashSet<string>();
 
         // the next plant to put in the ground for a zone (null = nothing)
@@ -87,16 +87,16 @@ namespace Companions
                 CheckMap();
                 string key = string.IsNullOrEmpty(zoneCrop) ? "*" : zoneCrop;
 
-                System.Collections.Generic.List<Fam> fams;
+                System.Collections.Generic.List<Family> fams;
 
                 if (!string.IsNullOrEmpty(zoneCrop))
                 {
                     // a zone with its own crop plants that crop's family
-                    Fam z = Resolve(zoneCrop);
+                    Family z = Resolve(zoneCrop);
                     // An unknown zone crop is planted as given. A zone crop that is itself a seed
                     // source is planted directly, with no rotation or counting.
                     if (z == null || zoneCrop == z.Source) return zoneCrop;
-                    fams = new System.Collections.Generic.List<Fam> { z };
+                    fams = new System.Collections.Generic.List<Family> { z };
                 }
                 else
                 {
@@ -112,7 +112,7 @@ namespace Companions
 
                 for (int i = 0; i < fams.Count; i++)
                 {
-                    Fam f = fams[i];
+                    Family f = fams[i];
                     int c = CountNear(farm, f.Seed), cs = f.Source != null ? CountNear(farm, f.Source) : 0;
                     if (counts.Length > 0) counts.Append("; ");
                     counts.Append(f.Seed).Append(' ').Append(c);
@@ -142,7 +142,7 @@ namespace Companions
                 int n = items.Count;
                 if (n == 0) return null;
 
-                Rot r = GetRot(farm, key);
+                Rotation r = GetRot(farm, key);
                 int curi = r.Cur != null ? items.IndexOf(r.Cur) : -1;
 
                 // keep the current plant until its group is full
@@ -196,7 +196,7 @@ namespace Companions
         static int Keep()      { return UnityEngine.Mathf.Max(Min(), Carry()); }
 
         // ========== CropAmount: the list's amount for a family (0 = none) ==========
-        static int CropAmount(Fam f)
+        static int CropAmount(Family f)
         {
             RENVOLOR_List l = RENVOLOR_List.Get(ModConfig.PlantAny != null ? ModConfig.PlantAny.Value : "");
             int v = l.AmountFor(f.Seed, 0);
@@ -206,14 +206,14 @@ namespace Companions
             return v;
         }
 
-        static Rot GetRot(UnityEngine.Component farm, string key)
+        static Rotation GetRot(UnityEngine.Component farm, string key)
         {
             int id = farm.GetInstanceID();
-            System.Collections.Generic.Dictionary<string, Rot> h;
-            // A Rot is created on first use, so a new farm or zone starts with no current plant.
-            if (!s_rot.TryGetValue(id, out h)) { h = new System.Collections.Generic.Dictionary<string, Rot>(); s_rot[id] = h; }
-            Rot r;
-            if (!h.TryGetValue(key, out r)) { r = new Rot(); h[key] = r; }
+            System.Collections.Generic.Dictionary<string, Rotation> h;
+            // A Rotation is created on first use, so a new farm or zone starts with no current plant.
+            if (!s_rot.TryGetValue(id, out h)) { h = new System.Collections.Generic.Dictionary<string, Rotation>(); s_rot[id] = h; }
+            Rotation r;
+            if (!h.TryGetValue(key, out r)) { r = new Rotation(); h[key] = r; }
             return r;
         }
 
@@ -223,10 +223,10 @@ namespace Companions
             try
             {
                 if (farm == null || item == null) return false;
-                Rot r; System.Collections.Generic.Dictionary<string, Rot> h;
+                Rotation r; System.Collections.Generic.Dictionary<string, Rotation> h;
                 if (!s_rot.TryGetValue(farm.GetInstanceID(), out h)) return false;
                 int n = GroupSize();
-                System.Collections.Generic.Dictionary<string, Rot>.ValueCollection.Enumerator e = h.Values.GetEnumerator();
+                System.Collections.Generic.Dictionary<string, Rotation>.ValueCollection.Enumerator e = h.Values.GetEnumerator();
                 // Any zone entry on this plant with a full group counts, whichever zone planted
                 // it.
                 try { while (e.MoveNext()) { r = e.Current; if (r.Cur == item && r.Count >= n) return true; } } finally { e.Dispose(); }
@@ -246,7 +246,7 @@ namespace Companions
                 CheckMap();
                 int carry = Carry(), target = Target();
 
-                System.Collections.Generic.List<Fam> fams = ListFams();
+                System.Collections.Generic.List<Family> fams = ListFams();
                 System.Collections.Generic.List<string> want = new System.Collections.Generic.List<string>();
                 for (int i = 0; i < fams.Count; i++)
                 {
@@ -294,9 +294,9 @@ namespace Companions
                 if (farm == null || item == null) return;
                 s_countTime.Remove(item);                // the cached count is stale now
 
-                Rot r; System.Collections.Generic.Dictionary<string, Rot> h;
+                Rotation r; System.Collections.Generic.Dictionary<string, Rotation> h;
                 if (!s_rot.TryGetValue(farm.GetInstanceID(), out h)) return;
-                System.Collections.Generic.Dictionary<string, Rot>.ValueCollection.Enumerator e = h.Values.GetEnumerator();
+                System.Collections.Generic.Dictionary<string, Rotation>.ValueCollection.Enumerator e = h.Values.GetEnumerator();
                 // Every zone whose current plant is this item counts the planting.
                 try { while (e.MoveNext()) { r = e.Current; if (r.Cur == item) r.Count++; } } finally { e.Dispose(); }
             }
@@ -462,12 +462,12 @@ namespace Companions
         static string s_listRaw;
 
         /// <summary>The current PlantAny list, rebuilt when the setting changes.</summary>
-        static System.Collections.Generic.List<Fam> ListFams()
+        static System.Collections.Generic.List<Family> ListFams()
         {
             string raw = ModConfig.PlantAny != null ? ModConfig.PlantAny.Value : "";
             if (raw == s_listRaw) return s_list;
             s_listRaw = raw;
-            s_list = new System.Collections.Generic.List<Fam>();
+            s_list = new System.Collections.Generic.List<Family>();
 
             RENVOLOR_List l = RENVOLOR_List.Get(raw);
             System.Collections.Generic.HashSet<string> done = new System.Collections.Generic.HashSet<string>();
@@ -482,7 +482,7 @@ namespace Companions
             for (int si = 0; si < order.Count; si++)
             {
                 string item = order[si];
-                Fam f = Resolve(item);
+                Family f = Resolve(item);
                 // An unplantable entry is warned about once per name for the whole session.
                 if (f == null) { if (s_warned.Add(item) && CompanionsPlugin.Log != null) CompanionsPlugin.Log.LogWarning("[Farm] PlantAny: \"" + item + "\" isn't something a cultivator can plant - skipped"); continue; }
                 // An exclusion hits when it names the entry as written, the family plant or the
@@ -515,7 +515,7 @@ namespace Companions
 
         /// <summary>The family for a name: exact, case-insensitive or a unique suffix match; null if nothing
         /// plantable goes by it.</summary>
-        static Fam Resolve(string name)
+        static Family Resolve(string name)
         {
             if (string.IsNullOrEmpty(name) || FarmController.s_seedToPlant == null) return null;
 
@@ -534,9 +534,9 @@ namespace Companions
             }
 
             if (IsSeedSource(name))
-                return new Fam { Seed = OutputOf(name), Source = name };      // a seed source: its output is the plant
+                return new Family { Seed = OutputOf(name), Source = name };      // a seed source: its output is the plant
             string s;
-            return new Fam { Seed = name, Source = s_sourceFor.TryGetValue(name, out s) ? s : null };
+            return new Family { Seed = name, Source = s_sourceFor.TryGetValue(name, out s) ? s : null };
         }
     }
 }
