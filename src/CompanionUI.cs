@@ -359,10 +359,10 @@ namespace Companions
             if (!_nameField.isFocused && _nameField.text.Length == 0) _nameField.text = d.Name;
 
             int stage = Species.Stage(d.Level);
-            _levelTxt.text = Loc.T("ui_level", d.Level, 30, Loc.T("stage_" + stage));
+            _levelTxt.text = Loc.T("ui_level", d.Level, Species.MaxLevel, Loc.T("stage_" + stage));
 
             float xpNeed = Species.XpToNext(d.Level);
-            bool atCap = d.Level >= 30;
+            bool atCap = d.Level >= Species.MaxLevel;
             // At the level cap the bar is shown full instead of as a ratio of XP to the next
             // level.
             Ui.Bar(_xpFill, 448f, atCap ? 1f : d.Xp / xpNeed);
@@ -421,12 +421,11 @@ namespace Companions
                 _sendPlayerBtn.interactable = pet != null && d.Rank("r_messenger") > 0;
             }
 
-            // In this method "lox" holds whether the player is at the lair.
-            bool lox = AtLair;
-            _lairHint.gameObject.SetActive(!lox);
+            bool atLair = AtLair;
+            _lairHint.gameObject.SetActive(!atLair);
 
             bool ok = Manager.RitualReady(d);
-            _ritualBtn.interactable = lox && ok;
+            _ritualBtn.interactable = atLair && ok;
             // After three rituals the text says all are done. Before that it shows the cost when a
             // ritual is ready, or else the level at which the next one opens.
             _ritualTxt.text = d.Rituals >= 3 ? Loc.T("ritual_all_done")
@@ -434,17 +433,17 @@ namespace Companions
                      : Loc.T("ritual_at", Species.RitualGate(d.Rituals));
 
             // Revive needs both the lair and a companion that is knocked out.
-            _reviveBtn.interactable = lox && ko > 0f;
+            _reviveBtn.interactable = atLair && ko > 0f;
             _reviveTxt.text = Loc.T("revive_cost");
 
             int count = Manager.MailboxCount();
             Ui.SetBtnText(_mailBtn, Loc.T("btn_mail", count));
-            _mailBtn.interactable = lox && count > 0;
+            _mailBtn.interactable = atLair && count > 0;
 
             // The unload button appears only when the roster holds a lox, and it works only at the
             // lair.
             _unloadBtn.gameObject.SetActive(Manager.Roster.Has("lox"));
-            _unloadBtn.interactable = lox;
+            _unloadBtn.interactable = atLair;
         }
 
         private static string BondWord(float b)
@@ -549,7 +548,7 @@ namespace Companions
 
         private static void RefreshHerd()
         {
-            bool lox = AtLair;
+            bool atLair = AtLair;
             // The loop is bounded by both lists, so species added after Build get no row.
             for (int i = 0; i < Species.All.Count && i < HerdTexts.Count; i++)
             {
@@ -573,13 +572,13 @@ namespace Companions
 
                 Button b = HerdBtns[i];
                 if (active) { Ui.SetBtnText(b, Loc.T("btn_active")); b.interactable = false; }
-                else if (owned) { Ui.SetBtnText(b, Loc.T("btn_choose")); b.interactable = lox; }
+                else if (owned) { Ui.SetBtnText(b, Loc.T("btn_choose")); b.interactable = atLair; }
                 else
                 {
                     Ui.SetBtnText(b, Loc.T(Manager.Roster.Pets.Count == 0 ? "btn_choose_first" : "btn_adopt"));
                     // The first adoption is allowed anywhere, so a new player can start. Later
                     // adoptions need the player at the lair.
-                    b.interactable = locked == null && (lox || Manager.Roster.Pets.Count == 0);
+                    b.interactable = locked == null && (atLair || Manager.Roster.Pets.Count == 0);
                 }
             }
         }

@@ -139,7 +139,7 @@ internal static class Lines
         if (pool.Count > 1 && i == last) { i = (i + 1) % pool.Count; }
         LastIndex[cacheKey] = i;
         // Keys without a listed cooldown wait 45 seconds; "hungry" waits 900.
-        KeyCooldown[key] = now + (LongCooldown.TryGetValue(key, out float long_) ? long_ : 45f);
+        KeyCooldown[key] = now + (LongCooldown.TryGetValue(key, out float cooldown) ? cooldown : 45f);
         _lastSpoke = now;
         return Fill(pool[i], item, c);
     }
@@ -242,11 +242,11 @@ internal static class Lines
             // With an interval of 100 the next ambient line comes 60 to 140 seconds later.
             _nextAmbient = now + Plugin.SpeechInterval.Value * UnityEngine.Random.Range(0.6f, 1.4f);
             // half the time a line about where you are, otherwise a bonding line when the bond is high, or a general one
-            string biome = "ambient_" + b.ToString().ToLowerInvariant();
+            string ambientKey = "ambient_" + b.ToString().ToLowerInvariant();
             Ensure();
             // The biome line is tried only when a section exists for it, so the fallbacks still
             // get their chance.
-            if (UnityEngine.Random.value < 0.5f && (_lines.TryGetValue(biome + "." + c.SpeciesId, out _) || _lines.TryGetValue(biome + ".*", out _))) { Manager.Line(c, biome); }
+            if (UnityEngine.Random.value < 0.5f && (_lines.TryGetValue(ambientKey + "." + c.SpeciesId, out _) || _lines.TryGetValue(ambientKey + ".*", out _))) { Manager.Line(c, ambientKey); }
             else if (pet != null && pet.Bond >= 75f && UnityEngine.Random.value < 0.4f) { Manager.Line(c, "bond_high"); }
             else { Manager.Line(c, "ambient"); }
         }

@@ -169,8 +169,8 @@ namespace Companions
             // could fail on rounding.
             if (cost > 0f && !hum.HaveStamina(cost + 0.1f))
             {
-                var st2 = hum.GetComponent<CompanionStamina>();
-                Why(st, $"not enough stamina for a throw ({(st2 != null ? st2.Stamina : 0f):F0}, needs {cost:F0})");
+                var stamina = hum.GetComponent<CompanionStamina>();
+                Why(st, $"not enough stamina for a throw ({(stamina != null ? stamina.Stamina : 0f):F0}, needs {cost:F0})");
                 return false;
             }
             return true;

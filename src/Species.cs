@@ -165,8 +165,8 @@ namespace Companions
             catch { }
             if (string.IsNullOrEmpty(s.UnlockTrophy)) return false;
             // The trophy set is read by reflection because the field is not public.
-            var m_trophies = Traverse.Create(p).Field("m_trophies").GetValue<HashSet<string>>();
-            return m_trophies != null && m_trophies.Contains(s.UnlockTrophy);
+            var trophies = Traverse.Create(p).Field("m_trophies").GetValue<HashSet<string>>();
+            return trophies != null && trophies.Contains(s.UnlockTrophy);
         }
     }
 }
