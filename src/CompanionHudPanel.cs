@@ -304,18 +304,18 @@ namespace Companions
                     _nameText.text = ch != null && !string.IsNullOrEmpty(ch.m_name) ? ch.m_name : "Companion";
 
                 var hp = ch != null ? ch.GetHealth() : 0f;
-                var mxH = ch != null ? ch.GetMaxHealth() : 1f;
+                var maxHp = ch != null ? ch.GetMaxHealth() : 1f;
                 if (_hpFill != null)
-                    _hpFill.fillAmount = mxH > 0 ? Mathf.Clamp01(hp / mxH) : 0f;
+                    _hpFill.fillAmount = maxHp > 0 ? Mathf.Clamp01(hp / maxHp) : 0f;
                 if (_hpText != null)
-                    _hpText.text = $"Health  {hp:F0} / {mxH:F0}";
+                    _hpText.text = $"Health  {hp:F0} / {maxHp:F0}";
 
-                var stV = sta != null ? sta.Stamina : 0f;
-                var mxSt = sta != null ? sta.MaxStamina : 1f;
+                var stamina = sta != null ? sta.Stamina : 0f;
+                var maxStamina = sta != null ? sta.MaxStamina : 1f;
                 if (_staFill != null)
-                    _staFill.fillAmount = mxSt > 0 ? Mathf.Clamp01(stV / mxSt) : 0f;
+                    _staFill.fillAmount = maxStamina > 0 ? Mathf.Clamp01(stamina / maxStamina) : 0f;
                 if (_staText != null)
-                    _staText.text = $"Stamina  {stV:F0} / {mxSt:F0}";
+                    _staText.text = $"Stamina  {stamina:F0} / {maxStamina:F0}";
 
                 // Refresh food icon slots — only show eaten food effects (not body SEs).
                 if (_foodIconSlots != null)
@@ -365,15 +365,15 @@ namespace Companions
                 // Encumbered SE is skipped per design.
                 if (_seIconSlots == null) return;
 
-                var slots = hum?.GetSEMan()?.GetStatusEffects();
+                var effects = hum?.GetSEMan()?.GetStatusEffects();
                 var shown = 0;
 
-                if (slots != null)
+                if (effects != null)
                     for (var i = 0;
-                         i < slots.Count && shown < _seIconSlots.Length;
+                         i < effects.Count && shown < _seIconSlots.Length;
                          i++)
                     {
-                        var eff = slots[i];
+                        var eff = effects[i];
                         if (eff == null || eff.m_icon == null) continue;
                         // This skips the encumbered effect, and it also uses no slot.
                         if (eff.NameHash() == SEMan.s_statusEffectEncumbered) continue;
@@ -403,9 +403,9 @@ namespace Companions
                 if (_gradHp == null) _gradHp = MakeGradientSprite(HpL, HpR);
                 if (_gradSta == null) _gradSta = MakeGradientSprite(StaL, StaR);
 
-                // rebR is the running top Y of the next element and grows more negative as content
+                // topY is the running top Y of the next element and grows more negative as content
                 // is laid out downward.
-                var rebR = -PadTop;
+                var topY = -PadTop;
 
                 // ---- Top: 5 food icon slots (left, only shown when food is buffing) ----
                 _foodIconSlots = new Image[5];
@@ -423,7 +423,7 @@ namespace Companions
                     fRt.pivot = new Vector2(0, 1f);
                     fRt.sizeDelta = new Vector2(IconSz, IconSz);
                     // Food icons run left to right from the left pad: x = 6 + fi × 23.
-                    fRt.anchoredPosition = new Vector2(PadH + fi * foodSlotStep, rebR);
+                    fRt.anchoredPosition = new Vector2(PadH + fi * foodSlotStep, topY);
                     fGo.SetActive(false);
                     _foodIconSlots[fi] = fImg;
                 }
@@ -439,7 +439,7 @@ namespace Companions
                 rrt.anchorMax = new Vector2(1f, 1f);
                 rrt.pivot = new Vector2(1, 1f);
                 rrt.sizeDelta = new Vector2(IconSz, IconSz);
-                rrt.anchoredPosition = new Vector2(-PadH, rebR);
+                rrt.anchoredPosition = new Vector2(-PadH, topY);
                 rGo.SetActive(false);
 
                 // ---- SE icon slots (right, left of rested icon) ----
@@ -460,7 +460,7 @@ namespace Companions
                     seRt.anchorMax = new Vector2(1f, 1f);
                     seRt.pivot = new Vector2(1, 1f);
                     seRt.sizeDelta = new Vector2(IconSz, IconSz);
-                    seRt.anchoredPosition = new Vector2(-(seX + i * seIconRowW), rebR);
+                    seRt.anchoredPosition = new Vector2(-(seX + i * seIconRowW), topY);
                     seGo.SetActive(false);
                     _seIconSlots[i] = seImg;
                 }
@@ -468,23 +468,23 @@ namespace Companions
                 // ---- Name row ----
                 _nameText = MakeText(RowRoot, "Name", "Companion", font, NameFontSz, ColName,
                     TextAlignmentOptions.Center);
-                var name = _nameText.GetComponent<RectTransform>();
-                name.anchorMin = new Vector2(0f, 1f);
-                name.anchorMax = new Vector2(1f, 1f);
-                name.pivot = new Vector2(0.5f, 1f);
+                var nameRt = _nameText.GetComponent<RectTransform>();
+                nameRt.anchorMin = new Vector2(0f, 1f);
+                nameRt.anchorMax = new Vector2(1f, 1f);
+                nameRt.pivot = new Vector2(0.5f, 1f);
                 // The name spans the row minus the left and right pads and shares its top with the
                 // icon row. It is centred, so it sits between the food icons and the SE icons.
-                name.sizeDelta = new Vector2(-PadH * 2.0f, 20f);
-                name.anchoredPosition = new Vector2(0f, rebR);
+                nameRt.sizeDelta = new Vector2(-PadH * 2.0f, 20f);
+                nameRt.anchoredPosition = new Vector2(0f, topY);
                 // Both bars go below the icon row. HP runs from -27 to -43 and STA from -43 to
                 // -59, inside the 61-unit row.
-                rebR -= IconSz + IconGap;
+                topY -= IconSz + IconGap;
 
                 // ---- HP bar: gradient + slider + text overlay (own caption) ----
-                (_hpFill, _hpText, rebR) = MakeBar(RowRoot, "HP", "Health", _gradHp, font, slider, rebR);
+                (_hpFill, _hpText, topY) = MakeBar(RowRoot, "HP", "Health", _gradHp, font, slider, topY);
 
                 // ---- STA bar ----
-                (_staFill, _staText, rebR) = MakeBar(RowRoot, "STA", "Stamina", _gradSta, font, slider, rebR);
+                (_staFill, _staText, topY) = MakeBar(RowRoot, "STA", "Stamina", _gradSta, font, slider, topY);
             }
 
             // ---- Helpers ----

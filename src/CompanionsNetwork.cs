@@ -505,10 +505,10 @@ namespace Companions
             ZPackage payload = new ZPackage();
             // Ops not defined in CompanionOp are answered with Failed instead of being passed to
             // HandleRequest.
-            CompanionStatus status = (CompanionStatus)(System.Enum.IsDefined(typeof(CompanionOp), op)
-                ? (int)CompanionsLifecycle.HandleRequest(sender, (CompanionOp)op, prefabName ?? string.Empty, option,
+            CompanionStatus status = System.Enum.IsDefined(typeof(CompanionOp), op)
+                ? CompanionsLifecycle.HandleRequest(sender, (CompanionOp)op, prefabName ?? string.Empty, option,
                     origin, payload)
-                : (int)CompanionStatus.Failed);
+                : CompanionStatus.Failed;
             // A response is always sent so the client can clear its pending entry.
             ZRoutedRpc.instance.InvokeRoutedRPC(sender, ResponseRpc, requestId, (int)status, payload);
         }

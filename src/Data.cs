@@ -18,15 +18,15 @@ internal static class Costs
     /// </summary>
     public static List<KeyValuePair<string, int>> Parse(string s)
     {
-        List<KeyValuePair<string, int>> l = new List<KeyValuePair<string, int>>();
-        if (string.IsNullOrEmpty(s)) return l;
+        List<KeyValuePair<string, int>> costs = new List<KeyValuePair<string, int>>();
+        if (string.IsNullOrEmpty(s)) return costs;
         foreach (string part in s.Split(','))
         {
             string[] pair = part.Split(':');
             if (pair.Length != 2 || !int.TryParse(pair[1].Trim(), out int n) || n <= 0) continue;
-            l.Add(new KeyValuePair<string, int>(pair[0].Trim(), n));
+            costs.Add(new KeyValuePair<string, int>(pair[0].Trim(), n));
         }
-        return l;
+        return costs;
     }
 
     public static string Describe(string s)

@@ -9,7 +9,7 @@ namespace Companions
     /// Set the Action Mode (wheel) to Hunt and the companion goes after wild game on its own.
     ///
     /// Nothing here invents a way for a character to attack another. Once a suitable animal is in
-    /// range, CombatController is handed that animal and drives the same combat AI the wheel's
+    /// range, CompanionCombatAI is handed that animal and drives the same combat AI the wheel's
     /// other combat modes use - which already pursues, swings, blocks and dodges.
     ///
     /// The bag is finite, so hunting only runs while the pack has room; when it is full the catch
@@ -371,10 +371,10 @@ namespace Companions
             }
 
             // Follow it a little further than the hunt radius once it's running
-            float give = Range(follow) + (ModConfig.HuntChaseExtra?.Value ?? 15f);
+            float escapeDistance = Range(follow) + (ModConfig.HuntChaseExtra?.Value ?? 15f);
             // Distance is measured from the hunt centre, not from the companion. With a range of
             // 40 and an extra of 15, the prey escapes once it is more than 55 m from the centre.
-            if (Vector3.Distance(prey.transform.position, Center(follow)) > give)
+            if (Vector3.Distance(prey.transform.position, Center(follow)) > escapeDistance)
             {
                 Log(Loc(_preyName) + " got away");
                 Skip(prey, 60f);

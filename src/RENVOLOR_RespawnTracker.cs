@@ -57,7 +57,7 @@ namespace Companions
                 s_deferred.Clear();
             }
 
-            // --- 1. process pending companions (yours only) ---
+            // --- process pending companions (yours only) ---
             string pending = GetPending(local);
             if (!string.IsNullOrEmpty(pending))
             {
@@ -201,12 +201,12 @@ namespace Companions
             return "";
         }
 
-        private static void SetPending(Player p, string val)
+        private static void SetPending(Player p, string queue)
         {
             if (p.m_customData == null) return;
             // An empty queue removes the key rather than saving an empty string.
-            if (string.IsNullOrEmpty(val)) p.m_customData.Remove("HC_PendingRespawns");
-            else p.m_customData["HC_PendingRespawns"] = val;
+            if (string.IsNullOrEmpty(queue)) p.m_customData.Remove("HC_PendingRespawns");
+            else p.m_customData["HC_PendingRespawns"] = queue;
         }
 
         /// <summary>

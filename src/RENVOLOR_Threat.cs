@@ -28,8 +28,8 @@ namespace Companions
             if (c == null) return false;
             try
             {
-                string creature = c.gameObject.name;
-                if (creature.StartsWith("Deer") || creature.StartsWith("Hare") || creature.StartsWith("Chicken"))
+                string objectName = c.gameObject.name;
+                if (objectName.StartsWith("Deer") || objectName.StartsWith("Hare") || objectName.StartsWith("Chicken"))
                 {
                     return true;
                 }

@@ -8,7 +8,7 @@ namespace Companions
     // is the depth used to decide whether a companion would have to swim.
     public static class RENVOLOR_Water
     {
-        private static WaterVolume s_wv;
+        private static WaterVolume s_waterVolume;
         private static int s_mask = -1;
 
         private static int Mask()
@@ -21,7 +21,7 @@ namespace Companions
         public static float WaterLevel(Vector3 p)
         {
             // Any failure reads as -10000, which callers treat as no water.
-            try { return Floating.GetWaterLevel(p, ref s_wv); } catch { return -10000f; }
+            try { return Floating.GetWaterLevel(p, ref s_waterVolume); } catch { return -10000f; }
         }
 
         public static float GroundAt(Vector3 p)
@@ -84,12 +84,12 @@ namespace Companions
             for (int i = 0; i < path.Count && len < maxLen; i++)
             {
                 Vector3 seg = path[i] - last;
-                float h = new Vector2(seg.x, seg.z).magnitude;
+                float flatLen = new Vector2(seg.x, seg.z).magnitude;
                 // The sample count caps the length, so a segment shorter than 0.5 m adds nothing
                 // and maxLen is checked per sample.
-                for (float d = 0.5f; d < h && len < maxLen; d++, len++)
+                for (float d = 0.5f; d < flatLen && len < maxLen; d++, len++)
                 {
-                    if (DepthAt(last + seg * (d / h)) > limit) result++;
+                    if (DepthAt(last + seg * (d / flatLen)) > limit) result++;
                 }
                 last = path[i];
             }
@@ -104,10 +104,10 @@ namespace Companions
             for (int i = 0; i < path.Count && len < 30f; i++)
             {
                 Vector3 seg = path[i] - last;
-                float h = new Vector2(seg.x, seg.z).magnitude;
-                for (float d = 0.5f; d < h && len < 30f; d++, len++)
+                float flatLen = new Vector2(seg.x, seg.z).magnitude;
+                for (float d = 0.5f; d < flatLen && len < 30f; d++, len++)
                 {
-                    if (DepthAt(last + seg * (d / h)) > limit) return len;
+                    if (DepthAt(last + seg * (d / flatLen)) > limit) return len;
                 }
                 last = path[i];
             }
@@ -121,13 +121,13 @@ namespace Companions
             Vector3 seg = b - a;
             // Only the first maxLen meters of the line are sampled, every 1.5 m, with height
             // interpolated along it.
-            float h = Mathf.Min(new Vector2(seg.x, seg.z).magnitude, maxLen);
+            float flatLen = Mathf.Min(new Vector2(seg.x, seg.z).magnitude, maxLen);
             // A line shorter than 0.5 m checks just the end point.
-            if (h < 0.5f) return DepthAt(b) > limit;
+            if (flatLen < 0.5f) return DepthAt(b) > limit;
             Vector3 dir = new Vector3(seg.x, 0f, seg.z).normalized;
-            for (float d = 0.5f; d <= h; d += 1.5f)
+            for (float d = 0.5f; d <= flatLen; d += 1.5f)
             {
-                if (DepthAt(a + dir * d + Vector3.up * (seg.y * d / h)) > limit) return true;
+                if (DepthAt(a + dir * d + Vector3.up * (seg.y * d / flatLen)) > limit) return true;
             }
             // The end point is always checked, since stepping by 1.5 m can stop short of it.
             return DepthAt(b) > limit;

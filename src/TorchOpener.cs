@@ -48,7 +48,7 @@ namespace Companions
         {
             try
             {
-                if ((UnityEngine.Object)h == (UnityEngine.Object)null) return false;
+                if (h == null) return false;
                 int id = h.GetInstanceID();
                 // A running phase takes priority over every gate below, so config, stance or
                 // hunt-mode changes do not cut it short; only Validate can end it.
@@ -59,10 +59,9 @@ namespace Companions
                     if (!Validate(h, active, target, out why)) { End(h, active, why); return false; }
                     else return true;
                 }
-                if (!Enabled() || huntMode || (UnityEngine.Object)target == (UnityEngine.Object)null || target.IsDead()) return false;
-                int stance_ = stance;
+                if (!Enabled() || huntMode || target == null || target.IsDead()) return false;
                 // Only stances 0 and 3 may open with a torch; any other stance skips the tactic.
-                if (stance_ != 0 && stance_ != 3) return false;
+                if (stance != 0 && stance != 3) return false;
                 // Gates.
                 if (h.GetHealthPercentage() < RetreatPct()) return false;
                 if (target.GetMaxHealth() < MinHealth()) return false;
@@ -98,7 +97,7 @@ namespace Companions
         {
             try
             {
-                if (_active.Count == 0 || (UnityEngine.Object)h == (UnityEngine.Object)null) return;
+                if (_active.Count == 0 || h == null) return;
                 State a = (State)_active[h.GetInstanceID()];
                 if (a == null) return;
                 string why;
@@ -112,7 +111,7 @@ namespace Companions
         {
             try
             {
-                if ((UnityEngine.Object)h == (UnityEngine.Object)null) return false;
+                if (h == null) return false;
                 State s = (State)_active[h.GetInstanceID()];
                 if (s == null) return false;
                 // Safety net: a phase past timeout + slack that nobody ended is stale.
@@ -239,7 +238,7 @@ namespace Companions
 
         private static void SetCooldown(Humanoid h, Character target)
         {
-            if ((UnityEngine.Object)target == (UnityEngine.Object)null) return;
+            if (target == null) return;
             // Rather than expire entries one by one, the table is wiped above 200, which also
             // lifts every live cooldown at once.
             if (_cooldown.Count > 200) _cooldown.Clear();
@@ -253,10 +252,10 @@ namespace Companions
             // Timeout is checked first, so an expired phase ends as "timeout" even when other
             // checks would also fail.
             if (Time.time > s.startTime + Timeout()) { why = "timeout"; return false; }
-            if ((UnityEngine.Object)target == (UnityEngine.Object)null || target.IsDead()) { why = "target gone"; return false; }
+            if (target == null || target.IsDead()) { why = "target gone"; return false; }
             // A phase is bound to the target it began on. Attacking anyone else ends it and puts
             // the original target on cooldown.
-            if ((UnityEngine.Object)s.target != (UnityEngine.Object)null && (UnityEngine.Object)target != (UnityEngine.Object)s.target)
+            if (s.target != null && target != s.target)
             { why = "target changed"; return false; }
             ItemDrop.ItemData rh = Right(h);
             if (!IsTorch(rh) || !Usable(rh)) { why = "torch not in hand"; return false; }
@@ -281,7 +280,7 @@ namespace Companions
                 // AutoEquipBest is found by name through reflection, so if either the component or
                 // the method is missing, the torch simply stays equipped.
                 Component comp = h.GetComponent("CompanionSetup");
-                if ((UnityEngine.Object)comp != (UnityEngine.Object)null)
+                if (comp != null)
                 {
                     MethodInfo m = comp.GetType().GetMethod("AutoEquipBest",
                         BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);

@@ -720,9 +720,9 @@ namespace Companions
             string fuel = _fire.m_fuelItem.m_itemData.m_shared.m_name;
             // Rounded up, so 9.2 of 10 already counts as full and the last fraction is not topped
             // up.
-            int must = Mathf.CeilToInt(Fuel(_fire));
+            int fuelNow = Mathf.CeilToInt(Fuel(_fire));
 
-            if (must >= _fire.m_maxFuel)
+            if (fuelNow >= _fire.m_maxFuel)
             {
                 Log(PieceName(_fire) + " is full");
                 Say("hc_speech_homestead_stoked");
@@ -1583,12 +1583,12 @@ namespace Companions
             // It has to both see the spot and stand within reach of it.
             if (!PointInReach(me, piecePoint, _pileNextTo) || Vector3.Distance(me, _pileSpot) > Reach)
             {
-                bool quick = Time.time - _stepStart > GiveUp;
+                bool timedOut = Time.time - _stepStart > GiveUp;
                 _arrived = RENVOLOR_Nav.Move(_ai, Time.deltaTime, _pileStand, _pileStand == _pileSpot ? 1.5f : 0.6f, true, Tag);
                 if (_arrived && _arrivedAt == 0f) _arrivedAt = Time.time;
                 // Running out of time, a failed path, or 3 s stuck at the standing point marks the
                 // cell tried and looks for another.
-                if (quick || RENVOLOR_Mover.GaveUp(_ai) || (_arrived && Time.time - _arrivedAt > 3f))
+                if (timedOut || RENVOLOR_Mover.GaveUp(_ai) || (_arrived && Time.time - _arrivedAt > 3f))
                 {
                     LogDebug("Can't get to the pile spot " + RENVOLOR_Mover.Fmt(_pileSpot) + " - trying another");
                     _pileBadSpots.Add(Cell(_pileSpot));
@@ -1948,10 +1948,10 @@ namespace Companions
                 if (p == null || Skipped(p) || !p.m_canBeRemoved) continue;
                 if (!PrivateArea.CheckAccess(p.transform.position, 0f, false, false)) continue;
                 // how high it stands above the ground counts strongly towards taking it down first
-                float lower = p.transform.position.y - GroundBelow(p.transform.position + Vector3.down * 0.05f);
+                float heightAboveGround = p.transform.position.y - GroundBelow(p.transform.position + Vector3.down * 0.05f);
                 // Each metre of height counts as 20 m nearer. A pile 10 m away standing 0.5 m up
                 // scores 10 - 10 = 0.
-                float d = Vector3.Distance(me, p.transform.position) - lower * 20f;
+                float d = Vector3.Distance(me, p.transform.position) - heightAboveGround * 20f;
                 if (d < dist) { dist = d; pick = p; }
             }
             if (pick == null) return false;

@@ -32,20 +32,20 @@ namespace Companions
 
         internal static bool Active(UnityEngine.Component c)
         {
-            Character ch = (UnityEngine.Object)c != (UnityEngine.Object)null ? c.GetComponent<Character>() : null;
-            return (UnityEngine.Object)ch != (UnityEngine.Object)null && _shoreTarget.ContainsKey(ch.GetInstanceID());
+            Character ch = c != null ? c.GetComponent<Character>() : null;
+            return ch != null && _shoreTarget.ContainsKey(ch.GetInstanceID());
         }
 
         internal static bool Tick(BaseAI ai, float dt)
         {
             try
             {
-                if ((UnityEngine.Object)ai == (UnityEngine.Object)null) return false;
+                if (ai == null) return false;
                 if (_characterField == null)
                     _characterField = typeof(BaseAI).GetField("m_character",
                         BindingFlags.NonPublic | BindingFlags.Instance);
                 Character ch = _characterField != null ? (Character)_characterField.GetValue(ai) : null;
-                if ((UnityEngine.Object)ch == (UnityEngine.Object)null) return false;
+                if (ch == null) return false;
                 int id = ch.GetInstanceID();
 
                 // Stale-seek timeout - if already seeking for too long, the shore is out of
@@ -53,8 +53,7 @@ namespace Companions
                 {
                     // Runs before the swimming check, so a timed-out seek is cleared even on the
                     // tick the companion lands.
-                    bool seekingPre = _shoreTarget.ContainsKey(id);
-                    if (seekingPre)
+                    if (_shoreTarget.ContainsKey(id))
                     {
                         // A missing start time is treated as now, so that seek never times out
                         // this tick.
@@ -86,7 +85,7 @@ namespace Companions
                 {
                     // generic component lookup by name - avoids a hard type dependency
                     Component stamComp = ch.GetComponent("CompanionStamina");
-                    if ((UnityEngine.Object)stamComp == (UnityEngine.Object)null) return false;
+                    if (stamComp == null) return false;
                     // Stamina is checked only to start a seek. Once seeking, the companion keeps
                     // heading for shore until it stops swimming or times out, even after stamina
                     // recovers.
@@ -95,16 +94,16 @@ namespace Companions
 
                 Vector3 myPos = ch.transform.position;
                 // 999 forces a search when no refresh time is stored.
-                float lastRefresh = _shoreRefresh.ContainsKey(id) ? Time.time - (float)_shoreRefresh[id] : 999f;
-                if (!seeking || lastRefresh > 3f)
+                float sinceRefresh = _shoreRefresh.ContainsKey(id) ? Time.time - (float)_shoreRefresh[id] : 999f;
+                if (!seeking || sinceRefresh > 3f)
                 {
                     float waterLevel = ch.GetLiquidLevel();
-                    Vector3 targetTry;
-                    if (TryFindShore(myPos, waterLevel, out targetTry))
+                    Vector3 shorePoint;
+                    if (TryFindShore(myPos, waterLevel, out shorePoint))
                     {
                         // A failed refresh keeps the previous point, so an ongoing seek continues
                         // toward it.
-                        _shoreTarget[id] = targetTry;
+                        _shoreTarget[id] = shorePoint;
                         _shoreRefresh[id] = Time.time;
                         if (!seeking)
                         {
@@ -123,7 +122,7 @@ namespace Companions
 
                 Vector3 dest = (Vector3)_shoreTarget[id];
                 CompanionAI comp = ai as CompanionAI;
-                if ((UnityEngine.Object)comp == (UnityEngine.Object)null) return false;
+                if (comp == null) return false;
                 // Returning true tells the caller this tick's movement is already handled.
                 RENVOLOR_Mover.Go(comp, dt, dest, 1f, true, "Shore");
                 return true;
@@ -175,12 +174,12 @@ namespace Companions
         {
             ZoneSystem zs = ZoneSystem.instance;
             shore = from;
-            if ((UnityEngine.Object)zs == (UnityEngine.Object)null) return false;
+            if (zs == null) return false;
             // Rings 10, 20, 30, 40 and 50 m out, 10 directions each, 36° apart. The first ring
             // with any dry point wins, so a close shore beats a nearer-angled far one.
-            for (int radius = 1; radius <= 5; radius++)
+            for (int ring = 1; ring <= 5; ring++)
             {
-                float r = radius * 10f;
+                float r = ring * 10f;
                 int dirs = 10;
                 float best = float.MaxValue;
                 Vector3 bestPoint = from;

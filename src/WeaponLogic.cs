@@ -349,9 +349,9 @@ internal static class WeaponLogic
     {
         if (item == null || item.m_shared == null) return 1f;
         Skills.SkillType skill = item.m_shared.m_skillType;
-        ItemDrop.ItemData.ItemType it = item.m_shared.m_itemType;
-        bool twoHanded = it == ItemDrop.ItemData.ItemType.TwoHandedWeapon
-                      || it == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
+        ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+        bool twoHanded = type == ItemDrop.ItemData.ItemType.TwoHandedWeapon
+                      || type == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft;
         // The skill check runs before the hand check, so a two-handed Knives, Spears or Unarmed
         // item still gets 1.25. Only two-handed Axes and Clubs drop to 0.75; one-handed ones stay
         // at 1.0.
