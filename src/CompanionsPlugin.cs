@@ -348,7 +348,7 @@ public class CompanionsPlugin : BaseUnityPlugin
         // Sections were renamed; this maps each current section to the name it had before, so a
         // value saved under the earlier layout becomes the default for the new key. Sections with
         // no earlier name map to null and are bound directly.
-        var currentSection = section switch
+        var legacySection = section switch
         {
             "02 - Teleport" => "04 - Teleport",
             "03 - Collection Dropped" => "05 - Collection Dropped",
@@ -358,25 +358,25 @@ public class CompanionsPlugin : BaseUnityPlugin
             _ when section.StartsWith("07.") => "03" + section.Substring(2),
             _ => null,
         };
-        if (currentSection is not null)
+        if (legacySection is not null)
         {
             // Keys numbered after their section move with it: key "02.03 - Catch Up Teleport" in
             // "02 - Teleport" is read from "04.03 - Catch Up Teleport" in "04 - Teleport". Keys
             // without that prefix keep their name.
-            var currentKey = key.StartsWith(section.Substring(0, 2) + ".")
-                ? currentSection.Substring(0, 2) + key.Substring(2)
+            var legacyKey = key.StartsWith(section.Substring(0, 2) + ".")
+                ? legacySection.Substring(0, 2) + key.Substring(2)
                 : key;
             // Binding the old entry picks up whatever the file still holds for it; removing it
             // right after keeps it from being written back on save.
-            defaultValue = Config.Bind(currentSection, currentKey, defaultValue).Value;
-            Config.Remove(new ConfigDefinition(currentSection, currentKey));
+            defaultValue = Config.Bind(legacySection, legacyKey, defaultValue).Value;
+            Config.Remove(new ConfigDefinition(legacySection, legacyKey));
         }
 
         // The suffix shows in the file whether the server overrides the value.
-        var description_ = new ConfigDescription(
+        var configDescription = new ConfigDescription(
             description + (synced ? " [Synced with Server]" : " [Not Synced with Server]"),
             acceptableValues);
-        var configEntry = Config.Bind(section, key, defaultValue, description_);
+        var configEntry = Config.Bind(section, key, defaultValue, configDescription);
         SyncedConfigEntry<T> syncedConfig = ConfigSync.AddConfigEntry(configEntry);
         // Entries stay registered with ServerSync even when not synced, so the lock and version
         // check cover them uniformly.

@@ -13,15 +13,15 @@ namespace Companions
         /// Per-humanoid reload state: the weapon loaded, the weapon being reloaded, when that
         /// reload ends, and the animation it plays.
         /// </summary>
-        private class S
+        private class ReloadState
         {
             public ItemDrop.ItemData Loaded;
             public ItemDrop.ItemData Reloading;
             public float Until;
             public string Anim;
         }
-        private static Dictionary<int, S> s_s = new Dictionary<int, S>();
-        private static Dictionary<int, bool> s_isComp = new Dictionary<int, bool>();
+        private static Dictionary<int, ReloadState> s_states = new Dictionary<int, ReloadState>();
+        private static Dictionary<int, bool> s_isCompanion = new Dictionary<int, bool>();
 
         // Cached per instance: a humanoid is a companion if it has CompanionSetup.
         public static bool IsCompanion(Humanoid h)
@@ -29,23 +29,23 @@ namespace Companions
             if (h == null || h is Player) return false;
             int id = h.GetInstanceID();
             bool v;
-            if (!s_isComp.TryGetValue(id, out v))
+            if (!s_isCompanion.TryGetValue(id, out v))
             {
                 v = h.GetComponent<CompanionSetup>() != null;
                 // The cache is emptied past 2000 entries to stay bounded.
-                if (s_isComp.Count > 2000) s_isComp.Clear();
-                s_isComp[id] = v;
+                if (s_isCompanion.Count > 2000) s_isCompanion.Clear();
+                s_isCompanion[id] = v;
             }
             return v;
         }
 
-        private static S Get(Humanoid h)
+        private static ReloadState Get(Humanoid h)
         {
-            S s;
-            if (!s_s.TryGetValue(h.GetInstanceID(), out s))
+            ReloadState s;
+            if (!s_states.TryGetValue(h.GetInstanceID(), out s))
             {
-                s = new S();
-                s_s[h.GetInstanceID()] = s;
+                s = new ReloadState();
+                s_states[h.GetInstanceID()] = s;
             }
             return s;
         }
@@ -102,8 +102,8 @@ namespace Companions
         // Whether the current weapon was loaded by Tick.
         public static bool IsLoaded(Humanoid h)
         {
-            S s;
-            if (h == null || !s_s.TryGetValue(h.GetInstanceID(), out s)) return false;
+            ReloadState s;
+            if (h == null || !s_states.TryGetValue(h.GetInstanceID(), out s)) return false;
             ItemDrop.ItemData cur = h.GetCurrentWeapon();
             // Loading belongs to one weapon item; switching weapons means the new one is not
             // loaded.
@@ -112,8 +112,8 @@ namespace Companions
 
         public static void Unload(Humanoid h)
         {
-            S s;
-            if (h != null && s_s.TryGetValue(h.GetInstanceID(), out s)) s.Loaded = null;
+            ReloadState s;
+            if (h != null && s_states.TryGetValue(h.GetInstanceID(), out s)) s.Loaded = null;
         }
 
         /// <summary>
@@ -129,10 +129,10 @@ namespace Companions
                 bool needs = cur != null && cur.m_shared != null && cur.m_shared.m_attack != null &&
                              cur.m_shared.m_attack.m_requiresReload && h.IsItemEquiped(cur);
 
-                S s;
+                ReloadState s;
                 if (!needs)
                 {
-                    if (s_s.TryGetValue(h.GetInstanceID(), out s) && s.Reloading != null) Cancel(h, s);
+                    if (s_states.TryGetValue(h.GetInstanceID(), out s) && s.Reloading != null) Cancel(h, s);
                     return;
                 }
                 s = Get(h);
@@ -182,7 +182,7 @@ namespace Companions
             catch { }
         }
 
-        private static void Cancel(Humanoid h, S s)
+        private static void Cancel(Humanoid h, ReloadState s)
         {
             ZSyncAnimation zsa = h.GetComponent<ZSyncAnimation>();
             if (zsa != null && !string.IsNullOrEmpty(s.Anim)) zsa.SetBool(s.Anim, false);

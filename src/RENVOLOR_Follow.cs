@@ -19,12 +19,12 @@ namespace Companions
         /// entries are read here to space out spots, rank trail walkers and tell whether a chair is
         /// claimed.
         /// </summary>
-        static readonly Dictionary<int, State> s_s = new Dictionary<int, State>();
+        static readonly Dictionary<int, State> s_states = new Dictionary<int, State>();
         /// <summary>
         /// Per-player movement record, keyed by the player GameObject's instance id. Every
         /// companion following that player shares the one record.
         /// </summary>
-        static readonly Dictionary<int, PlayerTrack> s_t = new Dictionary<int, PlayerTrack>();
+        static readonly Dictionary<int, PlayerTrack> s_tracks = new Dictionary<int, PlayerTrack>();
         static readonly List<Piece> s_pieces = new List<Piece>();
         /// <summary>
         /// -1 means the mask has not been built yet. It is built on first use and then reused.
@@ -125,10 +125,10 @@ namespace Companions
         {
             int id = c.gameObject.GetInstanceID();
             State st;
-            if (!s_s.TryGetValue(id, out st))
+            if (!s_states.TryGetValue(id, out st))
             {
                 st = new State();
-                s_s[id] = st;
+                s_states[id] = st;
             }
             return st;
         }
@@ -136,7 +136,7 @@ namespace Companions
         static State Peek(Component c)
         {
             State st;
-            if (c == null || !s_s.TryGetValue(c.gameObject.GetInstanceID(), out st))
+            if (c == null || !s_states.TryGetValue(c.gameObject.GetInstanceID(), out st))
                 return null;
             return st;
         }
@@ -156,13 +156,13 @@ namespace Companions
             int id = target.GetInstanceID();
             float now = Time.time;
             PlayerTrack track;
-            if (!s_t.TryGetValue(id, out track))
+            if (!s_tracks.TryGetValue(id, out track))
             {
                 track = new PlayerTrack { StillSince = now, LastPos = target.transform.position };
                 Vector3 fwd = target.transform.forward;
                 fwd.y = 0f;
                 track.Travel = fwd.sqrMagnitude > 0.01f ? fwd.normalized : Vector3.forward;
-                s_t[id] = track;
+                s_tracks[id] = track;
             }
             // Several companions can follow one player. This makes the first call in a frame do
             // the sampling, and later calls in that frame get the same record.
@@ -213,7 +213,7 @@ namespace Companions
                 if (track.Steps.Count > 400)
                 {
                     track.Steps.RemoveAt(0);
-                    foreach (State s in s_s.Values)
+                    foreach (State s in s_states.Values)
                         if (s.TargetId == id && s.PathIdx > 0)
                             s.PathIdx--;
                 }
@@ -804,7 +804,7 @@ namespace Companions
         {
             int me = ai.gameObject.GetInstanceID();
             float now = Time.time;
-            foreach (KeyValuePair<int, State> kv in s_s)
+            foreach (KeyValuePair<int, State> kv in s_states)
             {
                 State other = kv.Value;
                 // Only fresh spots of others following the same player count: updated within 2 s
@@ -820,7 +820,7 @@ namespace Companions
             int me = ai.gameObject.GetInstanceID();
             int rank = 0;
             float now = Time.time;
-            foreach (KeyValuePair<int, State> kv in s_s)
+            foreach (KeyValuePair<int, State> kv in s_states)
             {
                 // Rank is the number of fresh trail walkers behind the same player with a lower
                 // instance id. Each walker gets a distinct place in the line.
@@ -951,7 +951,7 @@ namespace Companions
             catch { }
             int me = self.gameObject.GetInstanceID();
             float now = Time.time;
-            foreach (KeyValuePair<int, State> kv in s_s)
+            foreach (KeyValuePair<int, State> kv in s_states)
             {
                 if (kv.Key == me)
                     continue;
@@ -1337,7 +1337,7 @@ namespace Companions
                 else
                 {
                     PlayerTrack track;
-                    bool indoors = s_t.TryGetValue(st.TargetId, out track) && track.Indoors;
+                    bool indoors = s_tracks.TryGetValue(st.TargetId, out track) && track.Indoors;
                     float away = Flat(target.transform.position, st.SitPlayerPos);
                     // The player may drift 2.5 m indoors before the companion gets up, but only 1
                     // m outdoors.
