@@ -60,15 +60,19 @@ public sealed class CompanionCollector : MonoBehaviour
 
     private static bool AnyModeEnabled => Mode != CompanionCollectionMode.None || PickableMode != CompanionCollectionMode.None;
 
-    private static float Radius => Mathf.Clamp(CompanionsPlugin.CollectionRadius?.Value ?? 6f, 1f, 30f);
+    private static float Radius => Mathf.Clamp(CompanionsPlugin.CollectionRadius?.Value ?? CompanionsDefaults.PickupRadius,
+        CompanionsDefaults.MinPickupRadius, CompanionsDefaults.MaxPickupRadius);
 
     private static float DetectionRadius =>
-        Mathf.Clamp(CompanionsPlugin.CollectionDetectionRadius?.Value ?? 50f, 1f, 100f);
+        Mathf.Clamp(CompanionsPlugin.CollectionDetectionRadius?.Value ?? CompanionsDefaults.DropDetectionRadius,
+            CompanionsDefaults.MinDetectionRadius, CompanionsDefaults.MaxDetectionRadius);
 
     private static float PickableDetectionRadius =>
-        Mathf.Clamp(CompanionsPlugin.PickableDetectionRadius?.Value ?? TargetTimeout, 1f, 100f);
+        Mathf.Clamp(CompanionsPlugin.PickableDetectionRadius?.Value ?? CompanionsDefaults.PickableDetectionRadius,
+            CompanionsDefaults.MinDetectionRadius, CompanionsDefaults.MaxDetectionRadius);
 
-    private static float MaxOwnerDistance => Mathf.Clamp(CompanionsPlugin.CollectionMaxOwnerDistance?.Value ?? 70f, 10f, 150f);
+    private static float MaxOwnerDistance => Mathf.Clamp(CompanionsPlugin.CollectionMaxOwnerDistance?.Value ?? CompanionsDefaults.MaxOwnerDistance,
+        CompanionsDefaults.MinOwnerDistance, CompanionsDefaults.MaxMaxOwnerDistance);
 
     private static int ItemLayerMask
     {

@@ -171,46 +171,46 @@ public class CompanionsPlugin : BaseUnityPlugin
 
         BindContainerConfiguration();
 
-        TeleportCompanion = Cfg("02 - Teleport", "02.01 - Follow Through Portals", true,
+        TeleportCompanion = Cfg("02 - Teleport", "02.01 - Follow Through Portals", CompanionsDefaults.TeleportCompanion,
             "If true, companions follow their owner through portals and other game teleports. "
             + "Dungeon entrances are controlled only by 02.02.");
-        WaitAtDungeonEntrance = Cfg("02 - Teleport", "02.02 - Wait At Dungeon Entrance", false,
+        WaitAtDungeonEntrance = Cfg("02 - Teleport", "02.02 - Wait At Dungeon Entrance", CompanionsDefaults.WaitAtDungeonEntrance,
             "If true, companions wait at the dungeon entrance while you are inside and rejoin you when you leave. "
             + "While waiting they do nothing else. If false, they follow you inside. Independent of 02.01.");
-        CatchUpTeleport = Cfg("02 - Teleport", "02.03 - Catch Up Teleport", true,
+        CatchUpTeleport = Cfg("02 - Teleport", "02.03 - Catch Up Teleport", CompanionsDefaults.CatchUpTeleport,
             "If true, a following companion that falls too far behind reappears next to its owner with its spawn effect. "
             + "Companions left behind by a portal while 02.01 is off are not pulled; they resume following once you come back near them.");
-        CatchUpDistance = Cfg("02 - Teleport", "02.04 - Catch Up Distance", 80.0f,
+        CatchUpDistance = Cfg("02 - Teleport", "02.04 - Catch Up Distance", CompanionsDefaults.CatchUpDistance,
             "Distance in meters from the owner that triggers the catch-up teleport, from 20 to 300. "
             + "Keep it above 05.02 Max Owner Distance so collecting companions are not pulled back.",
             new AcceptableValueRange<float>(20.0f, 300.0f));
 
-        CollectionMode = Cfg("03 - Collection Dropped", "03.01 - Mode", CompanionCollectionMode.MarkedItems,
+        CollectionMode = Cfg("03 - Collection Dropped", "03.01 - Mode", CompanionsDefaults.CollectionMode,
             "Collection of dropped items (items lying on the ground). "
             + "MarkedItems collects every item type selected in the companion chest into matching stacks and empty chest slots. "
             + "Select with the key in 05.06 + left-click; doing it on another stack of the same type moves the selection. "
             + "AllItems collects any allowed ground item. "
             + "None disables it. Items dropped by other players are never collected.");
-        CollectionDetectionRadius = Cfg("03 - Collection Dropped", "03.02 - Detection Radius", 50.0f,
+        CollectionDetectionRadius = Cfg("03 - Collection Dropped", "03.02 - Detection Radius", CompanionsDefaults.DropDetectionRadius,
             "Radius in meters for finding dropped items while following, from 1 to 100.",
-            new AcceptableValueRange<float>(1.0f, 100.0f));
-        PickableMode = Cfg("04 - Collection Pickables", "04.01 - Mode", CompanionCollectionMode.MarkedItems,
+            new AcceptableValueRange<float>(CompanionsDefaults.MinDetectionRadius, CompanionsDefaults.MaxDetectionRadius));
+        PickableMode = Cfg("04 - Collection Pickables", "04.01 - Mode", CompanionsDefaults.CollectionMode,
             "Harvesting of pickables such as raspberries, blueberries, mushrooms, thistle, flint and branches. "
             + "MarkedItems harvests only pickables whose item is selected in the companion chest "
             + "(same selection used for dropped items). AllItems harvests any pickable whose item is allowed. "
             + "None disables it. The yield goes straight into the chest; what is blocked or does not fit drops on the ground. "
             + "Never inside other players' wards.");
-        PickableDetectionRadius = Cfg("04 - Collection Pickables", "04.02 - Detection Radius", 20.0f,
+        PickableDetectionRadius = Cfg("04 - Collection Pickables", "04.02 - Detection Radius", CompanionsDefaults.PickableDetectionRadius,
             "Radius in meters for finding pickables while following, from 1 to 100. "
             + "Usually smaller than 03.02, so the companion only harvests what is close to you.",
-            new AcceptableValueRange<float>(1.0f, 100.0f));
-        CollectionRadius = Cfg("05 - Companion Control", "05.01 - Pickup Radius", 6.0f,
+            new AcceptableValueRange<float>(CompanionsDefaults.MinDetectionRadius, CompanionsDefaults.MaxDetectionRadius));
+        CollectionRadius = Cfg("05 - Companion Control", "05.01 - Pickup Radius", CompanionsDefaults.PickupRadius,
             "Distance in meters at which the companion picks up dropped items and harvests pickables, from 1 to 30. "
             + "A staying companion only collects within this radius.",
-            new AcceptableValueRange<float>(1.0f, 30.0f));
-        CollectionMaxOwnerDistance = Cfg("05 - Companion Control", "05.02 - Max Owner Distance", 70.0f,
+            new AcceptableValueRange<float>(CompanionsDefaults.MinPickupRadius, CompanionsDefaults.MaxPickupRadius));
+        CollectionMaxOwnerDistance = Cfg("05 - Companion Control", "05.02 - Max Owner Distance", CompanionsDefaults.MaxOwnerDistance,
             "A following companion stops collecting and returns to you beyond this distance in meters, from 10 to 150.",
-            new AcceptableValueRange<float>(10.0f, 150.0f));
+            new AcceptableValueRange<float>(CompanionsDefaults.MinOwnerDistance, CompanionsDefaults.MaxMaxOwnerDistance));
         CallKey = Cfg("05 - Companion Control", "05.03 - Call Key", CompanionsDefaults.CallKey,
             "Calls your loaded companions from any distance: whether following, staying or collecting, "
             + "each one comes next to you and stays there. A companion waiting at a dungeon entrance is left as it is. "
@@ -227,12 +227,12 @@ public class CompanionsPlugin : BaseUnityPlugin
             + "Gamepads keep the game's alternate interact. "
             + AcceptedKeyNames,
             synced: false);
-        SelectModifier = Cfg("05 - Companion Control", "05.06 - Select For Collection Key", CompanionSelectModifier.Alt,
+        SelectModifier = Cfg("05 - Companion Control", "05.06 - Select For Collection Key", CompanionsDefaults.SelectModifier,
             "Hold this key and left-click an item in the companion chest to select or clear it for collection (dropped items and pickables). "
             + "Accepted values: Alt (LeftAlt or RightAlt), Ctrl (LeftControl or RightControl), Shift (LeftShift or RightShift).",
             synced: false);
 
-        ShowMapIcon = Cfg("06 - Map", "06.01 - Show Map Icon", true,
+        ShowMapIcon = Cfg("06 - Map", "06.01 - Show Map Icon", CompanionsDefaults.ShowMapIcon,
             "If true, your companions are shown on the minimap and the large map, at any distance.");
         FlightHeight.SettingChanged += (_, _) => CompanionsFlight.RefreshHeight();
         CallKey.SettingChanged += (_, _) => CompanionsControls.InvalidateLabels();
