@@ -252,10 +252,10 @@ namespace Companions
 
         // === BEGIN RENVOLOR-CompanionRespawn === respawn entry + effects + helpers
         // Resurrect / auto respawn a companion from a tombstone's respawn ZDO. Used by the tombstone interaction (isAutoRespawn false) and by the auto respawn (isAutoRespawn true).
-        internal static void RENVOLOR_ResurrectCore(ZDO tombZdo, CompanionTombstoneResurrect comp, bool isAutoRespawn)
+        internal static void RENVOLOR_ResurrectCore(ZDO tombZdo, CompanionTombstoneResurrect tombstone, bool isAutoRespawn)
         {
             // This is static so it can run against a tombstone ZDO whose object is not loaded. In
-            // that case comp is null and none of the container or GameObject steps apply.
+            // that case tombstone is null and none of the container or GameObject steps apply.
             if (tombZdo == null) return;
             string prefabName = tombZdo.GetString(RespawnPrefabHash, "");
             string name = tombZdo.GetString(RespawnNameHash, "");
@@ -273,18 +273,18 @@ namespace Companions
             Companions.RENVOLOR_RespawnTracker.RemovePending(tombZdo.m_uid); // stop tracking this tombstone as a respawn target
 
             // === BEGIN RENVOLOR-CompanionRespawn === dedup by roster generation
-            string recTomb = tombZdo.GetString(CompanionSetup.RENVOLOR_TombCompanionIdHash, "");
-            int recGen = tombZdo.GetInt(RENVOLOR_Roster.RespawnGenHash, 0);
+            string tombCompanionId = tombZdo.GetString(CompanionSetup.RENVOLOR_TombCompanionIdHash, "");
+            int tombGen = tombZdo.GetInt(RENVOLOR_Roster.RespawnGenHash, 0);
             // If the roster generation of this companion id is newer than the one stored on the
             // tombstone, the companion was brought back some other way. The respawn data is wiped
             // so this grave can never spawn a second copy. This only applies when the local player
             // is the owner.
-            if (!string.IsNullOrEmpty(recTomb) && ownerId == (Player.m_localPlayer?.GetPlayerID().ToString() ?? "") && RENVOLOR_Roster.GenOf(recTomb) > recGen)
+            if (!string.IsNullOrEmpty(tombCompanionId) && ownerId == (Player.m_localPlayer?.GetPlayerID().ToString() ?? "") && RENVOLOR_Roster.GenOf(tombCompanionId) > tombGen)
             {
                 CompanionsPlugin.Log.LogWarning($"[Resurrect] \"{name}\" was recovered since this tombstone was made - it won't respawn from it (items stay in it)");
                 tombZdo.Set(RespawnOwnerHash, "");
                 tombZdo.Set(RespawnPrefabHash, "");
-                if (comp != null) UnityEngine.Object.Destroy(comp);
+                if (tombstone != null) UnityEngine.Object.Destroy(tombstone);
                 return;
             }
             // === END RENVOLOR-CompanionRespawn ===
@@ -322,8 +322,8 @@ namespace Companions
                 spawnPos = CompanionManager.FindSpawnPosition(bedPos, 2f);
                 // === END RENVOLOR-CompanionRespawn ===
             }
-            else if (!isAutoRespawn && !ReferenceEquals(comp, null))
-                spawnPos = comp.transform.position + Vector3.up * 0.5f;
+            else if (!isAutoRespawn && !ReferenceEquals(tombstone, null))
+                spawnPos = tombstone.transform.position + Vector3.up * 0.5f;
             else if (ModConfig.AutoRespawnAtWorldSpawnWhenNoBed.Value || Player.m_localPlayer == null)
                 spawnPos = CompanionManager.GetWorldSpawnPoint(); // no bed: world spawn
             else
@@ -390,7 +390,7 @@ namespace Companions
             newZdo.Persistent = true;
             // The generation read from the tombstone is copied over, which lets the roster check
             // above reject any older tombstone for the same id.
-            newZdo.Set(RENVOLOR_Roster.GenHash, recGen, false);   // record which incarnation this respawn is for
+            newZdo.Set(RENVOLOR_Roster.GenHash, tombGen, false);   // record which incarnation this respawn is for
 
             // === BEGIN RENVOLOR-CompanionRespawn === write the companion's permanent ID (an auto or player respawn keeps its identity)
             string keepId = tombZdo.GetString(CompanionSetup.RENVOLOR_TombCompanionIdHash, "");
@@ -422,7 +422,7 @@ namespace Companions
 
             // === BEGIN RENVOLOR-CompanionRespawn === unified resurrect branches (leave items + explicit flags)
             bool leftItems = false;
-            var tombContainer = comp?.GetComponent<Container>();
+            var tombContainer = tombstone?.GetComponent<Container>();
             var compHum = go.GetComponent<Humanoid>();
 
             // With auto respawn, no items move in either case. leftItems decides whether the
@@ -491,11 +491,11 @@ namespace Companions
             // === END RENVOLOR-CompanionRespawn ===
 
             // Apply appearance
-            var appearanceScript = go.GetComponent<CompanionSetup>();
-            if (appearanceScript != null)
+            var setup = go.GetComponent<CompanionSetup>();
+            if (setup != null)
             {
                 var deserialized = CompanionAppearance.Deserialize(appearance);
-                appearanceScript.ApplyAppearance(deserialized);
+                setup.ApplyAppearance(deserialized);
             }
 
             // Set name
@@ -540,20 +540,20 @@ namespace Companions
                 tombZdo.Set(RespawnOwnerHash, "");
                 tombZdo.Set(RespawnPrefabHash, "");
                 // mark for empty-cleanup on the next client that takes ownership.
-                if (comp != null)
-                    Destroy(comp);
+                if (tombstone != null)
+                    Destroy(tombstone);
                 else
                     tombZdo.Set(Companions.RENVOLOR_RespawnTracker.CleanupHash, true);
                 CompanionsPlugin.Log.LogInfo("[Resurrect] Tombstone kept — items remain for player pickup");
             }
-            else if (!ReferenceEquals(comp, null))
+            else if (!ReferenceEquals(tombstone, null))
             {
                 // Only the ZDO owner destroys the object over the network. Any other client
                 // removes just its local instance.
-                if (comp._nview != null && comp._nview.IsOwner())
-                    ZNetScene.instance?.Destroy(comp.gameObject);
+                if (tombstone._nview != null && tombstone._nview.IsOwner())
+                    ZNetScene.instance?.Destroy(tombstone.gameObject);
                 else
-                    UnityEngine.Object.Destroy(comp.gameObject);
+                    UnityEngine.Object.Destroy(tombstone.gameObject);
             }
             else
             {
