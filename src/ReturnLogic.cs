@@ -221,8 +221,8 @@ namespace Companions
                     return;
                 }
                 // Second gate: the companion's own Follow flag must be on too.
-                CompanionSetup follDetect = setupComp as CompanionSetup;
-                if (follDetect != null && !follDetect.GetFollow())
+                CompanionSetup setup = setupComp as CompanionSetup;
+                if (setup != null && !setup.GetFollow())
                 {
                     Log("[Return] skipped for \"" + setupComp.name + "\" - Follow is off, left alone");
                     return;
@@ -288,21 +288,21 @@ namespace Companions
                 // Drop a current fight unless the target is right next to
                 // the companion.
                 bool disengaged = false;
-                Component comb = setupComp.GetComponent("CompanionCombatAI");
-                if (comb != null)
+                Component combatAi = setupComp.GetComponent("CompanionCombatAI");
+                if (combatAi != null)
                 {
-                    System.Type ct = comb.GetType();
+                    System.Type combatType = combatAi.GetType();
                     if (_isEngagedM == null)
-                        _isEngagedM = ct.GetMethod("get_IsEngaged", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                        _isEngagedM = combatType.GetMethod("get_IsEngaged", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     bool engaged = false;
-                    try { if (_isEngagedM != null) engaged = (bool)_isEngagedM.Invoke(comb, null); }
+                    try { if (_isEngagedM != null) engaged = (bool)_isEngagedM.Invoke(combatAi, null); }
                     catch (Exception) { }
                     if (engaged)
                     {
                         if (_targetCreatureProp == null)
-                            _targetCreatureProp = ct.GetProperty("TargetCreature", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                            _targetCreatureProp = combatType.GetProperty("TargetCreature", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                         Character tgt = null;
-                        try { if (_targetCreatureProp != null) tgt = _targetCreatureProp.GetValue(comb, null) as Character; }
+                        try { if (_targetCreatureProp != null) tgt = _targetCreatureProp.GetValue(combatAi, null) as Character; }
                         catch (Exception) { }
                         bool clearTarget = true;
                         // With no target readable, clearTarget stays true and the fight is
@@ -313,8 +313,8 @@ namespace Companions
                         if (clearTarget)
                         {
                             if (_disengageM == null)
-                                _disengageM = ct.GetMethod("Disengage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                            try { if (_disengageM != null) { _disengageM.Invoke(comb, null); disengaged = true; } }
+                                _disengageM = combatType.GetMethod("Disengage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                            try { if (_disengageM != null) { _disengageM.Invoke(combatAi, null); disengaged = true; } }
                             catch (Exception) { }
                         }
                     }
@@ -376,8 +376,8 @@ namespace Companions
             {
                 if (setupComp == null) return;
                 int id = setupComp.GetInstanceID();
-                object aInit = _active[id];
-                bool active = aInit != null && (bool)aInit;
+                object activeEntry = _active[id];
+                bool active = activeEntry != null && (bool)activeEntry;
 
                 // Owner dead and no return in progress: follow a nearby ally.
                 if (OwnerDead && !active && IsInFollowMode(setupComp))
@@ -385,8 +385,8 @@ namespace Companions
                 else
                 {
                     // Unlatch so the next death can re-pick an ally.
-                    object pfa = _partyFollowActive[id];
-                    if (pfa != null && (bool)pfa)
+                    object partyFollowEntry = _partyFollowActive[id];
+                    if (partyFollowEntry != null && (bool)partyFollowEntry)
                         _partyFollowActive[id] = false;
                 }
 
@@ -407,9 +407,9 @@ namespace Companions
                     _active[id] = false;
                     _pendingSince.Remove(id);
                     bool wasFollow = false;
-                    object pfInit = _prevFollow[id];
+                    object savedFollow = _prevFollow[id];
                     // With no saved value, Follow is restored as off.
-                    if (pfInit != null) wasFollow = (bool)pfInit;
+                    if (savedFollow != null) wasFollow = (bool)savedFollow;
                     if (_setFollowM == null)
                         _setFollowM = setupComp.GetType().GetMethod("SetFollow", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     try { if (_setFollowM != null) _setFollowM.Invoke(setupComp, new object[] { wasFollow }); }
@@ -439,16 +439,16 @@ namespace Companions
 
                 // Too far - start the grace timer, then teleport once it
                 // has elapsed.
-                object p2Init = _pendingSince[id];
+                object pendingEntry = _pendingSince[id];
                 // First tick out of range only starts the timer; the teleport comes on a later
                 // tick.
-                if (p2Init == null)
+                if (pendingEntry == null)
                 {
                     _pendingSince[id] = Time.time;
                     return;
                 }
                 // Hashtable stores the float boxed, so this is an unbox.
-                float pending = (float)p2Init;
+                float pending = (float)pendingEntry;
                 if (Time.time - pending < TeleportGraceSeconds) return;
 
                 DoTeleportRecall(setupComp, p, id);
