@@ -172,7 +172,7 @@ internal static class CompanionsCollectionSelection
 		}
 		if (CompanionCollector.IsSelected(item))
 		{
-			item.m_customData.Remove("caldebex.companions.collect");
+			item.m_customData.Remove(CompanionCollector.SelectionKey);
 		}
 		else
 		{
@@ -183,10 +183,10 @@ internal static class CompanionsCollectionSelection
 			{
 				if (other.m_dropPrefab != null && Utils.GetPrefabName(other.m_dropPrefab) == prefabName)
 				{
-					other.m_customData.Remove("caldebex.companions.collect");
+					other.m_customData.Remove(CompanionCollector.SelectionKey);
 				}
 			}
-			item.m_customData["caldebex.companions.collect"] = "1";
+			item.m_customData[CompanionCollector.SelectionKey] = "1";
 		}
 		// Raising the change event repaints the marks and lets other listeners see the edited
 		// custom data.
@@ -208,8 +208,8 @@ internal static class CompanionsCollectionSelection
 		{
 			string keyLabel = CompanionsLocalization.Localize("$companions_tooltip_click").Replace("{0}", CompanionsControls.SelectModifierLabel);
 			// The localized strings use "{0}" as the slot for the coloured modifier label.
-			string actionText = CompanionsLocalization.Localize(CompanionCollector.IsSelected(item) ? "$companions_tooltip_deselect_collection" : "$companions_tooltip_select_collection").Replace("{0}", "<color=#ADFF2F>" + keyLabel + "</color>");
-			string hint = "<color=#FFD700><b>" + actionText + "</b></color>";
+			string actionText = CompanionsLocalization.Localize(CompanionCollector.IsSelected(item) ? "$companions_tooltip_deselect_collection" : "$companions_tooltip_select_collection").Replace("{0}", "<color=" + TooltipKeyColor + ">" + keyLabel + "</color>");
+			string hint = "<color=" + TooltipTextColor + "><b>" + actionText + "</b></color>";
 			tooltip.Set(tooltip.m_topic, tooltip.m_text + "\n\n" + hint, grid.m_tooltipAnchor);
 		}
 	}
@@ -230,7 +230,7 @@ internal static class CompanionsCollectionSelection
 				// and items with no drop prefab, lose it.
 				if (item.m_dropPrefab == null || !SelectedPrefabs.Add(Utils.GetPrefabName(item.m_dropPrefab)))
 				{
-					item.m_customData.Remove("caldebex.companions.collect");
+					item.m_customData.Remove(CompanionCollector.SelectionKey);
 					changed = true;
 				}
 			}
@@ -273,29 +273,29 @@ internal static class CompanionsCollectionSelection
 
 	private static void SetMark(InventoryElement element, bool selected)
 	{
-		Transform transform = element.transform.Find("CompanionCollectionSelection");
-		if (transform == null && selected)
+		Transform overlay = element.transform.Find(OverlayName);
+		if (overlay == null && selected)
 		{
 			// The overlay is created lazily, only when a slot first gets selected, and afterwards
 			// it is just toggled.
-			GameObject gameObject = new GameObject("CompanionCollectionSelection", typeof(RectTransform), typeof(Image));
-			gameObject.transform.SetParent(element.transform, worldPositionStays: false);
-			RectTransform rect = (RectTransform)gameObject.transform;
+			GameObject overlayObject = new GameObject(OverlayName, typeof(RectTransform), typeof(Image));
+			overlayObject.transform.SetParent(element.transform, worldPositionStays: false);
+			RectTransform rect = (RectTransform)overlayObject.transform;
 			rect.anchorMin = Vector2.zero;
 			rect.anchorMax = Vector2.one;
 			rect.offsetMin = Vector2.zero;
 			rect.offsetMax = Vector2.zero;
-			Image image = gameObject.GetComponent<Image>();
+			Image image = overlayObject.GetComponent<Image>();
 			image.color = SelectedColor;
 			// The overlay must not take raycasts, or it would swallow clicks meant for the slot.
 			image.raycastTarget = false;
 			// As the first sibling it draws behind the item icon and count.
-			gameObject.transform.SetAsFirstSibling();
-			transform = gameObject.transform;
+			overlayObject.transform.SetAsFirstSibling();
+			overlay = overlayObject.transform;
 		}
-		if (transform != null)
+		if (overlay != null)
 		{
-			transform.gameObject.SetActive(selected);
+			overlay.gameObject.SetActive(selected);
 		}
 	}
 }
@@ -314,18 +314,15 @@ internal static class CompanionsAudio
 			return;
 		}
 		Sources.Clear();
-		GameObject[] array = bundle.LoadAllAssets<GameObject>();
-		foreach (GameObject gameObject in array)
+		foreach (GameObject asset in bundle.LoadAllAssets<GameObject>())
 		{
-			if (!(gameObject == null))
+			if (!(asset == null))
 			{
-				AudioSource[] componentsInChildren = gameObject.GetComponentsInChildren<AudioSource>(includeInactive: true);
-				for (int j = 0; j < componentsInChildren.Length; j++)
+				foreach (AudioSource source in asset.GetComponentsInChildren<AudioSource>(includeInactive: true))
 				{
-					AudioSource audioSource = componentsInChildren[j];
-					if (audioSource != null)
+					if (source != null)
 					{
-						Sources.Add(audioSource);
+						Sources.Add(source);
 					}
 				}
 			}
@@ -364,12 +361,11 @@ internal static class CompanionsAudio
 	{
 		// An empty filter matches every group, so the whole mixer is searched for one named SFX,
 		// ignoring case.
-		AudioMixerGroup[] array = mixer.FindMatchingGroups(string.Empty);
-		foreach (AudioMixerGroup audioMixerGroup in array)
+		foreach (AudioMixerGroup group in mixer.FindMatchingGroups(string.Empty))
 		{
-			if (audioMixerGroup != null && string.Equals(audioMixerGroup.name, "SFX", StringComparison.OrdinalIgnoreCase))
+			if (group != null && string.Equals(group.name, "SFX", StringComparison.OrdinalIgnoreCase))
 			{
-				return audioMixerGroup;
+				return group;
 			}
 		}
 		return null;
