@@ -35,13 +35,13 @@ namespace Companions
 
                 if (staminaBar != null && staminaComp != null)
                 {
-                    var ct = staminaComp.GetType();
-                    var pc = ct.GetProperty("Stamina", BindingFlags.Public | BindingFlags.Instance);
-                    var pm = ct.GetProperty("MaxStamina", BindingFlags.Public | BindingFlags.Instance);
+                    var type = staminaComp.GetType();
+                    var staminaProp = type.GetProperty("Stamina", BindingFlags.Public | BindingFlags.Instance);
+                    var maxStaminaProp = type.GetProperty("MaxStamina", BindingFlags.Public | BindingFlags.Instance);
                     // Stamina is read by reflection; with no properties, 0 of 1 counts as not
                     // full, so the bar stays visible.
-                    float s = pc != null ? (float)pc.GetValue(staminaComp, null) : 0f;
-                    float m = pm != null ? (float)pm.GetValue(staminaComp, null) : 1f;
+                    float s = staminaProp != null ? (float)staminaProp.GetValue(staminaComp, null) : 0f;
+                    float m = maxStaminaProp != null ? (float)maxStaminaProp.GetValue(staminaComp, null) : 1f;
                     ApplyFade(staminaBar, s, m);
                 }
             }

@@ -161,12 +161,11 @@ internal static class Patches
             LastBreathReady = now + pet.Val("w_lastbreath");
             Visuals.Burst(__instance.GetCenterPoint(), new Color(1f, 0.85f, 0.4f), 50);
             Manager.Message(Loc.T("msg_lastbreath", pet.PetName));
-            Companion p = pet;
-            Manager.OnKnockout(p);
+            Manager.OnKnockout(pet);
             // Only the owner may destroy a networked object, and the knockout is recorded before
             // the object is removed.
-            if (p.NView != null && p.NView.IsValid() && p.NView.IsOwner())
-                ZNetScene.instance.Destroy(p.gameObject);
+            if (pet.NView != null && pet.NView.IsValid() && pet.NView.IsOwner())
+                ZNetScene.instance.Destroy(pet.gameObject);
             return false;
         }
         return true;

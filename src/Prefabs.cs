@@ -152,8 +152,8 @@ namespace Companions
             view.m_distant = false;
             view.m_type = ZDO.ObjectType.Default;
 
-            Companion c2 = go.AddComponent<Companion>();
-            c2.SpeciesId = s.Id;
+            Companion companion = go.AddComponent<Companion>();
+            companion.SpeciesId = s.Id;
 
             AddBag(go, s);
 
@@ -217,8 +217,8 @@ namespace Companions
                 go.AddComponent<ZSyncTransform>();
             }
 
-            Companion c2 = go.AddComponent<Companion>();
-            c2.SpeciesId = s.Id;
+            Companion companion = go.AddComponent<Companion>();
+            companion.SpeciesId = s.Id;
 
             AddBag(go, s);
 
