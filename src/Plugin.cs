@@ -145,9 +145,7 @@ public class Plugin : BaseUnityPlugin
                     t["nc_species_" + d.Id] = Loc.Raw("nc_species_" + d.Id, pl);
                 foreach (string key in new[] { "nc_lair", "nc_lair_desc", "nc_bag", "nc_lair_chest" })
                     t[key] = Loc.Raw(key, pl);
-                string l = lang;
-                // AddTranslation takes the language as an in parameter; a local copy is passed.
-                loc.AddTranslation(in l, t);
+                loc.AddTranslation(in lang, t);
             }
         }
         catch (Exception e) { Log.LogWarning("Companion translations: " + e.Message); }
