@@ -124,7 +124,7 @@ namespace Example
         private void Look(float x, float z)
         {
             Vector3 at = new Vector3(x, 0f, z);
-            Player.transform.rotation = Quaternion.LookRotation(new Vector3(x, 0f, z) - Player.transform.position);
+            Player.transform.rotation = Quaternion.LookRotation(at - Player.transform.position);
             Component best = UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
                 .Where(c => (c is Hoverable || c is Interactable) && c.gameObject != Player.gameObject)
                 .Where(c => Utils.DistanceXZ(c.transform.position, at) < 2f)

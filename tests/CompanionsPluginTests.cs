@@ -12,17 +12,9 @@ namespace Companions.Tests
     {
         private const string Charm = "RDC_invoke_pet_01_baby";
 
-        /// <summary>A new game with the flying companions' settings at their defaults.</summary>
-        private static TestWorld Fresh(params string[] actions)
-        {
-            string config = Path.Combine(Paths.ConfigPath, CompanionsPlugin.PluginId + ".cfg");
-            if (File.Exists(config)) File.Delete(config);
-            return new TestWorld(actions);
-        }
-
         /// <summary>A new game whose player has summoned the young dragon I.</summary>
         private static TestWorld Summoned(params string[] actions) =>
-            Fresh(new[] { "give " + Charm, "equip " + Charm, "wait 2" }.Concat(actions).ToArray());
+            new TestWorld(new[] { "give " + Charm, "equip " + Charm, "wait 2" }.Concat(actions).ToArray());
 
         private static List<ZNetView> Companions(TestWorld w)
         {
@@ -37,12 +29,12 @@ namespace Companions.Tests
 
         /// <summary>Looks at the first companion and presses the keys.</summary>
         private static string Key(TestWorld w, string keys) =>
-            w.Do(System.FormattableString.Invariant($"look {At(w).x} {At(w).z}"), "key " + keys);
+            w.Do(TestWorld.Look(At(w)), "key " + keys);
 
         [Fact]
         public void StartRegistersCompanionsItemsNestAndCrate()
         {
-            using TestWorld w = Fresh();
+            using TestWorld w = new TestWorld();
             Assert.Equal(12, ZNetScene.instance.m_prefabs.Count(p => p.name.StartsWith("RDC_companion_")));
             Assert.Equal(12, ObjectDB.instance.m_recipes.Count(r => r.m_item != null && r.m_item.name.StartsWith("RDC_invoke_pet_") && r.m_craftingStation.name == "piece_dragon_nest"));
             Assert.Contains(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces, p => p.name == "piece_dragon_nest");
@@ -55,7 +47,7 @@ namespace Companions.Tests
         [Fact]
         public void CraftedCharmSummonsOnEquipAndSendsAwayOnUnequip()
         {
-            using TestWorld w = Fresh("give Copper 20", "give Wood 20", "give GreydwarfEye 25", "build piece_dragon_nest 3 0",
+            using TestWorld w = new TestWorld("give Copper 20", "give Wood 20", "give GreydwarfEye 25", "build piece_dragon_nest 3 0",
                 "give SurtlingCore 15", "give TrophyEikthyr 5", "give Bronze 15");
             Assert.Contains("[Host] crafted " + Charm, w.Do("craft " + Charm, "equip " + Charm, "wait 1"));
             Assert.InRange(Vector3.Distance(At(w), w.Player.transform.position), 1f, 4f);
@@ -105,7 +97,7 @@ namespace Companions.Tests
         [Fact]
         public void OthersCratesAndChestsStayShut()
         {
-            using TestWorld w = Fresh("spawn RDC_CargoCrate 3 0");
+            using TestWorld w = new TestWorld("spawn RDC_CargoCrate 3 0");
             Container crate = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).First(c => c.name.StartsWith("RDC_CargoCrate"));
             crate.m_nview.GetZDO().Set(CompanionsContainer.CargoOwnerKey, 999L);
             Assert.Contains("[Center] Only its owner can open this", w.Do("look 3 0", "use"));
@@ -116,7 +108,7 @@ namespace Companions.Tests
         [Fact]
         public void ChestSizeFollowsTheConfig()
         {
-            using TestWorld w = Fresh("config [07.01 - Young Dragon I Container] 01 - Width = 5", "give " + Charm, "equip " + Charm, "wait 1");
+            using TestWorld w = new TestWorld("config [07.01 - Young Dragon I Container] 01 - Width = 5", "give " + Charm, "equip " + Charm, "wait 1");
             Assert.Equal(5, Chest(w).GetWidth());
             Assert.Equal(3, Chest(w).GetHeight());
         }
@@ -203,7 +195,7 @@ namespace Companions.Tests
             w.Do("hurt 1000", "wait 1");
             Container crate = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => c.name.StartsWith("RDC_CargoCrate"));
             Assert.Empty(Chest(w).GetAllItems());
-            Assert.Contains("[Window] Cargo Crate: Wood x5", w.Do(System.FormattableString.Invariant($"look {crate.transform.position.x} {crate.transform.position.z}"), "use"));
+            Assert.Contains("[Window] Cargo Crate: Wood x5", w.Do(TestWorld.Look(crate.transform.position), "use"));
             Assert.Equal(w.Player.GetPlayerID(), crate.m_nview.GetZDO().GetLong(CompanionsContainer.CargoOwnerKey));
         }
 

@@ -105,8 +105,7 @@ namespace Companions.Tests
         public void CompanionAnswersPettingBagAndFood()
         {
             using TestWorld w = new TestWorld("console pet adopt boar", "wait 6");
-            Vector3 at = Pet.transform.position;
-            w.Do($"look {at.x} {at.z}");
+            w.Do(TestWorld.Look(Pet.transform.position));
             Assert.Contains("That feels nice.", w.Do("use"));
             Assert.Contains("[Window] Saddlebags", w.Do("use alt"));
             w.Do("key Escape", "give Raspberry 2", "give Stone 1");
@@ -171,7 +170,7 @@ namespace Companions.Tests
             using TestWorld w = new TestWorld("console pet adopt wolf", "wait 1");
             Character wolf = Pet.GetComponent<Character>();
             float hp = wolf.GetHealth();
-            w.Do(System.FormattableString.Invariant($"look {wolf.transform.position.x} {wolf.transform.position.z}"), "attack");
+            w.Do(TestWorld.Look(wolf.transform.position), "attack");
             Assert.Equal(hp, wolf.GetHealth());
             Assert.False(BaseAI.IsEnemy(wolf, w.Player));
 
@@ -208,10 +207,8 @@ namespace Companions.Tests
             Assert.Contains("Poczekam tutaj.", w.Do("setting Language = Polish", "wait 2", "key U"));
             w.Do("setting Language = English");
 
-            PetData d = Manager.Active;
-            d.Talents["b_dig"] = 1;
-            Manager.PushToZdo(Pet, d);
-            d.NextDig = 1;
+            Learn("b_dig");
+            Manager.Active.NextDig = 1;
             Assert.Contains("Boar dug up: ", w.Do("wait 8"));
         }
         private static void Learn(string talent)

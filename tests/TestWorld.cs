@@ -32,6 +32,9 @@ namespace Companions.Tests
 
         public string All => string.Join("\n", Host.Output);
 
+        /// <summary>The action that turns the player toward a spot on the ground.</summary>
+        public static string Look(UnityEngine.Vector3 at) => System.FormattableString.Invariant($"look {at.x} {at.z}");
+
         public void Dispose() => Host.Stop();
     }
 }
