@@ -14,7 +14,6 @@ namespace Companions
         private static readonly int ClaimNameHash = "HC_BedClaimName".GetStableHashCode();
         /// <summary>Claim names last seen, by bed instance id: the hover text falls back on them.</summary>
         internal static readonly Dictionary<int, string> _bedClaimNames = new Dictionary<int, string>();
-        private static float s_recheckAt;
 
         private CompanionSetup _setup;
         private CompanionAI _ai;
@@ -55,7 +54,11 @@ namespace Companions
         }
 
         /// <summary>Makes every companion look at its bed again soon (the player's spawn bed changed).</summary>
-        internal static void RENVOLOR_RecheckBedsSoon() => s_recheckAt = Time.time + 1f;
+        internal static void RENVOLOR_RecheckBedsSoon()
+        {
+            foreach (CompanionRest rest in Object.FindObjectsByType<CompanionRest>(FindObjectsSortMode.None))
+                rest._nextCheck = Mathf.Min(rest._nextCheck, Time.time + 1f);
+        }
 
         /// <summary>Whether the companion is asleep or on its way to bed, so its work waits.</summary>
         internal static bool RENVOLOR_ShouldPauseWork(Component c)
@@ -68,7 +71,7 @@ namespace Companions
         {
             if (_setup == null || _ai == null || _nview == null || !_nview.IsOwner()) return;
             ZDO zdo = _nview.GetZDO();
-            if ((Time.time >= _nextCheck || (s_recheckAt > 0f && Time.time >= s_recheckAt)) && !IsNavigating && !IsSleeping)
+            if (Time.time >= _nextCheck && !IsNavigating && !IsSleeping)
             {
                 _nextCheck = Time.time + 5f;
                 _bed = zdo.GetBool(CompanionSetup.HasHomeBedHash, false) ? FindBed(zdo.GetVec3(CompanionSetup.HomeBedPosHash, Vector3.zero)) : null;
