@@ -175,7 +175,7 @@ namespace Companions
             }
             RENVOLOR_Mover.Release(this);
             PendingDepositContainer = null;
-            _setup.ApplyFollowMode(m_nview.GetZDO().GetInt(CompanionSetup.ActionModeHash, 0), false);
+            _setup.RestoreFollowTarget();
             return true;
         }
 

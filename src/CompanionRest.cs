@@ -98,7 +98,7 @@ namespace Companions
         {
             IsNavigating = IsSleeping = IsDirectedOrder = false;
             RENVOLOR_Mover.Release(_ai);
-            _setup.ApplyFollowMode(_nview.GetZDO().GetInt(CompanionSetup.ActionModeHash, 0), false);
+            _setup.RestoreFollowTarget();
         }
 
         private void Claim(Bed bed, ZDO me)

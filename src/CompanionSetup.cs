@@ -31,7 +31,7 @@ namespace Companions
         public static readonly int TombInvWidthHash = "HC_TombInvWidth".GetStableHashCode();
         public static readonly int TombInvHeightHash = "HC_TombInvHeight".GetStableHashCode();
         /// <summary>The action mode that stands for plain following (no job).</summary>
-        public const int ModeFollow = 0;
+        public const int ModeFollow = (int)Mode.None;
 
         private static readonly List<CompanionSetup> s_all = new List<CompanionSetup>();
         /// <summary>Every companion of this version that is loaded.</summary>
@@ -52,7 +52,7 @@ namespace Companions
             if (ch != null) ch.m_onDeath += OnDeath;
         }
 
-        private void Start() => ApplyFollowMode(Zdo != null ? Zdo.GetInt(ActionModeHash, 0) : 0, false);
+        private void Start() => RestoreFollowTarget();
 
         private void OnDestroy() => s_all.Remove(this);
 
@@ -64,7 +64,7 @@ namespace Companions
             ZDO zdo = Zdo;
             if (zdo == null) return;
             zdo.Set(FollowHash, follow);
-            ApplyFollowMode(zdo.GetInt(ActionModeHash, 0), false);
+            RestoreFollowTarget();
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace Companions
             ai.SetFollowTarget(follow ? RENVOLOR_Owner.Go(this) : null);
         }
 
-        /// <summary>Points the AI back at the owner after the owner respawned (found by name).</summary>
+        /// <summary>Points the AI at the owner, or stops following, by the stored action mode.</summary>
         internal void RestoreFollowTarget() => ApplyFollowMode(Zdo != null ? Zdo.GetInt(ActionModeHash, 0) : 0, false);
 
         public bool HasHomePosition() => Zdo != null && Zdo.GetBool(HomePosSetHash, false);
