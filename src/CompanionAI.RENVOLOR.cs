@@ -15,12 +15,13 @@ namespace Companions
         private CompanionSetup _setup;
         private CompanionCombatAI _combat;
         private CompanionStamina _stamina;
-        private CompanionTalk _talk;
         private bool _setupChecked;
         private Vector3 _patrolPoint;
         private bool _hasPatrol;
         private Humanoid _depositFrom;
         private bool _tombRecoveryCancelled;
+        private TombStone _grave;
+        private float _nextGraveSearch;
         private bool _lastPathFound = true;
         private readonly List<KeyValuePair<Vector3, float>> _blacklist = new List<KeyValuePair<Vector3, float>>();
 
@@ -47,7 +48,6 @@ namespace Companions
                 _setup = GetComponent<CompanionSetup>();
                 _combat = GetComponent<CompanionCombatAI>();
                 _stamina = GetComponent<CompanionStamina>();
-                _talk = GetComponent<CompanionTalk>();
             }
             if (_setup == null) return false;
             if (m_character == null || m_character.IsDead() || m_nview == null || !m_nview.IsOwner()) return true;
@@ -186,9 +186,16 @@ namespace Companions
             long id = zdo.GetLong(CompanionSetup.TombstoneIdHash, 0L);
             IsRecoveringTombstone = false;
             if (id == 0L || _tombRecoveryCancelled) return false;
-            TombStone grave = null;
-            foreach (TombStone t in Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
-                if (t.GetComponent<ZNetView>()?.GetZDO()?.GetLong(CompanionSetup.TombstoneIdHash, 0L) == id) { grave = t; break; }
+            // The grave found is kept; while none is (it may not be loaded), the search runs once a second.
+            bool IsGrave(TombStone t) => t != null && t.GetComponent<ZNetView>()?.GetZDO()?.GetLong(CompanionSetup.TombstoneIdHash, 0L) == id;
+            if (!IsGrave(_grave)) _grave = null;
+            if (_grave == null && Time.time >= _nextGraveSearch)
+            {
+                _nextGraveSearch = Time.time + 1f;
+                foreach (TombStone t in Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
+                    if (IsGrave(t)) { _grave = t; break; }
+            }
+            TombStone grave = _grave;
             Inventory graveInv = grave != null ? grave.GetComponent<Container>()?.GetInventory() : null;
             if (graveInv == null || graveInv.NrOfItems() == 0 || Vector3.Distance(grave.transform.position, transform.position) > 60f)
             {
@@ -198,8 +205,7 @@ namespace Companions
             if (!RENVOLOR_Go(dt, grave.transform.position, DepositReach, true, "Tombstone"))
                 return IsRecoveringTombstone = !RENVOLOR_Mover.GaveUp(this);
             Inventory inv = ((Humanoid)m_character).GetInventory();
-            foreach (ItemDrop.ItemData it in graveInv.GetAllItems().ToArray())
-                if (inv.AddItem(it)) graveInv.RemoveItem(it);
+            Manager.Transfer(graveInv, inv);
             if (graveInv.NrOfItems() == 0) zdo.Set(CompanionSetup.TombstoneIdHash, 0L);
             RENVOLOR_Mover.Release(this);
             _setup.SyncEquipmentToInventory();

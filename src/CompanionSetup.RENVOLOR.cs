@@ -53,8 +53,7 @@ namespace Companions
                 h.UnequipAllItems();
                 tomb.Set(TombInvWidthHash, inv.GetWidth());
                 tomb.Set(TombInvHeightHash, inv.GetHeight());
-                foreach (ItemDrop.ItemData it in inv.GetAllItems().ToArray())
-                    if (graveInv.AddItem(it)) { inv.RemoveItem(it); items++; }
+                items = Manager.Transfer(inv, graveInv);
             }
             long graveId = DateTime.UtcNow.Ticks;
             tomb.Set(TombstoneIdHash, graveId);
