@@ -70,6 +70,9 @@ namespace Companions
             return b != null && (b.IsAlerted() || b.GetTargetCreature() != null);
         }
 
+        /// <summary>A weapon that uses durability and has none left.</summary>
+        private static bool Broken(ItemDrop.ItemData it) => it.m_shared.m_useDurability && it.m_durability <= 0f;
+
         /// <summary>True if the companion may throw this spear at this prey: it has another weapon
         /// to fall back on, or the prey has already noticed it.</summary>
         private static bool MayThrow(Humanoid hum, ItemDrop.ItemData spear, Character prey)
@@ -99,7 +102,7 @@ namespace Companions
                     && it.m_shared.m_itemType != ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft
                     && it.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Bow) continue;
                 // A broken weapon cannot be used, so it does not count as a fallback.
-                if (it.m_shared.m_useDurability && it.m_durability <= 0f) continue;
+                if (Broken(it)) continue;
                 if (it.m_shared.m_damages.m_pickaxe > 0f || it.m_shared.m_skillType == Skills.SkillType.Fishing) continue; // a tool, not a weapon
                 return true;
             }
@@ -189,8 +192,7 @@ namespace Companions
             if (s_states.TryGetValue(ai, out State st) && st.Thrown != null) return false; // its spear never came back
             ItemDrop.ItemData cur = hum.GetCurrentWeapon();
             // An already equipped throwable wins even if a stronger one is in the pack.
-            if (IsThrowable(cur) && !(cur.m_shared.m_useDurability && cur.m_durability <= 0f)
-                && MayThrow(hum, cur, prey)) return true; // already holding one
+            if (IsThrowable(cur) && !Broken(cur) && MayThrow(hum, cur, prey)) return true; // already holding one
             Inventory inv = hum.GetInventory();
             if (inv == null) return false;
             ItemDrop.ItemData best = null;
@@ -198,7 +200,7 @@ namespace Companions
             {
                 if (!IsThrowable(it)) continue;
                 // IsThrowable does not check durability, so broken spears are filtered here.
-                if (it.m_shared.m_useDurability && it.m_durability <= 0f) continue;
+                if (Broken(it)) continue;
                 if (!MayThrow(hum, it, prey)) continue;
                 // Ties keep the first one found in inventory order.
                 if (best == null || it.GetDamage().GetTotalDamage() > best.GetDamage().GetTotalDamage()) best = it;
