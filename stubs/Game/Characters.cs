@@ -68,17 +68,13 @@ public class Skills : MonoBehaviour
     private readonly Dictionary<SkillType, float> _levels = new Dictionary<SkillType, float>();
     public float GetSkillLevel(SkillType skill) => _levels.TryGetValue(skill, out float l) ? l : 0f;
     public float GetSkillFactor(SkillType skill) => GetSkillLevel(skill) / 100f;
-    public void RaiseSkill(SkillType skill, float factor = 1f) => _levels[skill] = Mathf.Min(100f, GetSkillLevel(skill) + factor);
 }
 
 public partial class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public float m_ttl;
-    public float m_time;
     public Character m_character;
     public int NameHash() => name.GetStableHashCode();
-    public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 }
 
 public class SE_Stats : StatusEffect
@@ -101,22 +97,6 @@ public partial class SEMan
     public bool HaveStatusEffect(string name) => HaveStatusEffect(name.GetStableHashCode());
     public StatusEffect GetStatusEffect(int nameHash) => _effects.FirstOrDefault(e => e.NameHash() == nameHash);
     public List<StatusEffect> GetStatusEffects() => _effects;
-    public StatusEffect AddStatusEffect(StatusEffect se, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
-    {
-        StatusEffect have = GetStatusEffect(se.NameHash());
-        if (have != null) { if (resetTime) have.m_time = 0f; return have; }
-        StatusEffect copy = ScriptableObject.Instantiate(se);
-        copy.name = se.name;
-        copy.m_character = _character;
-        _effects.Add(copy);
-        return copy;
-    }
-    public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
-    {
-        StatusEffect se = ObjectDB.instance?.GetStatusEffect(nameHash);
-        return se != null ? AddStatusEffect(se, resetTime) : null;
-    }
-    internal void Update(float dt) { foreach (StatusEffect e in _effects) e.m_time += dt; _effects.RemoveAll(e => e.IsDone()); }
 }
 
 public class EffectList
@@ -186,7 +166,6 @@ public partial class Character : MonoBehaviour, Hoverable
     {
         if (m_dead) return;
         float dt = Time.fixedDeltaTime;
-        m_seman.Update(dt);
         if (m_moveDir.sqrMagnitude > 0.0001f)
         {
             float speed = m_flying ? (m_run ? m_flyFastSpeed : m_flySlowSpeed) : m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed;
@@ -200,8 +179,6 @@ public partial class Character : MonoBehaviour, Hoverable
     }
 
     public static List<Character> GetAllCharacters() => s_characters.Where(c => c != null).ToList();
-    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters) =>
-        characters.AddRange(s_characters.Where(c => c != null && Vector3.Distance(c.transform.position, point) <= radius));
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public virtual bool IsPlayer() => false;
@@ -409,7 +386,6 @@ public partial class Player : Humanoid
     {
         base.Awake();
         m_faction = Faction.Players;
-        m_inventory = new Inventory("Inventory", null, 8, 4);
         s_players.Add(this);
         _playerID = GetZDOID().UserID != 0 ? GetZDOID().UserID : 1L;
     }
@@ -428,10 +404,6 @@ public partial class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players.Where(p => p != null).ToList();
     public static Player GetPlayer(long playerID) => s_players.FirstOrDefault(p => p != null && p.GetPlayerID() == playerID);
-    public static Player GetClosestPlayer(Vector3 point, float maxRange) =>
-        s_players.Where(p => p != null && Vector3.Distance(p.transform.position, point) < maxRange).OrderBy(p => Vector3.Distance(p.transform.position, point)).FirstOrDefault();
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) =>
-        players.AddRange(s_players.Where(p => p != null && Vector3.Distance(p.transform.position, point) < range));
 
     public override bool IsPlayer() => true;
     public long GetPlayerID() => _playerID;
@@ -452,7 +424,6 @@ public partial class Player : Humanoid
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
     public Skills GetSkills() => GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
-    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => GetSkills().RaiseSkill(skill, value);
     public override float GetSkillFactor(Skills.SkillType skill) => GetSkills().GetSkillFactor(skill);
     public bool IsSleeping() => false;
     public override bool InCutscene() => false;
@@ -481,12 +452,19 @@ public partial class Player : Humanoid
         GameObject prefab = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Find(p => p != null && p.name == name);
         Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
         if (piece == null) return false;
-        foreach (Piece.Requirement r in piece.m_resources)
-            if (m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
-        foreach (Piece.Requirement r in piece.m_resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+        if (!PayRequirements(piece.m_resources)) return false;
         GameObject go = Instantiate(prefab, point, Quaternion.identity);
         go.GetComponent<Piece>().SetCreator(GetPlayerID());
         piece.m_placeEffect.Create(point, Quaternion.identity);
+        return true;
+    }
+
+    /// <summary>Takes a piece's or recipe's resources from the inventory; with any of them short, says so and takes nothing.</summary>
+    private bool PayRequirements(Piece.Requirement[] resources)
+    {
+        foreach (Piece.Requirement r in resources)
+            if (m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
+        foreach (Piece.Requirement r in resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
         return true;
     }
 

@@ -53,7 +53,6 @@ public class Localization
     }
 
     public string Localize(string text) => text == null ? null : s_token.Replace(text, m => _words.TryGetValue(m.Groups[1].Value, out string w) ? w : "[" + m.Groups[1].Value + "]");
-    public bool TryTranslate(string word, out string translated) => _words.TryGetValue(word.TrimStart('$'), out translated);
 }
 
 public class MessageHud : MonoBehaviour

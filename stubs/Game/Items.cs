@@ -110,13 +110,6 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public void OnPlayerDrop() { }
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, m_itemData.m_shared.m_maxStackSize); Save(); }
     public void Save() { ZDO z = m_nview != null ? m_nview.GetZDO() : null; if (z != null) SaveToZDO(m_itemData, z); }
-    public bool RemoveOne()
-    {
-        if (m_itemData.m_stack <= 1) { if (m_nview != null) m_nview.Destroy(); else Destroy(gameObject); return true; }
-        m_itemData.m_stack--;
-        Save();
-        return true;
-    }
 
     public static void SaveToZDO(ItemData item, ZDO zdo)
     {
@@ -191,8 +184,6 @@ public class Inventory
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
         _items.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
 
-    public ItemDrop.ItemData FindFreeStackItem(string name, int quality, int worldLevel) =>
-        _items.FirstOrDefault(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_worldLevel == worldLevel && i.m_stack < i.m_shared.m_maxStackSize);
     public int FindFreeStackSpace(string name, float worldLevel) =>
         _items.Where(i => i.m_shared.m_name == name && i.m_worldLevel == (int)worldLevel).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
 

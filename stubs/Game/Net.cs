@@ -106,8 +106,6 @@ public class ZDO
     public string GetString(int hash, string def = "") => Read(hash, def);
     public Vector3 GetVec3(string name, Vector3 def) => Read(name.GetStableHashCode(), def);
     public Vector3 GetVec3(int hash, Vector3 def) => Read(hash, def);
-    public Quaternion GetQuaternion(string name, Quaternion def) => Read(name.GetStableHashCode(), def);
-    public Quaternion GetQuaternion(int hash, Quaternion def) => Read(hash, def);
     public byte[] GetByteArray(string name, byte[] def = null) => Read(name.GetStableHashCode(), def);
     public byte[] GetByteArray(int hash, byte[] def = null) => Read(hash, def);
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
@@ -179,7 +177,6 @@ public class ZDOMan
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
     public void DestroyZDO(ZDO zdo) { if (zdo != null) HandleDestroyedZDO(zdo.m_uid); }
     public void HandleDestroyedZDO(ZDOID uid) => m_objectsByID.Remove(uid);
-    public IEnumerable<ZDO> All => m_objectsByID.Values;
 
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {

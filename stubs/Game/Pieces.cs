@@ -130,8 +130,6 @@ public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
     private void OnDestroy() => s_allStations.Remove(this);
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point) =>
         s_allStations.FirstOrDefault(s => s != null && s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);
-    public static CraftingStation GetCraftingStation(Vector3 point) =>
-        s_allStations.Where(s => s != null && Vector3.Distance(s.transform.position, point) < s.m_useDistance + 2f).FirstOrDefault();
     public int GetLevel(bool checkExtensions = true) => 1;
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Use");
     public string GetHoverName() => m_name;

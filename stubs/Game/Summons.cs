@@ -31,9 +31,7 @@ public partial class Player
             Message(MessageHud.MessageType.Center, "$msg_missingstation");
             return false;
         }
-        foreach (Piece.Requirement r in recipe.m_resources)
-            if (m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) { Message(MessageHud.MessageType.Center, "$msg_missingrequirement"); return false; }
-        foreach (Piece.Requirement r in recipe.m_resources) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+        if (!PayRequirements(recipe.m_resources)) return false;
         return m_inventory.AddItem(name, recipe.m_amount, 1, 0, GetPlayerID(), GetPlayerName()) != null;
     }
 }

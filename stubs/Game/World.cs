@@ -179,7 +179,6 @@ public class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
-    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
@@ -187,7 +186,6 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(i => i != null && i.name == name);
     public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(i => i != null && i.name.GetStableHashCode() == hash);
     public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
-    public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(s => s.NameHash() == nameHash);
 }
 
 public enum GlobalKeys { NoWorkbench, NoBuildCost, NoCraftCost, PlayerDamage, EnemyDamage, WorldLevel, Preset }
@@ -201,11 +199,8 @@ public partial class ZoneSystem : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
 
-    public static Vector2i GetZone(Vector3 point) => new Vector2i(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
     public bool GetGlobalKey(string name) => _globalKeys.Contains(name.ToLowerInvariant());
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
-    public void SetGlobalKey(string name) => _globalKeys.Add(name.ToLowerInvariant());
-    public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
     public float GetGroundHeight(Vector3 p) => Physics.GroundHeight;
     public bool GetGroundHeight(Vector3 p, out float height) { height = Physics.GroundHeight; return true; }
     public bool IsBlocked(Vector3 p) => false;

@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine.AI's navigation mesh: building collects the colliders as sources and finishes at once,
-// a path is the straight line between its ends on the flat ground.
+// Stand-in for UnityEngine.AI's navigation mesh: building collects the colliders as sources and finishes at once.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -16,7 +15,6 @@ namespace UnityEngine.AI
 {
     public enum NavMeshCollectGeometry { RenderMeshes, PhysicsColliders }
     public enum NavMeshBuildSourceShape { Mesh, Terrain, Box, Sphere, Capsule, ModifierBox }
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
 
     public struct NavMeshBuildSettings
     {
@@ -74,39 +72,6 @@ namespace UnityEngine.AI
             data.sourceBounds = localBounds;
             data.m_sourceCount = sources.Count;
             return new AsyncOperation();
-        }
-    }
-
-    public struct NavMeshHit
-    {
-        public Vector3 position;
-        public bool hit;
-        public float distance;
-    }
-
-    public sealed class NavMeshPath
-    {
-        public Vector3[] corners { get; internal set; } = new Vector3[0];
-        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-    }
-
-    public static class NavMesh
-    {
-
-        /// <summary>The point on the ground below or above the given one, if that is within maxDistance.</summary>
-        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
-        {
-            Vector3 p = new Vector3(sourcePosition.x, Physics.GroundHeight, sourcePosition.z);
-            float d = Mathf.Abs(sourcePosition.y - p.y);
-            hit = new NavMeshHit { position = p, hit = d <= maxDistance, distance = d };
-            return hit.hit;
-        }
-
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
-        {
-            path.corners = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
-            return true;
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the engine's player loop, clock, input and log: Frames.Tick runs one frame
-// (Start, Update, FixedUpdate, LateUpdate, Invoke and coroutines of active behaviours).
+// (Start, Update, FixedUpdate, LateUpdate and coroutines of active behaviours).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,14 +28,6 @@ namespace UnityEngine
             foreach (MonoBehaviour b in live)
             {
                 if (!b || !b.isActiveAndEnabled) continue;
-                for (int i = 0; i < b.m_invokes.Count; i++)
-                {
-                    var inv = b.m_invokes[i];
-                    if (inv.at > Time.time) continue;
-                    if (inv.repeat < 0f) b.m_invokes.RemoveAt(i--);
-                    else b.m_invokes[i] = (inv.method, inv.at + Math.Max(inv.repeat, dt), inv.repeat);
-                    b.Call(inv.method);
-                }
                 foreach (Coroutine c in b.m_coroutines.ToArray()) Step(c, false);
             }
             foreach (var l in s_later.Where(l => l.at <= Time.time).ToList()) { s_later.Remove(l); l.action(); }

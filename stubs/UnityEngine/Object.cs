@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Object
     {
@@ -76,9 +75,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindAll<T>(inactive == FindObjectsInactive.Include);
-        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false);
-        public static T FindObjectOfType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
 
         internal static T[] FindAll<T>(bool inactive) where T : Object
         {
@@ -131,8 +127,6 @@ namespace UnityEngine
             if (!was && now) WakeTree();
             else if (was && !now) foreach (MonoBehaviour b in GetComponentsInChildren<MonoBehaviour>(true)) if (b.enabled) b.Call("OnDisable");
         }
-
-        public bool CompareTag(string t) => tag == t;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -287,12 +281,6 @@ namespace UnityEngine
         }
 
         public static GameObject Find(string name) => s_all.FirstOrDefault(g => g && g.name == name && g.activeInHierarchy);
-
-        public void SendMessage(string method, SendMessageOptions options = SendMessageOptions.RequireReceiver) => SendMessage(method, null, options);
-        public void SendMessage(string method, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (MonoBehaviour b in GetComponents<MonoBehaviour>()) b.Call(method, value);
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -322,7 +310,6 @@ namespace UnityEngine
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; } }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string t) => gameObject.tag == t;
         internal Component ShallowCopy() => (Component)MemberwiseClone();
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
@@ -339,7 +326,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
         public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
-        public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => gameObject.SendMessage(method, value, options);
     }
 
     public class Behaviour : Component
@@ -394,7 +380,6 @@ namespace UnityEngine
         internal bool m_awoken;
         internal bool m_started;
         internal List<Coroutine> m_coroutines = new List<Coroutine>();
-        internal List<(string method, float at, float repeat)> m_invokes = new List<(string, float, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
 
 
@@ -403,7 +388,6 @@ namespace UnityEngine
             m_awoken = false;
             m_started = false;
             m_coroutines = new List<Coroutine>();
-            m_invokes = new List<(string, float, float)>();
         }
 
         internal static MethodInfo Find(Type type, string method)
@@ -414,8 +398,6 @@ namespace UnityEngine
                     .FirstOrDefault(x => x.Name == method && x.GetParameters().Length <= 1);
             return s_methods[(type, method)] = m;
         }
-
-        internal bool Has(string method) => Find(GetType(), method) != null;
 
         internal void Call(string method, object arg = null)
         {
@@ -449,13 +431,5 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.m_done = true; m_coroutines.Remove(routine); } }
         public void StopCoroutine(IEnumerator routine) { foreach (Coroutine c in m_coroutines.Where(x => x.m_routine == routine).ToList()) StopCoroutine(c); }
         public void StopAllCoroutines() { foreach (Coroutine c in m_coroutines.ToList()) StopCoroutine(c); }
-
-        public void Invoke(string methodName, float time) => m_invokes.Add((methodName, Time.time + time, -1f));
-        public void CancelInvoke() => m_invokes.Clear();
-        public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking(string methodName) => m_invokes.Any(i => i.method == methodName);
-        public bool IsInvoking() => m_invokes.Count > 0;
-
-        public static void print(object message) => Debug.Log(message);
     }
 }
